@@ -1,0 +1,9 @@
+namespace Gardanix.Galileo.Library.Application.Events
+{
+    /// <summary>
+    /// Marker event that carries no data.
+    /// </summary>
+    public class ResumeSessionEvent : IEvent
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Gardanix.Galileo.Library.Logging
+{
+    /// <summary>
+    /// Writes provisioning and upload-hour telemetry.
+    /// </summary>
+    public interface ITelemetryLog
+    {
+        void InsertProvisioningStatus();
+        void InsertUploadHourPayload(string payload);
+    }
+}

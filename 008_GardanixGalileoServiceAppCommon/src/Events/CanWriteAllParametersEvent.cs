@@ -1,0 +1,9 @@
+namespace Gardanix.Galileo.ServiceApp.Common.Events
+{
+    /// <summary>
+    /// A signal with no payload; its type alone carries the meaning.
+    /// </summary>
+    public class CanWriteAllParametersEvent
+    {
+    }
+}
