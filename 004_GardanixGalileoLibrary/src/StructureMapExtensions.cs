@@ -13,12 +13,12 @@ namespace Gardanix.Galileo.Library
         /// <summary>
         /// Scans the assembly that defines T.
         /// </summary>
-        public static void ConfigureAssembly<T>(this IInitializationExpression exp, Action<ConfiguredInstance> configure = null, bool includeAllInterfaces = false)
+        public static void ConfigureAssembly<T>(this ConfigurationExpression exp, Action<ConfiguredInstance> configure = null, bool includeAllInterfaces = false)
         {
             exp.ConfigureAssembly<T>(typeof(T).Assembly, configure, includeAllInterfaces);
         }
 
-        public static void ConfigureAssembly<T>(this IInitializationExpression exp, Assembly assembly, Action<ConfiguredInstance> configure = null, bool includeAllInterfaces = false)
+        public static void ConfigureAssembly<T>(this ConfigurationExpression exp, Assembly assembly, Action<ConfiguredInstance> configure = null, bool includeAllInterfaces = false)
         {
             // A no-op default lets callers register types without any extra configuration.
             if (configure == null) configure = instance => { };

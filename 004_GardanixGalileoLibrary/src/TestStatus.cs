@@ -11,6 +11,10 @@ namespace Gardanix.Galileo.Library
         Fail            = 4,
         Error           = 5,
         Canceled        = 6,
-        NotApplicable   = 7
+        NotApplicable   = 7,
+        Warning         = 8,
+        Minor           = 9,
+        BlankTest       = 10,
+        NotCompleted    = 11
     }
 }

@@ -147,7 +147,7 @@ namespace Gardanix.Galileo.MachineInteraction
             // _isConnecting, so a later attach can retry.
             if (machines.Count == 0)
             {
-                DebugMessage.Log(DebugMessageType.Failure, "Failed to find any Machine Configs. Please update your Resources in the Software Center");
+                DebugMessage.Log(DebugMessageType.Error, "Failed to find any Machine Configs. Please update your Resources in the Software Center");
                 _dialogService.ShowPrompt("Failed to find any Machine Configs. Please update your Resources in the Software Center");
                 Disconnect();
                 return;
@@ -647,7 +647,7 @@ namespace Gardanix.Galileo.MachineInteraction
             MachineConfig mc;
             if (!_resources.TryLoadMachineConfig(ConnectionInfo.Product, ConnectionInfo.ProductID, out mc))
             {
-                DebugMessage.Log(DebugMessageType.Failure, string.Format("Failed to find a Machine Config for Product: {0} and PID: {1}", ConnectionInfo.Product, ConnectionInfo.ProductID.ToString("X")));
+                DebugMessage.Log(DebugMessageType.Error, string.Format("Failed to find a Machine Config for Product: {0} and PID: {1}", ConnectionInfo.Product, ConnectionInfo.ProductID.ToString("X")));
                 _eventAggregator.RaiseApplicationFault(string.Format(_translator.GetTranslation("Messages.CouldNotLoadMachineConfigurationForModelFormat", "Could not load machine configuration for model {0} and PID ({1})."), ConnectionInfo.Product, ConnectionInfo.ProductID.ToString("X")));
             }
             MachineConfig = mc;

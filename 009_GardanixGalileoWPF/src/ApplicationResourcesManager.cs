@@ -209,7 +209,7 @@ namespace Gardanix.Galileo.WPF
             }
 
             config = matches.FirstOrDefault();
-            DebugMessage.Log(DebugMessageType.Unspecified, $"Machine Config found for Model: {model}, and Product ID: {productID.ToString("X")}");
+            DebugMessage.Log(DebugMessageType.Info, $"Machine Config found for Model: {model}, and Product ID: {productID.ToString("X")}");
             return config != null;
         }
 
@@ -220,7 +220,7 @@ namespace Gardanix.Galileo.WPF
                 .ToList();
 
             if (matches.Count > 0) { return true; }
-            DebugMessage.Log(DebugMessageType.Unspecified, $"No Machine Configs match the Product ID: {productID.ToString("X")}");
+            DebugMessage.Log(DebugMessageType.Info, $"No Machine Configs match the Product ID: {productID.ToString("X")}");
             return false;
         }
 

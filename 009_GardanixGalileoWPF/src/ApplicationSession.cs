@@ -50,10 +50,10 @@ namespace Gardanix.Galileo.WPF
             // from NewGuid.
             SessionID = Guid.Empty;
             LastConfigBarcodeScan = "";
-            TestingStatus = TestStatus.WaitingToStart;
-            ChecklistStatus = TestStatus.WaitingToStart;
-            ProvisionStatus = TestStatus.WaitingToStart;
-            UploadHourStatus = TestStatus.WaitingToStart;
+            TestingStatus = TestStatus.NotRun;
+            ChecklistStatus = TestStatus.NotRun;
+            ProvisionStatus = TestStatus.NotRun;
+            UploadHourStatus = TestStatus.NotRun;
             BarcodeSerialNumber = "";
 
             // Publishing comes after every field is reset, so handlers run synchronously on this
@@ -85,10 +85,10 @@ namespace Gardanix.Galileo.WPF
             SessionID = Guid.NewGuid();
             // All four step statuses go back to WaitingToStart, so progress from an earlier
             // machine never carries into a new session.
-            TestingStatus = TestStatus.WaitingToStart;
-            ChecklistStatus = TestStatus.WaitingToStart;
-            ProvisionStatus = TestStatus.WaitingToStart;
-            UploadHourStatus = TestStatus.WaitingToStart;
+            TestingStatus = TestStatus.NotRun;
+            ChecklistStatus = TestStatus.NotRun;
+            ProvisionStatus = TestStatus.NotRun;
+            UploadHourStatus = TestStatus.NotRun;
 
             // Initialize publishes a started event carrying no payload, unlike EndSession, so
             // subscribers that need the session details must hold their own reference to this

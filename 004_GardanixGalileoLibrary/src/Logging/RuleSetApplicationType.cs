@@ -6,6 +6,7 @@ namespace Gardanix.Galileo.Library.Logging
     public enum RuleSetApplicationType
     {
         All = 0,
-        Any = 1
+        Any = 1,
+        None = 2
     }
 }

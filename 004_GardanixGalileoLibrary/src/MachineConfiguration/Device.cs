@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Xml.Serialization;
-using Gardanix.Galileo.Library.Hardware;
 
 namespace Gardanix.Galileo.Library.MachineConfiguration
 {

@@ -1,18 +1,12 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.Text;
-using Gardanix.Galileo.Library.CommProcessing;
-using Gardanix.Galileo.Library.CommProcessing.DAModel;
 using Gardanix.Galileo.Library.Firmware;
-using Gardanix.Galileo.Library.Properties;
 using Timer = System.Timers.Timer;
-using Gardanix.Galileo.Library.Respositories;
-using Gardanix.Galileo.Library.Geotab;
 using System.Xml.Serialization;
 using System.Linq;
 using System;
 using System.Collections.Generic;
-using Gardanix.Galileo.Library.Utility;
 
 namespace Gardanix.Galileo.Library.MachineConfiguration
 {

@@ -67,12 +67,12 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         /// </summary>
         public void WriteC3Config(C3Config C3Config, Action<C3CompletionStatus> complete)
         {
-            DebugMessage.Log(DebugMessageType.Information, string.Format("Waiting {0} milliseconds, then writing C3 configuration.", C3_START_DELAY_MILLISECONDS));
+            DebugMessage.Log(DebugMessageType.Info, string.Format("Waiting {0} milliseconds, then writing C3 configuration.", C3_START_DELAY_MILLISECONDS));
             TimedAction.RunOnce(() =>
             {
                 _connectionManager.C3API.WriteParameters(C3Config.ProfileID, _config.C3ProfileStorageTag, C3Config.Parameters, (status) =>
                 {
-                    DebugMessage.Log(DebugMessageType.Information, string.Format("C3 write status is: {0}", status));
+                    DebugMessage.Log(DebugMessageType.Info, string.Format("C3 write status is: {0}", status));
 
                     // Holds the callback for a further second after every write status, success or
                     // not, before the state is stored and complete runs.
@@ -87,7 +87,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         public void VerifyC3Config(C3Config C3Config,
             Action<C3CompletionStatus> complete)
         {
-            DebugMessage.Log(DebugMessageType.Information, string.Format("Waiting {0} milliseconds, then Read Current C3 configuration.", C3_START_DELAY_MILLISECONDS));
+            DebugMessage.Log(DebugMessageType.Info, string.Format("Waiting {0} milliseconds, then Read Current C3 configuration.", C3_START_DELAY_MILLISECONDS));
             // Clears the lists from the previous run so positions line up with this profile only.
             listval.Clear();
             temp_listval.Clear();
@@ -118,7 +118,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     // Logs success only when the status casts to 1, so this relies on Complete
                     // having that value.
                     if(get_int_value_match_status == 1)
-                        DebugMessage.Log(DebugMessageType.Information, string.Format("The C3 reading value is match with selected C3 configuration."));
+                        DebugMessage.Log(DebugMessageType.Info, string.Format("The C3 reading value is match with selected C3 configuration."));
 
                    
                     set_current_state(get_int_value_match_status);
@@ -143,7 +143,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                         temp_listval.ElementAt(i)))
                     {
                         match_completion = C3CompletionStatus.Failed;
-                        DebugMessage.Log(DebugMessageType.Information, string.Format("Tag 0x{0} Actual 0x{1} Expected 0x{2}", 
+                        DebugMessage.Log(DebugMessageType.Info, string.Format("Tag 0x{0} Actual 0x{1} Expected 0x{2}", 
                             listval.ElementAt(i).HexTag, 
                             readVal.ElementAt(i), 
                             temp_listval.ElementAt(i)

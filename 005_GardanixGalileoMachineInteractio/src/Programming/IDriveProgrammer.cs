@@ -64,7 +64,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             // This catches only exceptions raised while scheduling. Exceptions thrown later inside
             // the timed action or the callback are not caught here.
             try{
-                DebugMessage.Log(DebugMessageType.Information, string.Format("Waiting {0} milliseconds, then writing IDrive configuration.", IDRIVE_START_DELAY_MILLISECONDS));
+                DebugMessage.Log(DebugMessageType.Info, string.Format("Waiting {0} milliseconds, then writing IDrive configuration.", IDRIVE_START_DELAY_MILLISECONDS));
                 TimedAction.RunOnce(() =>
                 {
                     _connectionManager.IDriveAPI.WriteParameters(iDriveConfig.ProfileID, _config.IDriveProfileStorageTag, iDriveConfig.Parameters, (status) =>
@@ -74,7 +74,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                         // no log and no delay.
                         if (status == IDriveCompletionStatus.Complete)
                         {
-                            DebugMessage.Log(DebugMessageType.Information, string.Format("IDrive write status is: {0}", status));
+                            DebugMessage.Log(DebugMessageType.Info, string.Format("IDrive write status is: {0}", status));
                             Thread.Sleep(IDRIVE_END_DELAY_MILLISECONDS);
                             current_state = (int)IDriveCompletionStatus.Complete;
                             complete(status);
@@ -96,7 +96,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         public void VerifyIDriveConfig(IDriveConfig iDriveConfig, 
             Action<IDriveCompletionStatus> complete)
         {
-            DebugMessage.Log(DebugMessageType.Information, string.Format("Waiting {0} milliseconds, then Read Current IDrive configuration.", IDRIVE_START_DELAY_MILLISECONDS));
+            DebugMessage.Log(DebugMessageType.Info, string.Format("Waiting {0} milliseconds, then Read Current IDrive configuration.", IDRIVE_START_DELAY_MILLISECONDS));
             listval.Clear();
             temp_listval.Clear();
             readVal.Clear();
@@ -128,7 +128,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     // Logs success only when the status casts to 1, which relies on the enum
                     // numbering.
                     if (get_int_value_match_status == 1)
-                        DebugMessage.Log(DebugMessageType.Information, string.Format("The IDrive reading value is match with selected IDrive configuration."));
+                        DebugMessage.Log(DebugMessageType.Info, string.Format("The IDrive reading value is match with selected IDrive configuration."));
 
                    
                     set_current_state(get_int_value_match_status);
@@ -150,7 +150,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     {
                         match_completion = IDriveCompletionStatus.Failed;
                         
-                        DebugMessage.Log(DebugMessageType.Information, string.Format("Tag 0x{0} Actual 0x{1} Expected 0x{2}", 
+                        DebugMessage.Log(DebugMessageType.Info, string.Format("Tag 0x{0} Actual 0x{1} Expected 0x{2}", 
                             listval.ElementAt(i).HexTag, 
                             readVal.ElementAt(i), 
                             temp_listval.ElementAt(i)

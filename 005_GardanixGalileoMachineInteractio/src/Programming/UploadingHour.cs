@@ -96,7 +96,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
             if (await Task.WhenAny(task, timeoutTask) != task)
             {
-                DebugMessage.Log(DebugMessageType.UIError, "Requesting UploadHour is expired.");
+                DebugMessage.Log(DebugMessageType.Error, "Requesting UploadHour is expired.");
                 PublishProgress(ProgrammingStep.SwitchToSecondaryEndPoint, ProgrammingProgress.Error);
                 complete(false);
             }
@@ -228,7 +228,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                                             {
                                                 if (status1 == AzureUploadHourStatus.Receiving)
                                                 {
-                                                    DebugMessage.Log(DebugMessageType.UIError, "Show the result");
+                                                    DebugMessage.Log(DebugMessageType.Error, "Show the result");
                                                     PublishProgress(ProgrammingStep.RecievedPrimaryUploadHour, ProgrammingProgress.Completed);
                                                     PublishProgress(ProgrammingStep.UploadHourSucess, ProgrammingProgress.Completed);
                                                     // The payload is stored only when the upload hour
@@ -240,7 +240,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                                                     return;
 
                                                 }
-                                                DebugMessage.Log(DebugMessageType.UIError, "Uploading Hour is failed.");
+                                                DebugMessage.Log(DebugMessageType.Error, "Uploading Hour is failed.");
                                                 PublishProgress(ProgrammingStep.RecievedPrimaryUploadHour, ProgrammingProgress.Error);
                                                 PublishProgress(ProgrammingStep.UploadHourSucess, ProgrammingProgress.Error);
                                                 complete(false);
@@ -355,7 +355,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             }
             else
             {
-                DebugMessage.Log(DebugMessageType.UIError, "Endpoint is null.");
+                DebugMessage.Log(DebugMessageType.Error, "Endpoint is null.");
             }         
         }
         /// <summary>
@@ -399,7 +399,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             }
             catch (Exception e)
             {
-                DebugMessage.Log(DebugMessageType.UIError, e.Message);
+                DebugMessage.Log(DebugMessageType.Error, e.Message);
             }
         }
         /// <summary>
@@ -424,7 +424,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                         // The status flag of the read is not checked; the whole returned buffer is
                         // decoded as ASCII.
                         connectedEndpoint = bytes.GetAsciiString(0, bytes.Length);
-                        DebugMessage.Log(DebugMessageType.UIError, "Connected IoTHubEndpoint:" + connectedEndpoint);
+                        DebugMessage.Log(DebugMessageType.Error, "Connected IoTHubEndpoint:" + connectedEndpoint);
                         complete(true);
                         return;
                     });
@@ -441,7 +441,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     _connectionManager.ConfigAPI.ReadData(endpointNameParam, delegate (bool status, byte size, byte[] bytes)
                     {
                         connectedEndpointName = bytes.GetAsciiString(0, bytes.Length);
-                        DebugMessage.Log(DebugMessageType.UIError, "Connected IoTHubEndpoint Name:" + connectedEndpointName);
+                        DebugMessage.Log(DebugMessageType.Error, "Connected IoTHubEndpoint Name:" + connectedEndpointName);
                         complete(true);
                         return;
                     });

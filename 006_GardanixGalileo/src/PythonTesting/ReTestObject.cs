@@ -231,7 +231,7 @@ namespace Gardanix.Galileo.PythonTesting
                 HighValue = max,
                 MeasuredValue = actual,
                 LogMessage = message,
-                Status = min <= actual && actual <= max ? TestStatus.PASS : TestStatus.FAIL,
+                Status = min <= actual && actual <= max ? TestStatus.Pass : TestStatus.Fail,
                 Condition = min + " <= x <= " + max,
                 DeviceName = deviceName,
                 ElementName = elementName
@@ -254,7 +254,7 @@ namespace Gardanix.Galileo.PythonTesting
             {
                 TestName = testViewModel.EnglishName,
                 LogMessage = message,
-                Status = pass ? TestStatus.PASS : TestStatus.FAIL,
+                Status = pass ? TestStatus.Pass : TestStatus.Fail,
                 Condition = condition,
                 DeviceName = deviceName,
                 ElementName = elementName,
@@ -279,7 +279,7 @@ namespace Gardanix.Galileo.PythonTesting
                 HighValue = max,
                 MeasuredValue = actual,
                 LogMessage = message,
-                Status = min <= actual && actual <= max ? TestStatus.PASS : TestStatus.FAIL,
+                Status = min <= actual && actual <= max ? TestStatus.Pass : TestStatus.Fail,
                 Condition = min + " <= x <= " + max,
                 DeviceName = deviceName,
                 ElementName = elementName
@@ -295,7 +295,7 @@ namespace Gardanix.Galileo.PythonTesting
             {
                 TestName = testViewModel.EnglishName,
                 LogMessage = message,
-                Status = pass ? TestStatus.PASS : TestStatus.FAIL,
+                Status = pass ? TestStatus.Pass : TestStatus.Fail,
                 Condition = condition,
                 DeviceName = deviceName,
                 ElementName = elementName,

@@ -236,7 +236,7 @@ namespace Gardanix.Galileo.PythonTesting
                 HighValue = max,
                 MeasuredValue = actual,
                 LogMessage = message,
-                Status = min <= actual && actual <= max ? TestStatus.PASS : TestStatus.FAIL,
+                Status = min <= actual && actual <= max ? TestStatus.Pass : TestStatus.Fail,
                 Condition = min + " <= x <= " + max,
                 DeviceName = deviceName,
                 ElementName = elementName
@@ -261,7 +261,7 @@ namespace Gardanix.Galileo.PythonTesting
             {
                 TestName = testViewModel.EnglishName,
                 LogMessage = message,
-                Status = pass ? TestStatus.PASS : TestStatus.FAIL,
+                Status = pass ? TestStatus.Pass : TestStatus.Fail,
                 Condition = condition,
                 DeviceName = deviceName,
                 ElementName = elementName,
@@ -286,7 +286,7 @@ namespace Gardanix.Galileo.PythonTesting
                 HighValue = max,
                 MeasuredValue = actual,
                 LogMessage = message,
-                Status = min <= actual && actual <= max ? TestStatus.PASS : TestStatus.FAIL,
+                Status = min <= actual && actual <= max ? TestStatus.Pass : TestStatus.Fail,
                 Condition = min + " <= x <= " + max,
                 DeviceName = deviceName,
                 ElementName = elementName
@@ -302,7 +302,7 @@ namespace Gardanix.Galileo.PythonTesting
             {
                 TestName = testViewModel.EnglishName,
                 LogMessage = message,
-                Status = pass ? TestStatus.PASS : TestStatus.FAIL,
+                Status = pass ? TestStatus.Pass : TestStatus.Fail,
                 Condition = condition,
                 DeviceName = deviceName,
                 ElementName = elementName,

@@ -27,7 +27,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             }
 
             //clear tpm bit
-            DebugMessage.Log(DebugMessageType.Information, "Clearing device TPM bit");
+            DebugMessage.Log(DebugMessageType.Info, "Clearing device TPM bit");
             var zeroBytes = new byte[4];
             zeroBytes.Set(0, 0);
             WriteParameter(_tpmRegisterStatus, 1, zeroBytes, ReadSuccess);
@@ -67,7 +67,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             // as the device already belonging to another hub, falls through to the failure report.
             if (azure.Status == AzureProvisioningStatus.RegistrationNeeded)
             {
-                DebugMessage.Log(DebugMessageType.Information, $"Start Registering Device to {etype.ToString()}");
+                DebugMessage.Log(DebugMessageType.Info, $"Start Registering Device to {etype.ToString()}");
                 // Blocks synchronously until provisioning finishes.
                 azure.StartProvisioning().GetAwaiter().GetResult();
 
@@ -76,7 +76,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                     return;
             }
 
-            DebugMessage.Log(DebugMessageType.Information, azure.EnrollmentErrorMessage);
+            DebugMessage.Log(DebugMessageType.Info, azure.EnrollmentErrorMessage);
             ShowFailureProvisioning(_failureReasonsFixes.EnrollmentFailure, true);
         }
     }

@@ -483,7 +483,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             // registrations are cleared.
             await RemoveEnrollment(SelectedEnvironment);
             azure.Status = AzureProvisioningStatus.Removing;
-            DebugMessage.Log(DebugMessageType.General, "Device Provisioning has been cancelled.");
+            DebugMessage.Log(DebugMessageType.Info, "Device Provisioning has been cancelled.");
 
             StatusUpdateMessage = _statusUpdateValues.Rebooting;
             // Runs once cleanup has finished. It clears CleanupInProgress first so the success and
@@ -596,7 +596,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 {
                     Date_Time += day;
                 }
-                DebugMessage.Log(DebugMessageType.General, "DateTime:" + Date_Time);
+                DebugMessage.Log(DebugMessageType.Info, "DateTime:" + Date_Time);
             }
         }
 

@@ -98,7 +98,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             {
                 // Read and parse failures are only logged, so construction goes on and device
                 // stays null.
-                DebugMessage.Log(DebugMessageType.info, e.Message);
+                DebugMessage.Log(DebugMessageType.Info, e.Message);
             }
         }
 
@@ -130,7 +130,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                         // The whole byte buffer becomes the endpoint string, and the callback
                         // always reports true, whatever status the read returned.
                         connectedEndpoint = bytes.GetAsciiString(0, bytes.Length);
-                        DebugMessage.Log(DebugMessageType.info, "Connected IoTHubEndpoint:" + connectedEndpoint);
+                        DebugMessage.Log(DebugMessageType.Info, "Connected IoTHubEndpoint:" + connectedEndpoint);
                         complete(true);
                     });
                 });
@@ -150,7 +150,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                     _connectionManager.ConfigAPI.ReadData(endpointNameParam, (status, size, bytes) =>
                     {
                         connectedEndpointName = bytes.GetAsciiString(0, bytes.Length);
-                        DebugMessage.Log(DebugMessageType.info, "Connected IoTHubEndpoint Name:" + connectedEndpointName);
+                        DebugMessage.Log(DebugMessageType.Info, "Connected IoTHubEndpoint Name:" + connectedEndpointName);
                         complete(true);
                     });
                 });

@@ -142,7 +142,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             {
                 // Failures are only logged. The user gets no message, and the remaining files are
                 // not attempted.
-                DebugMessage.Log(DebugMessageType.Information, string.Format("Unable to write a file" + ae.Message));
+                DebugMessage.Log(DebugMessageType.Info, string.Format("Unable to write a file" + ae.Message));
             }
 
 

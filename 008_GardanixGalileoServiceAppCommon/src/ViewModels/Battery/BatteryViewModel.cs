@@ -85,7 +85,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             BatteryPackIDView = new BatteryPackIDViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
             BatteryCycleLoggedDataView = new BatteryCycleLoggedDataViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
 
-            DebugMessage.Log(DebugMessageType.Normal, $"LIB SYSTEM is selected.");
+            DebugMessage.Log(DebugMessageType.Info, $"LIB SYSTEM is selected.");
 
             // Do not set Sidebar region while being designed.
             if (!PlatformProvider.Current.InDesignMode)
@@ -96,7 +96,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
 
                 // Subscribe to events for this instance.
                 _eventAggregator.Subscribe(this);
-                DebugMessage.Log(DebugMessageType.Normal, $"Before Reading Battery Status Delay 500 miliseconds.");
+                DebugMessage.Log(DebugMessageType.Info, $"Before Reading Battery Status Delay 500 miliseconds.");
                 // Start Refresh Cycle
                 Task.Run(async () =>
                 {
@@ -196,7 +196,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             // wins.
             if (BatteryPackStatusIsVisible)
             {
-                DebugMessage.Log(DebugMessageType.Normal, $"Battery Pack Status is selected. ");
+                DebugMessage.Log(DebugMessageType.Info, $"Battery Pack Status is selected. ");
                 _printModule = BatteryPackStatusView.DevicesList;
                 // Only the pack status view supplies a module count. The other branches keep
                 // whatever count was stored last.
@@ -207,7 +207,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             }
             else if (BatteryPackIDIsVisible)
             {
-                DebugMessage.Log(DebugMessageType.Normal, $"Battery PackID is slected. ");
+                DebugMessage.Log(DebugMessageType.Info, $"Battery PackID is slected. ");
                 _printModule = BatteryPackIDView.IDevicesList;
                 _csvstringdataformat = BatteryPackIDView.csvStringFormatPackID;
                 _headerViewModel.CSVstringDataFormat = _csvstringdataformat;
@@ -215,7 +215,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             }
             else if (BatteryUsageDataIsVisible)
             {
-                DebugMessage.Log(DebugMessageType.Normal, $"Battery Usage Data is selected.");
+                DebugMessage.Log(DebugMessageType.Info, $"Battery Usage Data is selected.");
                 _printModule = BatteryUsageDataView.DevicesList;
                 _csvstringdataformat = BatteryUsageDataView.csvStringFormat;
                 _headerViewModel.CSVstringDataFormat = _csvstringdataformat;
@@ -223,7 +223,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             }
             else if (BatteryCycleLoggedDataIsVisible)
             {
-                DebugMessage.Log(DebugMessageType.Normal, $"Battery Cycle Log Data is selected. ");
+                DebugMessage.Log(DebugMessageType.Info, $"Battery Cycle Log Data is selected. ");
                 _printModule = BatteryCycleLoggedDataView.DevicesList;
                 _csvstringdataformat = BatteryCycleLoggedDataView.csvStringFormat;
                 _headerViewModel.CSVstringDataFormat = _csvstringdataformat;

@@ -300,7 +300,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
                     // Turning IsAll off does not change ApplicationType, so IsAll and IsAny can
                     // both read false until one of them is set true again.
                     if (value)
-                        ApplicationType = RuleSetApplicationType.And;
+                        ApplicationType = RuleSetApplicationType.All;
                 }
             }
         }
@@ -318,7 +318,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
                     // Turning IsAny off does not change ApplicationType, so IsAll and IsAny can
                     // both read false until one of them is set true again.
                     if (value)
-                        ApplicationType = RuleSetApplicationType.Or;
+                        ApplicationType = RuleSetApplicationType.Any;
                 }
             }
         }
@@ -335,8 +335,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
                     // The backing fields are written directly rather than through IsAll and IsAny.
                     // Going through those setters would call back into this setter. Both flags are
                     // then notified explicitly, so the view stays in step with ApplicationType.
-                    _IsAll = value == RuleSetApplicationType.And;
-                    _IsAny = value == RuleSetApplicationType.Or;
+                    _IsAll = value == RuleSetApplicationType.All;
+                    _IsAny = value == RuleSetApplicationType.Any;
                     NotifyOfPropertyChange(() => ApplicationType);
                     NotifyOfPropertyChange(() => IsAny);
                     NotifyOfPropertyChange(() => IsAll);
@@ -365,7 +365,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
         {
             // This relies on the setter's change check. If Or is already the enum's default value,
             // the setter does nothing, and IsAny stays false until it is set.
-            ApplicationType = RuleSetApplicationType.Or;
+            ApplicationType = RuleSetApplicationType.Any;
             FilterRules = new BindableCollection<ChecklistQuestionFilterRuleViewModel>();
         }
 

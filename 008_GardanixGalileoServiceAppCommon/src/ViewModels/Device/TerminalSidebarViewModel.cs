@@ -88,7 +88,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Device
                 }
                 catch (Exception e)
                 {
-                    DebugMessage.Log(DebugMessageType.Exceptions, "Failed to save commands to disk: " + e.Message);
+                    DebugMessage.Log(DebugMessageType.Error, "Failed to save commands to disk: " + e.Message);
                 }
             });
         }
@@ -106,7 +106,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Device
                 }
                 catch (Exception e)
                 {
-                    DebugMessage.Log(DebugMessageType.Exceptions, "Failed to load commands from disk: " + e.Message);
+                    DebugMessage.Log(DebugMessageType.Error, "Failed to load commands from disk: " + e.Message);
                 }
             });
         }

@@ -441,7 +441,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                the return values. */
 
             /* First, unmount the file system device so that the PC will not be able to see it. */
-            DebugMessage.Log(DebugMessageType.Information, "Unmounting mass storage.");
+            DebugMessage.Log(DebugMessageType.Info, "Unmounting mass storage.");
             _connectionManager.FirmwareAPI.UnmountMassStorage(targetNode, storageLocation);
             // The one-second pause gives the PC time to drop the drive before the candidate list
             // is taken; the return value of the unmount is not checked.
@@ -452,13 +452,13 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
 
             /* Next, remount the file system device so that we can take a list of the drives that appear on the
                PC. */
-            DebugMessage.Log(DebugMessageType.Information, "Mounting mass storage.");
+            DebugMessage.Log(DebugMessageType.Info, "Mounting mass storage.");
             _connectionManager.FirmwareAPI.MountMassStorage(targetNode, storageLocation);
             // The one-second pause gives the PC time to make the mounted drive ready before the
             // second scan, which otherwise could find nothing.
             System.Threading.Thread.Sleep(1000);
 
-            DebugMessage.Log(DebugMessageType.Information, "Scanning for drive on PC.");
+            DebugMessage.Log(DebugMessageType.Info, "Scanning for drive on PC.");
             /* The result here should be at most one drive, because there will usually only be one file
                system device mounted at a time. */
             var drives = (from d in fsUtil.FindRemovableDrives() where (d.IsReady == true) && candidateDriveNames.Any(cd => cd == d.Name) select d).ToList();

@@ -174,7 +174,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
                 prov.CheckIfTheDeviceExistsAlreadyViaDeviceID(serialNumber).GetAwaiter().GetResult();
 
                 if (prov.Status == AzureProvisioningStatus.Success)
-                    DebugMessage.Log(DebugMessageType.Information, "Provisioning Status: Yes (Primary)");
+                    DebugMessage.Log(DebugMessageType.Info, "Provisioning Status: Yes (Primary)");
                 else
                 {
                     // The primary service did not report the device, so the same serial number is
@@ -184,10 +184,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
                     prov.CheckIfTheDeviceExistsAlreadyViaDeviceID(serialNumber).GetAwaiter().GetResult();
 
                     if (prov.Status == AzureProvisioningStatus.Success)
-                        DebugMessage.Log(DebugMessageType.Information, "Provisioning Status: Yes (Secondary)");
+                        DebugMessage.Log(DebugMessageType.Info, "Provisioning Status: Yes (Secondary)");
                     else
                     {
-                        DebugMessage.Log(DebugMessageType.Information, "Provisioning Status: No");
+                        DebugMessage.Log(DebugMessageType.Info, "Provisioning Status: No");
                         AzureRegistrationStatusIsVisible = true;
                         AzureRegistrationStatus = "Provisioning Status: No";
                     }
@@ -222,7 +222,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
             }
             catch (Exception ex)
             {
-                DebugMessage.Log(DebugMessageType.Information, ex.Message);
+                DebugMessage.Log(DebugMessageType.Info, ex.Message);
             }
         }
 

@@ -25,7 +25,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
 				.Select(t => new TestResultItemViewModel
 				{
 					Name = configTranslator == null ? t.First().TestName : configTranslator.GetTranslation(t.First().TestName),
-					Status = t.Any(s => s.Status != TestStatus.Passed) ? TestStatus.Failed : TestStatus.Passed
+					Status = t.Any(s => s.Status != TestStatus.Pass) ? TestStatus.Fail : TestStatus.Pass
 				}).ToList();
 
 			foreach (FullChecklistQuestion question in questions)
@@ -42,8 +42,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
 				{
 					// Answers map as follows: R is failed, A is passed, N is blank and excluded,
 					// and any other answer is NotRun but still listed.
-					item.Status = answer.Answer == "R" ? TestStatus.Failed :
-						answer.Answer == "A" ? TestStatus.Passed :
+					item.Status = answer.Answer == "R" ? TestStatus.Fail :
+						answer.Answer == "A" ? TestStatus.Pass :
 						answer.Answer == "N" ? TestStatus.BlankTest :
 						TestStatus.NotRun;
 

@@ -342,7 +342,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
                 // later retry. For example, step A failing with ID 10 and passing with ID 14, plus
                 // step B passing with ID 12, gives Passed. If step B's newest result failed, the
                 // whole test is Failed.
-                Status = r.GroupBy(res => res.LogMessage).All(g => g.OrderByDescending(tr => tr.TestResultID).First().Status == TestStatus.Passed) ? TestStatus.Passed : TestStatus.Failed,
+                Status = r.GroupBy(res => res.LogMessage).All(g => g.OrderByDescending(tr => tr.TestResultID).First().Status == TestStatus.Pass) ? TestStatus.Pass : TestStatus.Fail,
                 Details = r.Select(d => new TestStepViewModel(d.LogMessage, d.MeasuredValue.HasValue ? d.MeasuredValue.Value.ToString() : d.Result, d.Condition, d.Status)).ToList()
             }).ToList();
             ContentView = displayModel;

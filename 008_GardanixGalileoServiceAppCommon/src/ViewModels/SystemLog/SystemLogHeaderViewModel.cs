@@ -73,7 +73,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
             {
                 // Errors are never shown to the user. The message points to a full disk as a
                 // likely cause.
-                DebugMessage.Log(DebugMessageType.SystemFailure ,$"Exception caught while attempting to save out logs. Please make sure there is space available - {ex.ToString()}");
+                DebugMessage.Log(DebugMessageType.Error ,$"Exception caught while attempting to save out logs. Please make sure there is space available - {ex.ToString()}");
             }
         }
 

@@ -221,7 +221,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
                                     }
                                     catch (IOException)
                                     {
-                                        DebugMessage.Log(DebugMessageType.App, "Caught IO exception reading machine logs, resetting all modules...");
+                                        DebugMessage.Log(DebugMessageType.Application, "Caught IO exception reading machine logs, resetting all modules...");
                                     }
                                     string destPath = dstPath + fileInfo.Name;
                                     // Dropping the extension gives the unpacked file name. For
@@ -281,7 +281,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
                                             }
                                             catch (IOException)
                                             {
-                                                DebugMessage.Log(DebugMessageType.App, "Caught IO exception reading machine logs, resetting all modules...");
+                                                DebugMessage.Log(DebugMessageType.Application, "Caught IO exception reading machine logs, resetting all modules...");
                                             }
 
                                             complete.Invoke(true);
@@ -301,10 +301,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
                     // download ends, and progress arrives through Handle.
                     _connectionManager.DatalogAPI.GetDataLog(false, (string)null, (string)null, (string)null, false, delegate (bool status)
                     {
-                        DebugMessage.Log(DebugMessageType.App, "Total Record Count: ", _connectionManager.DatalogAPI.RecordCount);
+                        DebugMessage.Log(DebugMessageType.Application, "Total Record Count: ", _connectionManager.DatalogAPI.RecordCount);
                         if (status)
                         {
-                            DebugMessage.Log(DebugMessageType.App, "Got payload.");
+                            DebugMessage.Log(DebugMessageType.Application, "Got payload.");
                             if (_connectionManager.DatalogAPI.RecordCount == 0)
                             {
                                 SystemLogText = "No Log Entries";
@@ -350,7 +350,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
             // finishes at the first await, and any exception after that is not seen here.
             var thread = new Task(async () =>
             {
-                DebugMessage.Log(DebugMessageType.App, "Get Syslog with MountMass Storage");
+                DebugMessage.Log(DebugMessageType.Application, "Get Syslog with MountMass Storage");
 
                 await StartGettingLogs(delegate (bool status)
                 {

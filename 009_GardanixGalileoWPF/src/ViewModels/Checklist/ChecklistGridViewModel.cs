@@ -37,12 +37,12 @@ namespace Gardanix.Galileo.WPF.ViewModels.Checklist
                         // allowed-answer check, so a code the question does not allow leaves the
                         // row at NotTested.
                         i.Status = a.Answer == "R"
-                            ? Library.TestStatus.Failed
+                            ? Library.TestStatus.Fail
                             : a.Answer == "A"
-                                ? Library.TestStatus.Passed
+                                ? Library.TestStatus.Pass
                                 : a.Answer == "N"
                                     ? Library.TestStatus.NotApplicable
-                                    : Library.TestStatus.NotTested;
+                                    : Library.TestStatus.NotRun;
                     }
                 }
             }

@@ -17,7 +17,7 @@ namespace Gardanix.Galileo.WPF.ViewModels.Checklist
         private IDialogService _dialogService;
         private ITextTranslator _textTranslator;
         private ImageSource _ImageSource;
-        private TestStatus _Status = TestStatus.NotTested;
+        private TestStatus _Status = TestStatus.NotRun;
 
         public ChecklistItemViewModel(int step, FullChecklistQuestion question, IApplicationResourcesManager resources, IDialogService dialogService, ITextTranslator textTranslator, bool canSelectAnswers)
         {
@@ -99,9 +99,9 @@ namespace Gardanix.Galileo.WPF.ViewModels.Checklist
         {
             switch (value)
             {
-                case TestStatus.Passed:
+                case TestStatus.Pass:
                     return this.Question.EolAnswersAllowed.Contains('A');
-                case TestStatus.Failed:
+                case TestStatus.Fail:
                     return this.Question.EolAnswersAllowed.Contains('R');
                 case TestStatus.NotApplicable:
                     return this.Question.EolAnswersAllowed.Contains('N');

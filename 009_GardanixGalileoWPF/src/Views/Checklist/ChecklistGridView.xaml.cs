@@ -46,7 +46,7 @@ namespace Gardanix.Galileo.WPF.Views.Checklist
                }
                else if(label.Name == "NA")
                {
-                  checklistItem.Status = TestStatus.NA;
+                  checklistItem.Status = TestStatus.NotApplicable;
                }
             }            
          }

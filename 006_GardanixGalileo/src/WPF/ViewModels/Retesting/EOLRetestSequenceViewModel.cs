@@ -177,7 +177,7 @@ namespace Gardanix.Galileo.WPF.ViewModels.Retesting
                     {
                         caughtException = false;
                         ranToCompletion = true;
-                        model.Details.Add(new EOLRetestStepViewModel(exitException.Message, null, null, TestStatus.Failed));
+                        model.Details.Add(new EOLRetestStepViewModel(exitException.Message, null, null, TestStatus.Fail));
                     }
                 }
 
@@ -190,9 +190,9 @@ namespace Gardanix.Galileo.WPF.ViewModels.Retesting
                 {
                     // Failed only when every step failed; with mixed results a warning wins,
                     // otherwise Passed, including when the script added no steps.
-                    if (model.Details.Any() && model.Details.All(r => r.Status == TestStatus.Failed))
+                    if (model.Details.Any() && model.Details.All(r => r.Status == TestStatus.Fail))
                     {
-                        model.Status = TestStatus.Failed;
+                        model.Status = TestStatus.Fail;
                     }
                     else if (model.Details.Any(r => r.Status == TestStatus.Warning))
                     {
@@ -200,7 +200,7 @@ namespace Gardanix.Galileo.WPF.ViewModels.Retesting
                     }
                     else
                     {
-                        model.Status = TestStatus.Passed;
+                        model.Status = TestStatus.Pass;
                     }
                 }
 
@@ -248,12 +248,12 @@ namespace Gardanix.Galileo.WPF.ViewModels.Retesting
         public EOLRetestSequenceDesignerViewModel()
             : base(null, null, null, new[] { "01-First Test", "02-Another Test", "03-Last Test" }.Select(s => new TestFile(s, string.Empty)), new PythonTesting.ReTestRunLogger(null, null), null, null, null, null)
         {
-            DisplayModel.Values[0].Status = TestStatus.Failed;
+            DisplayModel.Values[0].Status = TestStatus.Fail;
             DisplayModel.Values[1].Status = TestStatus.Warning;
             DisplayModel.Values[2].Status = TestStatus.Running;
-            DisplayModel.Values[0].Details = new[] { new EOLRetestStepViewModel("checking motor", "23", "10 < x < 50", TestStatus.Failed) };
+            DisplayModel.Values[0].Details = new[] { new EOLRetestStepViewModel("checking motor", "23", "10 < x < 50", TestStatus.Fail) };
             DisplayModel.Values[0].IsExpanded = true;
-            DisplayModel.Values[1].Details = new[] { new EOLRetestStepViewModel("check 12", "3", "1 < x < 500", TestStatus.Failed), new EOLRetestStepViewModel("check 24", "43", "10 < x < 20", TestStatus.Warning) };
+            DisplayModel.Values[1].Details = new[] { new EOLRetestStepViewModel("check 12", "3", "1 < x < 500", TestStatus.Fail), new EOLRetestStepViewModel("check 24", "43", "10 < x < 20", TestStatus.Warning) };
         }
     }
 }

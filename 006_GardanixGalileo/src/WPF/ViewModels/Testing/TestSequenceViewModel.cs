@@ -114,7 +114,7 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
                     {
                         caughtException = false;
                         ranToCompletion = true;
-                        model.Details.Add(new TestStepViewModel(exitException.Message, null, null, TestStatus.Failed));
+                        model.Details.Add(new TestStepViewModel(exitException.Message, null, null, TestStatus.Fail));
                     }
                 }
 
@@ -128,9 +128,9 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
                 {
                     // Failed only when every step failed; one failed step among passes still falls
                     // through to Warning or Passed. A run with no steps counts as Passed.
-                    if (model.Details.Any() && model.Details.All(r => r.Status == TestStatus.Failed))
+                    if (model.Details.Any() && model.Details.All(r => r.Status == TestStatus.Fail))
                     {
-                        model.Status = TestStatus.Failed;
+                        model.Status = TestStatus.Fail;
                     }
                     else if (model.Details.Any(r => r.Status == TestStatus.Warning))
                     {
@@ -138,7 +138,7 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
                     }
                     else
                     {
-                        model.Status = TestStatus.Passed;
+                        model.Status = TestStatus.Pass;
                     }
                 }
 
@@ -187,12 +187,12 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
         public TestSequenceDesignerViewModel()
             : base(null, null, null, new[] { "01-First Test", "02-Another Test", "03-Last Test" }.Select(s => new TestFile(s, string.Empty)), new PythonTesting.TestRunLogger(null, null), null, null, null, null)
         {
-            DisplayModel.Values[0].Status = TestStatus.Failed;
+            DisplayModel.Values[0].Status = TestStatus.Fail;
             DisplayModel.Values[1].Status = TestStatus.Warning;
             DisplayModel.Values[2].Status = TestStatus.Running;
-            DisplayModel.Values[0].Details = new[] { new TestStepViewModel("checking motor", "23", "10 < x < 50", TestStatus.Failed ) };
+            DisplayModel.Values[0].Details = new[] { new TestStepViewModel("checking motor", "23", "10 < x < 50", TestStatus.Fail ) };
             DisplayModel.Values[0].IsExpanded = true;
-            DisplayModel.Values[1].Details = new[] { new TestStepViewModel("check 12", "3", "1 < x < 500", TestStatus.Failed), new TestStepViewModel("check 24", "43", "10 < x < 20", TestStatus.Warning) };
+            DisplayModel.Values[1].Details = new[] { new TestStepViewModel("check 12", "3", "1 < x < 500", TestStatus.Fail), new TestStepViewModel("check 24", "43", "10 < x < 20", TestStatus.Warning) };
         }
     }
 }

@@ -105,7 +105,7 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
             sequenceViewModel.Retest(this);
         }
 
-        private TestStatus _Status = TestStatus.Pending;
+        private TestStatus _Status = TestStatus.NotRun;
         public TestStatus Status
         {
             get
