@@ -13,7 +13,7 @@ namespace Gardanix.Galileo.API
 
         protected readonly Router _router;
         protected readonly IEventAggregator _eventAggregator;
-         protected Dictionary<byte, System.Action<DataPacket>> _packetHandlers = new Dictionary<byte, System.Action<DataPacket>>();
+         protected Dictionary<byte, global::System.Action<DataPacket>> _packetHandlers = new Dictionary<byte, global::System.Action<DataPacket>>();
 
 
         public BaseAPI(Router router, IEventAggregator eventAggregator)

@@ -52,7 +52,7 @@ namespace Gardanix.Galileo.API
             if (paused) return;
             if(_packetQueue.TryDequeue(out DataPacket nextPacket))
             {
-                var packetString = System.BitConverter.ToString(nextPacket.Payload);
+                var packetString = global::System.BitConverter.ToString(nextPacket.Payload);
                 _router.Send(nextPacket);
                 // Recorded after Send, so LastPacketSent is still the previous packet if Send
                 // throws.

@@ -33,7 +33,7 @@ namespace Gardanix.Galileo.API
             var available = packet.Payload.Length - 3;
             // The length byte counts one extra byte, so text length is that value minus 1, clamped
             // to the bytes present; e.g. length 6 with 10 bytes gives 5 characters.
-            var dataLength = System.Math.Max(0, System.Math.Min(packet.Payload[1] - 1, available));
+            var dataLength = global::System.Math.Max(0, global::System.Math.Min(packet.Payload[1] - 1, available));
             var resultString = Encoding.ASCII.GetString(packet.Payload, 3, dataLength);
             _eventAggregator.PublishOnCurrentThread(new TerminalDataReceivedEvent { Data = resultString });
         }

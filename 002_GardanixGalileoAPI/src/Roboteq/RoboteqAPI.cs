@@ -363,7 +363,7 @@ namespace Gardanix.Galileo.API.Roboteq
 
         private void HandleAcknowledgeRead(DataPacket packet)
         {
-            var encoding = new System.Text.ASCIIEncoding();
+            var encoding = new global::System.Text.ASCIIEncoding();
             // A '-' in the third payload byte marks a locked item; its value is left as it was.
             var response = packet.Payload.Length > 2 ? encoding.GetString(packet.Payload, 2, 1) : string.Empty;
 
@@ -382,7 +382,7 @@ namespace Gardanix.Galileo.API.Roboteq
 
         private void HandleAcknowledgeSave(DataPacket packet)
         {
-            var encoding = new System.Text.ASCIIEncoding();
+            var encoding = new global::System.Text.ASCIIEncoding();
             var hasStatus = packet.Payload.Length > 2;
             var isWriteSuccess = hasStatus && (packet.Payload[2] & 0x01) == 0x01;
             var isBadResponse = hasStatus && encoding.GetString(packet.Payload, 2, 1) == "-";
@@ -476,7 +476,7 @@ namespace Gardanix.Galileo.API.Roboteq
         private Item CreateItemFromPayload(DataPacket packet)
         {
             Item packetItem = new Item();
-            var encoding = new System.Text.ASCIIEncoding();
+            var encoding = new global::System.Text.ASCIIEncoding();
 
             int i = 2;
 
@@ -521,7 +521,7 @@ namespace Gardanix.Galileo.API.Roboteq
         /// </summary>
         private string GetSentItemStringFromPacket()
         {
-            var encoding = new System.Text.ASCIIEncoding();
+            var encoding = new global::System.Text.ASCIIEncoding();
             int i = 1;
             int byteCount = 0;
             while (i < currentItem.Payload.Length)
