@@ -22,7 +22,7 @@ namespace Caliburn.Micro
         void TryClose(bool? dialogResult = null);
     }
 
-    public class Screen : PropertyChangedBase, IScreen, IChild
+    public class Screen : ViewAware, IScreen, IChild
     {
         private string _displayName;
         private bool _isActive;
