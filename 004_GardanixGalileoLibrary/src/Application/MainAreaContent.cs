@@ -35,6 +35,7 @@ namespace Gardanix.Galileo.Library.Application
         ReTestingResults,
         ReProvision,
         ReUploadHour,
-        Roboteq
+        Roboteq,
+        HelpGalileo
     }
 }

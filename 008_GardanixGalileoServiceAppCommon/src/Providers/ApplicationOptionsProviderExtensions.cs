@@ -129,8 +129,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
                 // database, and machine rule. The translation key is the enum name, with the
                 // English text as fallback.
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.MachineConfigurator.ToString(), "Configuration"),
-                            MainAreaContent.MachineConfigurator,
+                            _translator.GetTranslation("MachineConfigurator", "Configuration"),
+                            MainAreaContent.Configuration,
                             "configurator",
                             true,
                             false,
@@ -146,8 +146,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator IDrive()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.IDriveControlPanel.ToString(), "iDrive"),
-                            MainAreaContent.IDriveControlPanel,
+                            _translator.GetTranslation("IDriveControlPanel", "iDrive"),
+                            MainAreaContent.IDrive,
                             "idrive",
                             true,
                             false,
@@ -163,8 +163,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator C3()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.C3ControlPanel.ToString(), "C3"),
-                            MainAreaContent.C3ControlPanel,
+                            _translator.GetTranslation("C3ControlPanel", "C3"),
+                            MainAreaContent.C3,
                             "c3",
                             true,
                             false,
@@ -179,8 +179,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator Roboteq()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.RoboteqDriver.ToString(), "Roboteq"),
-                            MainAreaContent.RoboteqDriver,
+                            _translator.GetTranslation("RoboteqDriver", "Roboteq"),
+                            MainAreaContent.Roboteq,
                             "idrive",
                             true,
                             false,
@@ -199,8 +199,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator Firmware(bool requireConnection = true)
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.FirmwareLoader.ToString(), "Firmware"),
-                            MainAreaContent.FirmwareLoader,
+                            _translator.GetTranslation("FirmwareLoader", "Firmware"),
+                            MainAreaContent.Firmware,
                             "firmware",
                             true,
                             false,
@@ -233,8 +233,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator TestManagement()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.Test.ToString(), "Testing"),
-                            MainAreaContent.Test,
+                            _translator.GetTranslation("Test", "Testing"),
+                            MainAreaContent.Testing,
                             "testing",
                             true,
                             false,
@@ -250,8 +250,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator Checklist()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.ChecklistReport.ToString(), "Checklist"),
-                            MainAreaContent.ChecklistReport,
+                            _translator.GetTranslation("ChecklistReport", "Checklist"),
+                            MainAreaContent.Checklist,
                             "checklist",
                             false,
                             true,
@@ -267,8 +267,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator Terminal()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.MachineTerminal.ToString(), "Terminal"),
-                            MainAreaContent.MachineTerminal,
+                            _translator.GetTranslation("MachineTerminal", "Terminal"),
+                            MainAreaContent.Terminal,
                             "terminal",
                             true,
                             false,
@@ -282,8 +282,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator Utility()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.MachineUtility.ToString(), "Utility"),
-                            MainAreaContent.MachineUtility,
+                            _translator.GetTranslation("MachineUtility", "Utility"),
+                            MainAreaContent.Utility,
                             "utility",
                             true,
                             false,
@@ -314,8 +314,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator Battery()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.LiBPowerPack.ToString(), "LiB System"),
-                            MainAreaContent.LiBPowerPack,
+                            _translator.GetTranslation("LiBPowerPack", "LiB System"),
+                            MainAreaContent.Battery,
                             "battery",
                             false,
                             false,
@@ -332,8 +332,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator MachineReport()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.DataCollection.ToString(), "Machine Report"),
-                            MainAreaContent.DataCollection,
+                            _translator.GetTranslation("DataCollection", "Machine Report"),
+                            MainAreaContent.MachineReport,
                             "machine-report",
                             true,
                             true,
@@ -370,8 +370,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator VisualBuildManifest()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.MachineConfigManifest.ToString(), "Build Manifest"),
-                            MainAreaContent.MachineConfigManifest,
+                            _translator.GetTranslation("MachineConfigManifest", "Build Manifest"),
+                            MainAreaContent.BuildManifest,
                             "build-manifest",
                             true,
                             false,
@@ -404,8 +404,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator Provisioning()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.AzureProvisioning.ToString(), "Registration"),
-                            MainAreaContent.AzureProvisioning,
+                            _translator.GetTranslation("AzureProvisioning", "Registration"),
+                            MainAreaContent.Provisioning,
                             "provisioning",
                             false,
                             false,
@@ -422,7 +422,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             {
                 _items.Add(new MainMenuItem(
                             _translator.GetTranslation("UploadHour", "Check Connection"),
-                            MainAreaContent.UploadHour,
+                            MainAreaContent.AzureUploadHour,
                             "uploadhour",
                             false,
                             false,
@@ -438,8 +438,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
             public MainMenuConfigurator SystemLog()
             {
                 _items.Add(new MainMenuItem(
-                            _translator.GetTranslation(MainAreaContent.SystemLog.ToString(), "Machine Log"),
-                            MainAreaContent.SystemLog,
+                            _translator.GetTranslation("SystemLog", "Machine Log"),
+                            MainAreaContent.Syslog,
                             "machinelog",
                             false,
                             false,

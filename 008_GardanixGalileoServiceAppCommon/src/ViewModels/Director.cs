@@ -89,7 +89,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                             // repost errors onto the setup screen.
                             _connectionManager.StopErrorPolling();
                             _shellViewModel.ClearErrors();
-                            _shellViewModel.SetMainAreaContent(MainAreaContent.UnknownMachine);
+                            _shellViewModel.SetMainAreaContent(MainAreaContent.NewBoardWizard);
                         }
                         else
                         {
@@ -127,7 +127,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                                 // New Board
                                 _connectionManager.StopErrorPolling();
                                 _shellViewModel.ClearErrors();
-                                _shellViewModel.SetMainAreaContent(MainAreaContent.UnknownMachine);
+                                _shellViewModel.SetMainAreaContent(MainAreaContent.NewBoardWizard);
                             }
                             else
                             {

@@ -331,10 +331,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                 case MainAreaContent.Terminal:
                     this.SetMainContentViewModel(this.TerminalView);
                     break;
-                case MainAreaContent.Packager:
+                case MainAreaContent.FirmwarePackager:
                     this.SetMainContentViewModel(this.PackagerView);
                     break;
-                case MainAreaContent.Utilities:
+                case MainAreaContent.Utility:
                     this.SetMainContentViewModel(this.UtilityView);
                     break;
                 case MainAreaContent.Testing:
@@ -357,7 +357,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                     // the home button ends up with.
                     this.ShowMainMenuIsVisible = vm.CanNavigateHome;
                     break;
-                case MainAreaContent.Config:
+                case MainAreaContent.Configuration:
                     this.SetMainContentViewModel(new Configuration.ConfigurationViewModel(_resources, _connectionManager, _eventAggregator, _optionsProvider, _translator, _dialogService));
                     break;
                 case MainAreaContent.IDrive:
@@ -388,7 +388,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                     vm2.DisplayModules(null);
                     this.SetMainContentViewModel(vm2);
                     break;
-                case MainAreaContent.Reports:
+                case MainAreaContent.MachineReport:
                     this.SetMainContentViewModel(new ViewModels.Reports.TestResultsReportViewModel(_reportRepository, _checklistRepository, _resources, _firmwareUpdateLogRepository, _sessionRepository, _dialogService, _translator, _windowManager, _connectionManager, _componentTraceRepository));
                     break;
                 case MainAreaContent.Battery:
@@ -400,7 +400,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                     ViewModels.Documents.DocumentsViewModel vm3 = new ViewModels.Documents.DocumentsViewModel(_connectionManager.MachineConfig, _resources);
                     this.SetMainContentViewModel(vm3);
                     break;
-                case MainAreaContent.VisualBuildSheet:
+                case MainAreaContent.BuildManifest:
                     this.SetMainContentViewModel(new ViewModels.Reports.VisualBuildSheetViewModel(_resources, _eventAggregator, _windowManager, _translator));
                     break;
                 case MainAreaContent.HelpGalileo:
@@ -410,13 +410,13 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                     this.ShowMainMenuIsVisible = false;
                     Process.Start(internetAddress);
                     break;
-                case MainAreaContent.AzureProvisioning:
+                case MainAreaContent.Provisioning:
                     this.SetMainContentViewModel(new ViewModels.Azure.AzureProvisioningViewModel(_reportRepository, _connectionManager.MachineConfig, _resources, _connectionManager, _eventAggregator, _optionsProvider, _translator, _dialogService, _MachineSerialNumber, _ConnectedProductName, _windowManager));
                     break;
-                case MainAreaContent.AzureUploadHours:
+                case MainAreaContent.AzureUploadHour:
                     this.SetMainContentViewModel(new ViewModels.Azure.AzureUploadHourViewModel(_connectionManager.MachineConfig, _resources, _connectionManager, _eventAggregator, _optionsProvider, _translator, _dialogService, _MachineSerialNumber, _ConnectedProductName, _windowManager, _testLoggingRepository));
                     break;
-                case MainAreaContent.SystemLog:
+                case MainAreaContent.Syslog:
                     this.SetMainContentViewModel(new ViewModels.SystemLog.SystemLogViewModel(_connectionManager.MachineConfig, _resources, _connectionManager, _eventAggregator, _optionsProvider, _translator, _dialogService, _ConnectedProductName, _windowManager));
                     break;
             }

@@ -130,7 +130,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
             return System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 FirmwareUpdatesDetected = false;
-                var machineMainMenuItem = MenuItems.FirstOrDefault(m => m.MainAreaContent == MainAreaContent.Machine);
+                var machineMainMenuItem = MenuItems.FirstOrDefault(m => m.MainAreaContent == MainAreaContent.Firmware);
 
                 if (machineMainMenuItem != null)
                 {
@@ -318,19 +318,19 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
                              return new List<MainMenuItem>()
                              {
                                 new MainMenuItem(translator.GetTranslation(MainAreaContent.Configuration.ToString(), "Configuration"), MainAreaContent.Configuration, "configurator", true, false),
-                                new MainMenuItem(translator.GetTranslation(MainAreaContent.IDriveProfile.ToString(), "IDrive"), MainAreaContent.IDriveProfile, "idrive", true, false),
-                                new MainMenuItem(translator.GetTranslation(MainAreaContent.C3Profile.ToString(), "C3"), MainAreaContent.C3Profile, "c3", true, false),
-                                new MainMenuItem(translator.GetTranslation(MainAreaContent.RoboteqProfile.ToString(), "Roboteq"), MainAreaContent.RoboteqProfile, "roboteq", true, false),
+                                new MainMenuItem(translator.GetTranslation("IDriveProfile", "IDrive"), MainAreaContent.IDrive, "idrive", true, false),
+                                new MainMenuItem(translator.GetTranslation("C3Profile", "C3"), MainAreaContent.C3, "c3", true, false),
+                                new MainMenuItem(translator.GetTranslation("RoboteqProfile", "Roboteq"), MainAreaContent.Roboteq, "roboteq", true, false),
                                 new MainMenuItem(translator.GetTranslation(MainAreaContent.Firmware.ToString(), "Firmware Packager"), MainAreaContent.Firmware, "firmware-packager", true, false),
                                 new MainMenuItem(translator.GetTranslation(MainAreaContent.Testing.ToString(), "Testing"), MainAreaContent.Testing, "testing", true, false),
                                 new MainMenuItem(translator.GetTranslation(MainAreaContent.Checklist.ToString(), "Checklist"), MainAreaContent.Checklist, "checklist", false, true),
                                 new MainMenuItem(translator.GetTranslation(MainAreaContent.Terminal.ToString(), "Terminal"), MainAreaContent.Terminal, "terminal", true, false),
                                 new MainMenuItem(translator.GetTranslation(MainAreaContent.Utility.ToString(), "Utility"), MainAreaContent.Utility, "utility", true, false),
                                 new MainMenuItem(translator.GetTranslation(MainAreaContent.NewBoardWizard.ToString(), "New Board Wizard"), MainAreaContent.NewBoardWizard, "new-board-wizard", true, false),
-                                new MainMenuItem(translator.GetTranslation(MainAreaContent.LiBSystem.ToString(), "LiB System"), MainAreaContent.LiBSystem, "battery", true, false),
-                                new MainMenuItem(translator.GetTranslation(MainAreaContent.MachineRegistration.ToString(), "Registration"), MainAreaContent.MachineRegistration, "provisioning", true, false),
-                                new MainMenuItem(translator.GetTranslation("UploadHour", "Check Connection"), MainAreaContent.UploadHour, "uploadhour", true, false),
-                                new MainMenuItem(translator.GetTranslation(MainAreaContent.MachineLog.ToString(), "Machine Log"), MainAreaContent.MachineLog, "machinelog", true, false),
+                                new MainMenuItem(translator.GetTranslation("LiBSystem", "LiB System"), MainAreaContent.Battery, "battery", true, false),
+                                new MainMenuItem(translator.GetTranslation("MachineRegistration", "Registration"), MainAreaContent.Provisioning, "provisioning", true, false),
+                                new MainMenuItem(translator.GetTranslation("UploadHour", "Check Connection"), MainAreaContent.AzureUploadHour, "uploadhour", true, false),
+                                new MainMenuItem(translator.GetTranslation("MachineLog", "Machine Log"), MainAreaContent.Syslog, "machinelog", true, false),
                              };
 
                          });
