@@ -14,17 +14,19 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         {
             switch (eType)
             {
-                // Production uses Primary, Regression uses Secondary, UAT uses Staging, DevGreen
-                // uses Dev and DevBlue uses DevSecondary.
-                case EnvironmentType.Production:
+                // Default and Primary use Primary, Secondary uses Secondary, Staging uses Staging, Dev
+                // and DevPrimary use Dev and DevSecondary uses DevSecondary.
+                case EnvironmentType.Default:
+                case EnvironmentType.Primary:
                     return new AzureProvisioning(_RegistrationIDResponse, _EndorsementKeyResponse, _DeviceID, dps.Primary.ConnectionString, dps.Primary.IotHubConnectionString);
-                case EnvironmentType.Regression:
+                case EnvironmentType.Secondary:
                     return new AzureProvisioning(_RegistrationIDResponse, _EndorsementKeyResponse, _DeviceID, dps.Secondary.ConnectionString, dps.Secondary.IotHubConnectionString);
-                case EnvironmentType.UAT:
+                case EnvironmentType.Staging:
                     return new AzureProvisioning(_RegistrationIDResponse, _EndorsementKeyResponse, _DeviceID, dps.Staging.ConnectionString, dps.Staging.IotHubConnectionString);
-                case EnvironmentType.DevGreen:
+                case EnvironmentType.Dev:
+                case EnvironmentType.DevPrimary:
                     return new AzureProvisioning(_RegistrationIDResponse, _EndorsementKeyResponse, _DeviceID, dps.Dev.ConnectionString, dps.Dev.IotHubConnectionString);
-                case EnvironmentType.DevBlue:
+                case EnvironmentType.DevSecondary:
                     return new AzureProvisioning(_RegistrationIDResponse, _EndorsementKeyResponse, _DeviceID, dps.DevSecondary.ConnectionString, dps.DevSecondary.IotHubConnectionString);
                 // Any other value throws instead of falling back, so no device is registered
                 // against an unintended environment.

@@ -2,14 +2,10 @@ using Caliburn.Micro;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Gardanix.Galileo.API.Error;
 using Gardanix.Galileo.Azure.Library;
-using Gardanix.Galileo.Azure.Library.Services;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library;
-using Gardanix.Galileo.Library.Error;
 using Gardanix.Galileo.PythonTesting;
-using Gardanix.Galileo.PythonTesting.Parameters;
 using Gardanix.Galileo.WPF.ViewModels;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
@@ -40,14 +36,19 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         async Task RemoveEnrollment(EnvironmentType environment)
         {
             //connect to azure
-            azure = new AzureProvisioning(environment);
+            azure = GetHub(environment);
 
             //get device id from device
             string registrationId = await ReadDeviceId();
 
-            await azure.RemoveDPSEnrollment(registrationId);
-            await azure.RemoveIoTHubEnrollment(registrationId);
+            await azure.DeleteIndividualEnrollment(registrationId);
+            await azure.DeleteIndividualIoTEnrollment();
         }
+
+        /// <summary>
+        /// The registration id the board gave in its enrollment file.
+        /// </summary>
+        Task<string> ReadDeviceId() => Task.FromResult(_RegistrationIDResponse);
 
         void DPSEnrollment(EnvironmentType etype)
         {
@@ -65,14 +66,14 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 
             // Provisioning is attempted only when registration is needed. Any other status, such
             // as the device already belonging to another hub, falls through to the failure report.
-            if (azure.Status == AzureProvisioningStatus.RegistrationNeeded)
+            if (azure.Status == AzureProvisioningStatus.NotFound)
             {
                 DebugMessage.Log(DebugMessageType.Info, $"Start Registering Device to {etype.ToString()}");
                 // Blocks synchronously until provisioning finishes.
                 azure.StartProvisioning().GetAwaiter().GetResult();
 
                 // Only an Enrolled result counts as success.
-                if (azure.Status == AzureProvisioningStatus.Enrolled)
+                if (azure.Status == AzureProvisioningStatus.Success)
                     return;
             }
 

@@ -4,29 +4,22 @@ using Caliburn.Micro;
 
 
 using Gardanix.Galileo.Azure.Library;
-using Gardanix.Galileo.WPF.Contracts;
 
 
 using Gardanix.Galileo.Library.Debugging;
 
-using Gardanix.Galileo.Library.Models;
 
 using Newtonsoft.Json;
-using Gardanix.Galileo.WPF.Models;
 using System.Windows;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.USB;
 
 using System.Security.Cryptography;
 
-using Gardanix.Galileo.ServiceApp.Common.ViewModels.About;
 using Gardanix.Galileo.API;
-using Gardanix.Galileo.ServiceApp.Common.Models.Azure;
 using System.Security.Policy;
 using Gardanix.Galileo.PythonTesting;
-using Gardanix.Galileo.ServiceApp.Common.Models;
 using Gardanix.Galileo.Azure;
-using Gardanix.Galileo.MachineInteraction.Arduino;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 {
@@ -45,19 +38,19 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             // and gets both the production primary and secondary values.
             switch (SelectedEnvironment)
             {
-                case EnvironmentType.Qa:
+                case EnvironmentType.Staging:
                     config.id_scope_primary = dps.IDScope.Staging;
                     config.stage_name_primary = dps.Staging.Name;
                     config.iothub_endpoint_primary = dps.IotHubEndpoint.Staging;
-                    // Qa fills only the primary slot, taking the staging scope, stage name and hub
+                    // Staging fills only the primary slot, taking the staging scope, stage name and hub
                     // endpoint.
                     config.id_scope_secondary = null;
                     config.iothub_endpoint_secondary = null;
                     config.stage_name_secondary = null;
                     break;
 
-                case EnvironmentType.Beta:
-                    // Beta fills only the secondary slot, so the primary slot stays null.
+                case EnvironmentType.Secondary:
+                    // Secondary fills only the secondary slot, so the primary slot stays null.
                     config.id_scope_primary = null;
                     config.stage_name_primary = null;
                     config.iothub_endpoint_primary = null;
@@ -68,7 +61,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                     config.stage_name_secondary = dps.Secondary.Name;
                     break;
 
-                case EnvironmentType.ProdAlpha:
+                case EnvironmentType.Primary:
                     config.id_scope_primary = dps.IDScope.Primary;
                     config.stage_name_primary = dps.Primary.Name;
                     config.iothub_endpoint_primary = dps.IotHubEndpoint.Primary;
@@ -77,7 +70,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                     config.stage_name_secondary = null;
                     break;
 
-                case EnvironmentType.Dev:
+                case EnvironmentType.DevPrimary:
                     config.id_scope_primary = dps.IDScope.Dev;
                     config.stage_name_primary = dps.Dev.Name;
                     config.iothub_endpoint_primary = dps.IotHubEndpoint.Dev;
@@ -102,7 +95,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 
                 // Both Dev stages together: Dev in the primary slot and DevSecondary in the
                 // secondary slot.
-                case EnvironmentType.DevFullProduction:
+                case EnvironmentType.Dev:
                     config.id_scope_primary = dps.IDScope.Dev;
                     config.stage_name_primary = dps.Dev.Name;
                     config.iothub_endpoint_primary = dps.IotHubEndpoint.Dev;

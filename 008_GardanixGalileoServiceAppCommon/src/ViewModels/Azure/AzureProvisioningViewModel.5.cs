@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Gardanix.Galileo.Azure.Library;
 using Gardanix.Galileo.Azure.Library.JasperATT;
-using Gardanix.Galileo.Azure.Library.JasperATT.Models.SimStatus;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library.Reporting;
@@ -182,13 +181,13 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 // The existence check sets azure.Status. The delete below relies on that status,
                 // so these steps must stay in this order.
                 await azure.CheckIfTheDeviceIsAlreadyExist(idFromOldBoard);
-                if (azure.Status == AzureProvisioningStatus.ActiveInDps)
+                if (azure.Status == AzureProvisioningStatus.Found)
                 {
                     await azure.DeleteIndividualEnrollment(idFromOldBoard);
                 }
             }
             await azure.CheckIfTheDeviceIsAlreadyExist(_RegistrationIDResponse);
-            if (azure.Status == AzureProvisioningStatus.ActiveInDps)
+            if (azure.Status == AzureProvisioningStatus.Found)
             {
                 await azure.DeleteIndividualEnrollment();
             }

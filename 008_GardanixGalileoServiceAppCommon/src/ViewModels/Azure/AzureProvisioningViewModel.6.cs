@@ -7,7 +7,6 @@ using Gardanix.Galileo.Azure.Library;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library.MachineConfiguration;
-using Gardanix.Galileo.Library.Protocol;
 using Gardanix.Galileo.MachineInteraction;
 using Device = Gardanix.Galileo.Library.MachineConfiguration.Device;
 using Gardanix.Galileo.Azure.Library.JasperATT;
@@ -102,8 +101,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         private void GatherMeterValues()
         {
             // check which environment is more recent...
-            var qaAzure = GetHub(EnvironmentType.qa);
-            var liveAzure = GetHub(EnvironmentType.live);
+            var qaAzure = GetHub(EnvironmentType.Staging);
+            var liveAzure = GetHub(EnvironmentType.Primary);
             // Blocks the calling thread until each twin's last-update time arrives; the QA query
             // finishes before the live one starts.
             var qaLastUpdated = qaAzure.GetLastUpdateFromTwin().GetAwaiter().GetResult();

@@ -4,10 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Caliburn.Micro;
 using Gardanix.Galileo.Library.MachineConfiguration;
-using Gardanix.Galileo.Library.Interface;
-using Gardanix.Galileo.WPF.TaskDialog;
 using Gardanix.Galileo.ServiceApp.Common.Events;
-using Gardanix.Galileo.Library.Enumerations;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Azure.Library;
 
@@ -482,7 +479,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             // The enrollment is removed before the status is set to Removing and before the
             // registrations are cleared.
             await RemoveEnrollment(SelectedEnvironment);
-            azure.Status = AzureProvisioningStatus.Removing;
+            azure.Status = AzureProvisioningStatus.NotStarted;
             DebugMessage.Log(DebugMessageType.Info, "Device Provisioning has been cancelled.");
 
             StatusUpdateMessage = _statusUpdateValues.Rebooting;

@@ -6,17 +6,12 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Caliburn.Micro;
 using Gardanix.Galileo.Azure.Library;
-using Gardanix.Galileo.JasperGateway.Library;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.Extensions;
-using Gardanix.Galileo.Library.Machine;
 using Gardanix.Galileo.Library.Reporting;
 using Gardanix.Galileo.MachineInteraction;
-using Gardanix.Galileo.Python.Library;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Home;
 using Gardanix.Galileo.WPF;
-using Gardanix.Galileo.WPF.Services.Azure;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 {

@@ -15,48 +15,48 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         {
             switch (environment)
             {
-                case EnvironmentType.Production:
+                case EnvironmentType.Primary:
                     {
                         // Each call takes both connection strings from the same hub entry, so the
                         // two always describe one hub.
-                        await CleanUpRegistration(_hubSettings.Primary.ConnectionString, _hubSettings.Primary.IotHubConnectionString);
+                        await CleanUpRegistration(dps.Primary.ConnectionString, dps.Primary.IotHubConnectionString);
                         break;
                     }
-                case EnvironmentType.ProductionSecondary:
+                case EnvironmentType.Secondary:
                     {
-                        await CleanUpRegistration(_hubSettings.Secondary.ConnectionString, _hubSettings.Secondary.IotHubConnectionString);
+                        await CleanUpRegistration(dps.Secondary.ConnectionString, dps.Secondary.IotHubConnectionString);
                         break;
                     }
                 case EnvironmentType.Staging:
                     {
-                        await CleanUpRegistration(_hubSettings.Staging.ConnectionString, _hubSettings.Staging.IotHubConnectionString);
+                        await CleanUpRegistration(dps.Staging.ConnectionString, dps.Staging.IotHubConnectionString);
                         break;
                     }
                 case EnvironmentType.Dev:
                     {
                         // Dev covers both dev hubs, while DevPrimary and DevSecondary each cover
                         // only one of them.
-                        await CleanUpRegistration(_hubSettings.Dev.ConnectionString, _hubSettings.Dev.IotHubConnectionString);
+                        await CleanUpRegistration(dps.Dev.ConnectionString, dps.Dev.IotHubConnectionString);
                         // This runs only after the primary clean-up completes, and is skipped if
                         // that call throws.
-                        await CleanUpRegistration(_hubSettings.DevSecondary.ConnectionString, _hubSettings.DevSecondary.IotHubConnectionString);
+                        await CleanUpRegistration(dps.DevSecondary.ConnectionString, dps.DevSecondary.IotHubConnectionString);
                         break;
                     }
                 case EnvironmentType.DevPrimary:
                     {
-                        await CleanUpRegistration(_hubSettings.Dev.ConnectionString, _hubSettings.Dev.IotHubConnectionString);
+                        await CleanUpRegistration(dps.Dev.ConnectionString, dps.Dev.IotHubConnectionString);
                         break;
                     }
                 case EnvironmentType.DevSecondary:
                     {
-                        await CleanUpRegistration(_hubSettings.DevSecondary.ConnectionString, _hubSettings.DevSecondary.IotHubConnectionString);
+                        await CleanUpRegistration(dps.DevSecondary.ConnectionString, dps.DevSecondary.IotHubConnectionString);
                         break;
                     }
                 default:
                     {
                         // Any value not listed above clears both production hubs, primary first.
-                        await CleanUpRegistration(_hubSettings.Primary.ConnectionString, _hubSettings.Primary.IotHubConnectionString);
-                        await CleanUpRegistration(_hubSettings.Secondary.ConnectionString, _hubSettings.Secondary.IotHubConnectionString);
+                        await CleanUpRegistration(dps.Primary.ConnectionString, dps.Primary.IotHubConnectionString);
+                        await CleanUpRegistration(dps.Secondary.ConnectionString, dps.Secondary.IotHubConnectionString);
                         break;
                     }
             }

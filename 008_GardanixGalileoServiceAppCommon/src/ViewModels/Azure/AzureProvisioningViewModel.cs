@@ -14,12 +14,12 @@ using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.Library.Reporting;
 using Gardanix.Galileo.Library.Reporting.MachineReports;
 using Gardanix.Galileo.MachineInteraction;
-using Gardanix.Galileo.MachineInteraction.ConfigurationLibrary.Parameters;
 using Gardanix.Galileo.MachineInteraction.Programming;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.ServiceApp.Common.Properties;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Home;
+using JasperATT = Gardanix.Galileo.Azure.Library.JasperATT;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 {
@@ -166,11 +166,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 
             if (applicationOptions.IsOnlyforCE)
             {
-                SelectedEnvironment = EnvironmentType.ManufacturingOnly;
+                SelectedEnvironment = EnvironmentType.Dev;
             }
             else
             {
-                SelectedEnvironment = EnvironmentType.Production;
+                SelectedEnvironment = EnvironmentType.Default;
             }
 
             _statusUpdateValues = new StatusUpdateValues(_translator);
@@ -283,7 +283,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             _isCompleted = bytes[0];
             if (_isCompleted == 0x01)
             {
-                azure.Status = AzureProvisioningStatus.ProvisionComplete;
+                azure.Status = AzureProvisioningStatus.Success;
                 DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Device Registration is Success");
 
                 ShowSuccessProvisioning();
@@ -309,16 +309,16 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         /// <returns>true if environment is present</returns>
         private async Task<bool> CheckDeviceTwinExists(EnvironmentType etype)
         {
-            // Only the Production choice is checked. Every other environment, including
-            // Production1 and Production2 picked on their own, reports no existing twin.
-            if (etype != EnvironmentType.Production)
+            // Only the Default choice is checked. Every other environment, including
+            // Primary and Secondary picked on their own, reports no existing twin.
+            if (etype != EnvironmentType.Default)
             {
                 return false;
             }
 
-            // Production means both single-enrollment hubs. The first hub whose twin reports a
+            // Default means both single-enrollment hubs. The first hub whose twin reports a
             // non-empty Telemetry IMEI ends the search with true.
-            EnvironmentType[] endpoints = {  EnvironmentType.Production1, EnvironmentType.Production2 };
+            EnvironmentType[] endpoints = {  EnvironmentType.Primary, EnvironmentType.Secondary };
             // Check primary and secondary single enrollment hubs for device twin
             foreach (EnvironmentType env in endpoints)
             {
@@ -366,46 +366,46 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             {
                 switch (SelectedEnvironment)
                 {
-                    case EnvironmentType.Production1:
+                    case EnvironmentType.Primary:
                         DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Primary Endpoint is selected.");
-                        DPSEnrollment(EnvironmentType.Production1);
+                        DPSEnrollment(EnvironmentType.Primary);
                         break;
-                    case EnvironmentType.Production2:
+                    case EnvironmentType.Secondary:
                         DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Secondary Endpoint is selected.");
-                        DPSEnrollment(EnvironmentType.Production2);
+                        DPSEnrollment(EnvironmentType.Secondary);
                         break;
                     case EnvironmentType.Staging:
                         DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Staging Endpoint is selected.");
                         DPSEnrollment(EnvironmentType.Staging);
                         break;
-                    // ManufacturingOnly, the constructor's choice when IsOnlyforCE is true,
+                    // Dev, the constructor's choice when IsOnlyforCE is true,
                     // enrolls against both manufacturing endpoints.
-                    case EnvironmentType.ManufacturingOnly:
+                    case EnvironmentType.Dev:
                         DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Dev Primary and Secondary Endpoint is selected.");
-                        DPSEnrollment(EnvironmentType.ManufacturingPrimary);
-                        DPSEnrollment(EnvironmentType.ManufacturingSecondary);
+                        DPSEnrollment(EnvironmentType.DevPrimary);
+                        DPSEnrollment(EnvironmentType.DevSecondary);
                         break;
-                    case EnvironmentType.ManufacturingPrimary:
+                    case EnvironmentType.DevPrimary:
                         DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Dev Endpoint is selected.");
-                        DPSEnrollment(EnvironmentType.ManufacturingPrimary);
+                        DPSEnrollment(EnvironmentType.DevPrimary);
                         break;
-                    case EnvironmentType.ManufacturingSecondary:
+                    case EnvironmentType.DevSecondary:
                         DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Dev Secondary Endpoint is selected.");
-                        DPSEnrollment(EnvironmentType.ManufacturingSecondary);
+                        DPSEnrollment(EnvironmentType.DevSecondary);
                         break;
-                    // The default branch covers EnvironmentType.Production, the constructor's
+                    // The default branch covers EnvironmentType.Default, the constructor's
                     // choice when IsOnlyforCE is false. It enrolls against both production
                     // endpoints.
                     default:
                         DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Primary and Secondary Endpoint is selected.");
-                        DPSEnrollment(EnvironmentType.Production1);
-                        DPSEnrollment(EnvironmentType.Production2);
+                        DPSEnrollment(EnvironmentType.Primary);
+                        DPSEnrollment(EnvironmentType.Secondary);
                         break;
                 }
 
                 // The ID scope is written to the drive only when azure.Status reads
                 // ProvisionComplete at this point, after the enrollment calls.
-                if (azure.Status == AzureProvisioningStatus.ProvisionComplete)
+                if (azure.Status == AzureProvisioningStatus.Success)
                 {
                     writeIDScopeToDrive();
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Gardanix.Galileo.Azure.Library;
 using Gardanix.Galileo.Library;
-using Gardanix.Galileo.Library.Configuration;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.MachineInteraction;
 
@@ -28,7 +27,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         {
             await this.uploadHour.SwitchEndpointCommand(this.cloudToDevice_primary, UploadingHourSelectedEndpoint.prod_secondary, async delegate (AzureUploadHourStatus status)
             {
-                if (status == AzureUploadHourStatus.UploadHourCompleted)
+                if (status == AzureUploadHourStatus.Success)
                 {
                     // The 40000 ms (40 s) delay gives the machine time to reconnect to the new
                     // endpoint before its endpoint parameters are read back.
@@ -56,7 +55,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                                             InitializeCloudModules(environmentType);
                                             await this.uploadHour.SendUploadHourCommand(cloudToDevice_secondary, readDeviceToCloud_secondary, prod_secondary, delegate (AzureUploadHourStatus status1)
                                             {
-                                                if (status1 == AzureUploadHourStatus.UploadHourCompleted)
+                                                if (status1 == AzureUploadHourStatus.Success)
                                                 {
                                                     complete(true);
                                                 }
@@ -87,7 +86,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         {
             await this.uploadHour.SwitchEndpointCommand(this.cloudToDevice_secondary, UploadingHourSelectedEndpoint.prod_primary, async delegate (AzureUploadHourStatus status)
             {
-                if (status == AzureUploadHourStatus.UploadHourCompleted)
+                if (status == AzureUploadHourStatus.Success)
                 {
                     await Task.Delay(40000).ContinueWith(async t =>
                     {
@@ -105,7 +104,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                                             InitializeCloudModules(environmentType);
                                             await this.uploadHour.SendUploadHourCommand(cloudToDevice_primary, readDeviceToCloud_primary, prod_primary, delegate (AzureUploadHourStatus status1)
                                             {
-                                                if (status1 == AzureUploadHourStatus.UploadHourCompleted)
+                                                if (status1 == AzureUploadHourStatus.Success)
                                                 {
 
                                                     // A successful upload over primary clears the switch
@@ -146,7 +145,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             {
                 // complete is called only on success, so a failed upload status leaves the caller
                 // without a result.
-                if (status1 == AzureUploadHourStatus.UploadHourCompleted)
+                if (status1 == AzureUploadHourStatus.Success)
                 {
                     isRequiredToSwitchEndpoint = false;
                     complete(true);

@@ -21,6 +21,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         private const string SubtitleDescription = "Please select YES to switch endpoints and upload hours";
         private const string successDescription = "\n\nDevice result : {0}\n\nDevice name : {1}\n\n{2}";
         private const string failureDescription = "Failed to upload hour to the cloud, please try again later";
+        private string uploadHourDescription;
+        private string uploadHourSubDescription;
 
         public void CheckCurrentEndpoint(Action<bool> complete)
         {
@@ -39,8 +41,6 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             else
                 ReadParameterEndpointName(complete);
         }
-
-        private async Task ReadParameterEndpointName(Action<bool> complete) => await ReadParameterEndpoint(complete);
 
         public async Task SwichConnectedEndpointAndWaitForResponse(Action<bool> complete)
         {            
@@ -86,10 +86,5 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             else
                 complete(false);
         }
-
-        /// <summary>
-        /// The callback always receives true, whatever status the read reports.
-        /// </summary>
-        private async Task ReadParameterEndpoint(Action<bool> complete) => await device.Galileo_Read_KEYVALUE(EntityType.Config, 181, (Action<bool>)(status => complete(true)));
     }
 }

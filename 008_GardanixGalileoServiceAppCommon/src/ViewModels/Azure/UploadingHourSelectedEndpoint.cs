@@ -8,7 +8,6 @@ using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.MachineInteraction;
-using Gardanix.Galileo.MachineInteraction.MachineParameter;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 {
@@ -30,7 +29,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         private AzureUploadHourProcess uploadHour;
 
         //DPS Info
-        private object device;
+        private dynamic device;
         private string prodpath;
 
         //Board Parameter
