@@ -11,6 +11,8 @@ using Gardanix.Galileo.MachineInteraction;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
 {
+    using Device = Gardanix.Galileo.Library.MachineConfiguration.Device;
+
     /// <summary>
     /// Pack identity page. It reads the BMS identity device, then each module's identity device,
     /// into one list of rows and one block of CSV text.

@@ -10,7 +10,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
 {
     using Library.Application;
     using Library.Debugging;
-    using MachineConfiguration;
+    using Library.MachineConfiguration;
     using MachineInteraction;
     using PythonTesting;
     using Providers;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Caliburn.Micro;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.ComponentModel;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.MachineInteraction;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Gardanix.Galileo.Library;
-using Gardanix.Galileo.Library.USB;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared;
 using Gardanix.Galileo.MachineInteraction;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Caliburn.Micro;
-using Gardanix.Galileo.ServiceApp.Common.ViewModels.Login;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared;
 using Gardanix.Galileo.Library.Logging;
 

@@ -9,10 +9,8 @@ using Microsoft.Win32;
 using System.ComponentModel;
 using Gardanix.Galileo.Library.Firmware;
 using Gardanix.Galileo.MachineInteraction.Programming;
-using Gardanix.Galileo.Library.Concerns;
 using System.Collections;
 using System.IO;
-using Gardanix.Galileo.Library.Utilities;
 using System.Threading.Tasks;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.FirmwarePackager

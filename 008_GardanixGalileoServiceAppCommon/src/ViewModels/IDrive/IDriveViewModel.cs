@@ -7,12 +7,10 @@ using Caliburn.Micro;
 using Gardanix.Galileo.API.IDrive;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.MachineConfiguration;
-using Gardanix.Galileo.Library.Serialization;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.MachineInteraction.Programming;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
-using Gardanix.Galileo.ServiceApp.Common.Views.IDrive;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
 {

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.Application.MachineConfiguration;
-using Gardanix.Galileo.Library.FirmwareFiles;
 using Gardanix.Galileo.Library.Logging;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.Library.Reporting;
@@ -13,7 +11,6 @@ using Gardanix.Galileo.Library.Reporting.MachineReports;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.WPF;
 using Gardanix.Galileo.WPF.ViewModels.ComponentTracing;
-using Gardanix.Galileo.WPF.ViewModels.NightlyTest;
 using Gardanix.Galileo.WPF.ViewModels.Testing;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Gardanix.Galileo.Library;
-using Gardanix.Galileo.Library.Database;
 using Gardanix.Galileo.Library.Logging;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Testing

@@ -8,9 +8,7 @@ using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared;
 using Gardanix.Galileo.WPF;
 using Gardanix.Galileo.Library.Application.Events;
-using Gardanix.Galileo.Library.Configuration;
 using Gardanix.Galileo.WPF.Events;
-using Gardanix.Galileo.Library.Attributes;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Testing
 {
