@@ -5,5 +5,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.Views.Firmware {
     /// Interaction logic for FirmwareSelectionView.xaml
     /// </summary>
     public partial class FirmwareSelectionView : UserControl {
+        public FirmwareSelectionView() {
+            InitializeComponent();
+        }
     }
 }
