@@ -182,7 +182,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.C3
                                 // The programmer's current_state is read only after the modules
                                 // have rebooted, so the result reflects the finished write; a
                                 // value of 1 shows success, any other value shows failure.
-                                status_mode = programmer.current_state;
+                                status_mode = programmer.get_current_state();
 
                                 complete();
                             }, true);
@@ -196,7 +196,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.C3
                         // Even without a write, status_mode is taken from the programmer so the
                         // result flags reflect its state rather than a value left over from an
                         // earlier run.
-                        status_mode = programmer.current_state;
+                        status_mode = programmer.get_current_state();
 
                         complete();
                     }
@@ -264,7 +264,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.C3
                             {
                                 _connectionManager.StartErrorPolling();
 
-                                status_mode = programmer.current_state;
+                                status_mode = programmer.get_current_state();
 
                                 complete();
                             }, true);
@@ -274,7 +274,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.C3
                     {
                         _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportC3Programming", "This machine does not support C3 programming."));
 
-                        status_mode = programmer.current_state;
+                        status_mode = programmer.get_current_state();
 
                         complete();
                     }

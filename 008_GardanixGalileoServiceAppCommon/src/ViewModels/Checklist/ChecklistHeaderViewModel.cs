@@ -80,9 +80,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
             get
             {
                 if (ApplicationIndex == 1)
-                    return ProductionApplication.BG2008;
+                    return ProductionApplication.EOL;
                 else if (ApplicationIndex == 2)
-                    return ProductionApplication.TMIED2;
+                    return ProductionApplication.QC;
                 else
                     return null;
             }

@@ -250,24 +250,24 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
             });
             LocationAssignments = new BindableCollection<ChecklistQuestionLocationAssignmentViewModel>(new ChecklistQuestionLocationAssignmentViewModel[] { 
                 new ChecklistQuestionLocationAssignmentViewModel(){
-                    Location=new Galileo.Library.Logging.Location(){LocationName="Holland, US"},
+                    Location=new Galileo.Library.Logging.Location(){Name="Holland, US"},
                     EndOfLineCanUse=true,
                     QualityCanUse=true
                 },
                 new ChecklistQuestionLocationAssignmentViewModel(){ 
-                    Location=new Galileo.Library.Logging.Location(){LocationName="Minneapolis, US"},
+                    Location=new Galileo.Library.Logging.Location(){Name="Minneapolis, US"},
                     EndOfLineCanUse=true
                 },
                 new ChecklistQuestionLocationAssignmentViewModel(){ 
-                    Location=new Galileo.Library.Logging.Location(){LocationName="China"},
+                    Location=new Galileo.Library.Logging.Location(){Name="China"},
                     EndOfLineCanUse=false
                 },
                 new ChecklistQuestionLocationAssignmentViewModel(){ 
-                    Location=new Galileo.Library.Logging.Location(){LocationName="Brazil"},
+                    Location=new Galileo.Library.Logging.Location(){Name="Brazil"},
                     EndOfLineCanUse=true
                 },
                 new ChecklistQuestionLocationAssignmentViewModel(){ 
-                    Location=new Galileo.Library.Logging.Location(){LocationName="Netherlands"},
+                    Location=new Galileo.Library.Logging.Location(){Name="Netherlands"},
                     EndOfLineCanUse=false
                 },
             });

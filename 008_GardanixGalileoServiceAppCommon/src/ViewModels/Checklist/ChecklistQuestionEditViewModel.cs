@@ -278,7 +278,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
         /// </summary>
         public void Save()
         {
-            FilterRuleSets.Each(fr =>
+            FilterRuleSets.ToList().ForEach(fr =>
             {
                 fr.FilterRules.RemoveRange(fr.FilterRules.Where(f => string.IsNullOrWhiteSpace(f.SAPFieldCode) && string.IsNullOrWhiteSpace(f.SAPValueCode)).ToList());
             });
@@ -321,7 +321,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
                     FilterRuleSets.Add(CreateNewRuleSet());
                 }
 
-                FilterRuleSets.Each(fr =>
+                FilterRuleSets.ToList().ForEach(fr =>
                 {
                     if (fr.FilterRules.Count == 0)
                     {

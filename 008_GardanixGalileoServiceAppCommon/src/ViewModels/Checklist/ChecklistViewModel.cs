@@ -85,12 +85,12 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
 
             IEnumerable<FullChecklistQuestion> checklistQuestions;
 
-            if (_HeaderView.TestApplication == ProductionApplication.Quality)
+            if (_HeaderView.TestApplication == ProductionApplication.QC)
             {
                 search.QualityCanUse = true;
             }
 
-            if (_HeaderView.TestApplication == ProductionApplication.EndOfLine)
+            if (_HeaderView.TestApplication == ProductionApplication.EOL)
             {
                 search.EndOfLineCanUse = true;
             }

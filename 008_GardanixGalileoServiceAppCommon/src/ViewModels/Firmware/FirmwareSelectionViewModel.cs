@@ -51,8 +51,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
 
             // Defaults: build CRC verification, module updater method and target address "0",
             // which parses to address 0.
-            VerificationMode = FirmwareVerificationMode.BuildCRC;
-            UpdateMethod = FirmwareUpdateMethod.ModuleUpdater;
+            VerificationMode = FirmwareVerificationMode.CRC;
+            UpdateMethod = FirmwareUpdateMethod.HID;
 
             TargetAddress = "0";
         }
@@ -298,7 +298,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
 
             switch (UpdateMethod)
             {
-                case FirmwareUpdateMethod.ModuleUpdater:
+                case FirmwareUpdateMethod.HID:
                     {                        
                         // Adds an entry for the module to the update list only once, so repeated
                         // updates of the same module do not create duplicates.
@@ -326,7 +326,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                                 (byte)TargetNode,
                                 (byte)ModuleID,
                                 VerificationMode,
-                                FirmwareFileType.Binary,
+                                FirmwareFileType.BIN,
                                 (availableInBootloaderStatus) =>
                                 {
                                     // Raised when the writer reports the bootloader status, so the
@@ -381,8 +381,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
             _connectionManager.FirmwareAPI.WriteFilesToMassStorage(
                 files: new List<FirmwareFile>() { file },
                 moduleID: (byte)this.ModuleID,
-                targetNode: (byte)this.TargetNode,
-                driveLabel: drives.First().VolumeLabel
+                targetNodeID: (byte)this.TargetNode,
+                destinationRootDirectory: drives.First().RootDirectory.FullName,
+                complete: status => DebugMessage.Log(DebugMessageType.Info, "Mass storage write status is: " + status)
             );
         }
 

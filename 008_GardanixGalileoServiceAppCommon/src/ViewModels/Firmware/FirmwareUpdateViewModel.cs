@@ -228,7 +228,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                 //Generate this now (outside the UI thread) because it uses Linq
                 var completed = Modules.Where(m => m.UploadPercentComplete == 1).Select(m => m.ModuleID).ToList();
 
-                Application.Current.Dispatcher.Invoke(() =>
+                System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     //Updating the UI needs to be on the UI thread
                     Modules = new BindableCollection<ModuleViewModel>(modules.Select(m => new ModuleViewModel()

@@ -13,9 +13,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.FirmwarePackager
     {
         public FirmwareFileViewModel()
         {
-            // Every new file starts as ADRESS, stored as the enum name string to match the
+            // Every new file starts as NotReplaceable, stored as the enum name string to match the
             // string-based combo list in the packager.
-            CustomerReplacementType = Library.Firmware.CustomerReplacementType.ADRESS.ToString();
+            CustomerReplacementType = Library.Firmware.CustomerReplacementType.NotReplaceable.ToString();
         }
 
         private string _Name;

@@ -260,7 +260,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.FirmwarePackager
             {
                 // The match is an exact, case-sensitive comparison against the enum member's name.
                 // A null or differently cased UpdateMethod gives false.
-                return this.UpdateMethod == Gardanix.Galileo.Library.Firmware.FirmwareUpdateMethod.DiskBootloader.ToString();
+                return this.UpdateMethod == Gardanix.Galileo.Library.Firmware.FirmwareUpdateMethod.MassStorage.ToString();
             }
         }
     }

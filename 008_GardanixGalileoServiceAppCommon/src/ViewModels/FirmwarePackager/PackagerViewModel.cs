@@ -185,9 +185,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.FirmwarePackager
 
                 // Update methods are compared as enum name strings because targets store them as
                 // strings bound to the combo lists.
-                if (SelectedTarget.UpdateMethod == FirmwareUpdateMethod.BOOTSTRAP.ToString())
+                if (SelectedTarget.UpdateMethod == FirmwareUpdateMethod.MassStorage.ToString())
                 {
-                    // A new file on a BOOTSTRAP target gets location 1; other update methods leave
+                    // A new file on a MassStorage target gets location 1; other update methods leave
                     // it null.
                     file.StorageLocation = 1; //Default to the bootstrap section
                 }
@@ -222,15 +222,15 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.FirmwarePackager
         }
 
         /// <summary>
-        /// Starts a fresh draft target, not yet in Targets, with the default CHAIN update method
-        /// and ALWAYS_AFTER_BOOTSTRAP verification.
+        /// Starts a fresh draft target, not yet in Targets, with the default HID update method
+        /// and CRC verification.
         /// </summary>
         public void New()
         {
             SelectedTarget = new PackageTargetViewModel()
             {
-                UpdateMethod = FirmwareUpdateMethod.CHAIN.ToString(),
-                VerificationMode = FirmwareVerificationMode.ALWAYS_AFTER_BOOTSTRAP.ToString()
+                UpdateMethod = FirmwareUpdateMethod.HID.ToString(),
+                VerificationMode = FirmwareVerificationMode.CRC.ToString()
             };
             // This handler stays attached after the draft is added to Targets, and the
             // SelectedTarget setter adds another one, so CanAdd can be raised more than once for a

@@ -129,7 +129,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                 // validation or showing the failure panel.
                 Action complete = () => {
                     _cancellationTokenSource.Cancel();
-                    if(status_mode == IDriveCompletionStatus.Success)
+                    if(status_mode == IDriveCompletionStatus.Complete)
                     {
                         // This mirrors the DefaultContentIsVisible rule. When a default profile
                         // exists and at most one accessible profile is listed, the screen is
@@ -190,7 +190,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                                 _connectionManager.StartErrorPolling();
                                 // complete reads status_mode, so it must be assigned before the
                                 // call.
-                                status_mode = iDriveProgrammer.current_state;
+                                status_mode = iDriveProgrammer.get_current_state();
                                 complete();
                             },true);
                
@@ -200,7 +200,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                     {
                         _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportIDriveProgramming", "This machine does not support iDrive programming."));
                         complete();
-                        status_mode = iDriveProgrammer.current_state;
+                        status_mode = iDriveProgrammer.get_current_state();
                     }
                 }
                 else
@@ -231,7 +231,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                 // button that was hidden at the start.
                 Action complete = () => {
                     _cancellationTokenSource.Cancel();
-                    if(status_mode == IDriveCompletionStatus.Success)
+                    if(status_mode == IDriveCompletionStatus.Complete)
                     {
                         StatusUpdateMessage = string.Empty;
                         ValidatingCompleteIsVisible = true;
@@ -264,7 +264,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                         iDriveProgrammer.VerifyIDriveConfig(iDriveConfig, (status) =>
                         {
                             _connectionManager.StartErrorPolling();
-                            status_mode = iDriveProgrammer.current_state;
+                            status_mode = iDriveProgrammer.get_current_state();
                             complete();
                             
                         });
@@ -274,7 +274,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                     {
                         _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportIDriveProgramming", "This machine does not support iDrive programming."));
                         complete();
-                        status_mode = iDriveProgrammer.current_state;
+                        status_mode = iDriveProgrammer.get_current_state();
 
                     }
                 }

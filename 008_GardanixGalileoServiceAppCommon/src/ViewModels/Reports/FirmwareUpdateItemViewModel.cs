@@ -15,10 +15,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
             StartTime = log.UtcStartTime.ToLocalTime();
             ModuleName = log.ModuleName;
             HexModuleID = log.HexModuleID;
-            // The full version string is preferred; the numeric version is only a fallback when
-            // the full one is null or empty.
-            OldVersionNumber = (string.IsNullOrEmpty(log.FullOldVersionNumber) ? log.OldVersionNumber.ToString() : log.FullOldVersionNumber);
-            NewVersionNumber = (string.IsNullOrEmpty(log.FullNewVersionNumber) ? log.NewVersionNumber.ToString() : log.FullNewVersionNumber);
+            OldVersionNumber = log.OldVersionNumber.ToString();
+            NewVersionNumber = log.NewVersionNumber.ToString();
         }
 
         public DateTime StartTime { get; set; }

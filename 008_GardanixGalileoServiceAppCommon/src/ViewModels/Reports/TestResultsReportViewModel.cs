@@ -328,11 +328,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
 
             int resultNumber = 0;
             displayModel.Values = results.Select(r => new TestViewModel(
-                sequence: null,
-                display: displayModel,
-                number: ++resultNumber,
-                details: new TestFile(r.First().TestName, ""),
-                configTranslator: _configTranslator)
+                sequenceViewModel: null,
+                sequenceDisplayModel: displayModel,
+                step: ++resultNumber,
+                testFile: new TestFile(r.First().TestName, ""),
+                scriptTranslator: _configTranslator)
             {
                 // A test counts as passed only if, for every distinct log message in it, the
                 // newest result (highest TestResultID) passed. Older failures are overridden by a
@@ -386,7 +386,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
                 _configTranslator);
             ReportPopupViewModel reportPopup = new ReportPopupViewModel(
                 _textTranslator.GetTranslation(
-                    nameof(TranslationTerms.QualityReport),
+                    "QualityReport",
                     "Quality Report"),
                 reportresults);
             _windowManager.ShowDialog(reportPopup);

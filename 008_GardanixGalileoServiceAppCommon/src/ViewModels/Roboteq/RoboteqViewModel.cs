@@ -185,7 +185,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 								   // The callback's status argument is ignored. The result comes
 								   // from programmer.current_state, read before complete() checks
 								   // status_mode.
-								   status_mode = programmer.current_state;
+								   status_mode = programmer.get_current_state();
 
 								   // Highlights the calibration border after every write, whatever
 								   // the result.
@@ -204,7 +204,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 							// Unsupported machine: a fault is raised, and status_mode is still
 							// taken from the programmer so the indicator reflects its state.
 							_eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportRoboteqProgramming", "This machine does not support Roboteq programming."));
-							status_mode = programmer.current_state;
+							status_mode = programmer.get_current_state();
 
 							complete();
 						}
@@ -272,17 +272,17 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 							{
 								// The highlight follows programmer.calibration_required, so a
 								// successful verify can still point the user to calibration.
-								CalbrationHighlighted = programmer.calibration_required;
+								CalbrationHighlighted = programmer.get_calibration_required();
 								
 								_connectionManager.StartErrorPolling();
-								status_mode = programmer.current_state;
+								status_mode = programmer.get_current_state();
 								complete();
 							});
 						}
 						else
 						{
 							_eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportRoboteqProgramming", "This machine does not support Roboteq programming."));
-							status_mode = programmer.current_state;
+							status_mode = programmer.get_current_state();
 							complete();
 						}
 					}
@@ -356,7 +356,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 							programmer.CalibrateRoboteqConfig(RoboteqConfig, status =>
 							{
 								_connectionManager.StartErrorPolling();
-								status_mode = programmer.current_state;
+								status_mode = programmer.get_current_state();
 								complete();
 
 								// As with writing, the key cycle is requested after the result is
@@ -367,7 +367,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 						else
 						{
 							_eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportRoboteqProgramming", "This machine does not support Roboteq programming."));
-							status_mode = programmer.current_state;
+							status_mode = programmer.get_current_state();
 
 							complete();
 						}

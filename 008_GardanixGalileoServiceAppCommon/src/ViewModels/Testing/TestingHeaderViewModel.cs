@@ -60,8 +60,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Testing
         
         public ProductionApplication TestApplication
         {
-            // Only two stages are possible: index 0 maps to T7 and any other index maps to T15.
-            get { return (this.ApplicationIndex == 0 ? ProductionApplication.T7 : ProductionApplication.T15); }
+            // Only two stages are possible: index 0 maps to EOL and any other index maps to QC.
+            get { return (this.ApplicationIndex == 0 ? ProductionApplication.EOL : ProductionApplication.QC); }
         }
 
         BindableCollection<MachineConfigViewModel> _MachineConfigs;
