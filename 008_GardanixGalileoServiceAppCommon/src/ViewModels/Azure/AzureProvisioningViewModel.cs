@@ -217,7 +217,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 
         public void CheckConnection()
         {
-            _eventAggregator.PublishOnCurrentThread(MainAreaContent.CheckConnection);
+            _eventAggregator.PublishOnCurrentThread(MainAreaContent.AzureUploadHour);
         }
 
         public void GetBoardParameters()
