@@ -4,7 +4,7 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using StructureMap.Pipeline;
 using Gardanix.Galileo.Library;
-using StructureMapRegistry = StructureMap.Configuration.DSL.Registry;
+using StructureMapRegistry = StructureMap.Registry;
 
 namespace Gardanix.Galileo.Repository {
     public class RepositoryRegistry : StructureMapRegistry {
@@ -13,15 +13,15 @@ namespace Gardanix.Galileo.Repository {
             // otherwise repositories are still registered so they can be constructed.
             if(ConfigurationManager.ConnectionStrings["EndOfLineDb"] != null && !String.IsNullOrWhiteSpace(ConfigurationManager.ConnectionStrings["EndOfLineDb"].ConnectionString)) {
                 this.ConfigureAssembly<RepositoryBase>((ConfiguredInstance a) => {
-                    a.CtorDependency<String>("connectionString").Is(ConfigurationManager.ConnectionStrings["EndOfLineDb"].ConnectionString);
-                    a.CtorDependency<DbProviderFactory>("provider").Is(SqlClientFactory.Instance);
+                    a.Ctor<String>("connectionString").Is(ConfigurationManager.ConnectionStrings["EndOfLineDb"].ConnectionString);
+                    a.Ctor<DbProviderFactory>("provider").Is(SqlClientFactory.Instance);
                 }, true);
             } else {
                 this.ConfigureAssembly<RepositoryBase>((ConfiguredInstance a) => {
                     // Placeholder string lets construction succeed without a database; queries
                     // then fail at use time.
-                    a.CtorDependency<String>("connectionString").Is("NODBCONNECTION");
-                    a.CtorDependency<DbProviderFactory>("provider").Is(SqlClientFactory.Instance);
+                    a.Ctor<String>("connectionString").Is("NODBCONNECTION");
+                    a.Ctor<DbProviderFactory>("provider").Is(SqlClientFactory.Instance);
                 }, true);
             }
 
