@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data.Common;
 using Gardanix.Galileo.Library.Logging;
+using LegacyEOLSession = Gardanix.Galileo.Library.Logging.LegacyEOLSession;
 using PetaPoco;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.Library;

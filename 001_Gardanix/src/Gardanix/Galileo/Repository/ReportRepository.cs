@@ -196,7 +196,7 @@ ORDER BY EOLSession.BarcodeSerialNumber, TestResult.ExecutionTime, TestResult.Lo
         }
 
         /// <summary>
-        /// For each serial and test, keeps a single execution. PassFailOnly keeps the earliest, and
+        /// For each serial and test, keeps a single execution. First keeps the earliest, and
         /// every other report type keeps the latest.
         /// </summary>
         public List<AllTestDetailsReportRecord> AllTestDetails(AllTestDetailsReportParams parameters)
@@ -204,7 +204,7 @@ ORDER BY EOLSession.BarcodeSerialNumber, TestResult.ExecutionTime, TestResult.Lo
             // Only one of the two literals "MIN" or "MAX" is concatenated in. The rest of the SQL
             // uses bound parameters.
             var sql = @"
-SELECT BarcodeSerialNumber, TestName, LogMessage, " + (parameters.ReportType == AllTestDetailsReportType.PassFailOnly ? "MIN" : "MAX") + @"(ExecutionTime) ExecutionTime
+SELECT BarcodeSerialNumber, TestName, LogMessage, " + (parameters.ReportType == AllTestDetailsReportType.First ? "MIN" : "MAX") + @"(ExecutionTime) ExecutionTime
 INTO #TestsToConsider
 FROM TestResult
 	JOIN TestRun ON TestResult.TestRunID = TestRun.TestRunID
@@ -259,9 +259,10 @@ ORDER BY EOLSession.BarcodeSerialNumber, TestResult.ExecutionTime, TestResult.Lo
 
         /// <summary>
         /// Only tests that recorded a measured value are listed, because those are the tests that
-        /// can be trended. With the default, the SQL compares against the text "None".
+        /// can be trended. With the default, as in IReportRepository, the SQL compares against the
+        /// text "EOL".
         /// </summary>
-        public List<string> GetTestsList(string familyID, ProductionApplication sourceApplication = ProductionApplication.None)
+        public List<string> GetTestsList(string familyID, ProductionApplication sourceApplication = ProductionApplication.EOL)
         {
             return Db.Fetch<string>(@"
 SELECT DISTINCT LogMessage

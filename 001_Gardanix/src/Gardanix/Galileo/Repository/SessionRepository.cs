@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using Gardanix.Galileo.Library.Logging;
+using LegacyEOLSession = Gardanix.Galileo.Library.Logging.LegacyEOLSession;
 
 namespace Gardanix.Galileo.Repository {
     public class SessionRepository : RepositoryBase, ISessionRepository {
