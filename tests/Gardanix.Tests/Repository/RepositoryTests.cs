@@ -163,5 +163,14 @@ namespace Gardanix.Tests.Repository
             Assert.True(await new ConnectivityTest(Db, Provider).TryConnect());
             Assert.False(await new ConnectivityTest(Db.Replace("Database=", "Database=missing_"), Provider).TryConnect());
         }
+    
+        [Fact]
+        public void RegistryBuildsTheRepositoriesWithoutAConfiguredDatabase()
+        {
+            var container = new StructureMap.Container(new RepositoryRegistry());
+            Assert.IsType<ChecklistRepository>(container.GetInstance<IChecklistRepository>());
+            Assert.IsType<SessionRepository>(container.GetInstance<ISessionRepository>());
+            Assert.IsType<ReportRepository>(container.GetInstance<Gardanix.Galileo.Library.Reporting.IReportRepository>());
+        }
     }
 }
