@@ -287,11 +287,11 @@ namespace Gardanix.Galileo.Azure.Library
                     return;
                 }
 
-                if (recordType == AzureRecordsType.Recorded)
+                if (recordType == AzureRecordsType.CommandAck)
                 {
-                    // Only recorded messages carry the recorded-data id; a commandack leaves the
-                    // id from the last recorded message in place.
-                    _UUID = deserializeResponseMessage.message_UUID.metadata;
+                    // A commandack carries the uid of the command it answers; a recorded message
+                    // leaves the id from the last commandack in place.
+                    _UUID = deserializeResponseMessage.metadata.message_UUID;
                 }
 
 

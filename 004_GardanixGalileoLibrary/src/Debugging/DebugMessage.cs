@@ -19,6 +19,12 @@ namespace Gardanix.Galileo.Library.Debugging
             _logDirectory = directory;
         }
 
+        /// <summary>Logs the message followed by the data, if any.</summary>
+        public static void Log(DebugMessageType type, string message, object data)
+        {
+            Log(type, data == null ? message : message + data);
+        }
+
         public static void Log(DebugMessageType type, string message)
         {
             var data = new LogData { Time = DateTime.Now, Type = type, Message = message };
