@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.Azure.Devices.Provisioning.Service (DPS service SDK): individual
-// enrollments of a provisioning service, kept in memory per service host.
+// enrollments of a provisioning service, kept in memory per service host; and for
+// Microsoft.Azure.Devices.Provisioning.Client, the machine's registration against them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
