@@ -1,5 +1,4 @@
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.WPF.ViewModels.Testing.StatusPages;
 
 namespace Gardanix.Galileo.WPF.ViewModels
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Gardanix.Galileo.Library.ApplicationWrapper;
 using Gardanix.Galileo.Library.Application;
 using StructureMap;
 using Caliburn.Micro;
