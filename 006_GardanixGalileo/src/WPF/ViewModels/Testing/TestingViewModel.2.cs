@@ -495,16 +495,16 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
                     if (testingViewModel.RetestMode)
                     {
                         if (testingViewModel.ContentView is GaugesViewModel)
-                            return MainAreaContent.RefixtureTesting_RetestsPassed;
+                            return MainAreaContent.ReTesting;
                         else
-                            return MainAreaContent.RefixtureTesting_RetestsComplete;
+                            return MainAreaContent.ReTestingResults;
                     }
                     else
                     {
                         if (testingViewModel.ContentView is GaugesViewModel)
-                            return MainAreaContent.FixtureTesting_AllTestsRunning;
+                            return MainAreaContent.Testing;
                         else
-                            return MainAreaContent.FixtureTesting_ReadyToLogout;
+                            return MainAreaContent.TestResults;
                     }
                 }
             }
@@ -513,8 +513,8 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
             {
                 get
                 {
-                    return Kind == MainAreaContent.FixtureTesting_ReadyToLogout ||
-                        Kind == MainAreaContent.RefixtureTesting_RetestsComplete;
+                    return Kind == MainAreaContent.TestResults ||
+                        Kind == MainAreaContent.ReTestingResults;
                 }
             }
         }
@@ -628,7 +628,7 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
 
         public void Resume()
         {
-            if (statusViewModel.Kind == MainAreaContent.FixtureTesting_AllTestsRunning && testSequenceViewModel != null)
+            if (statusViewModel.Kind == MainAreaContent.Testing && testSequenceViewModel != null)
             {
                 // Resuming while running restarts all tests with no retest reason.
                 testSequenceViewModel.ExecuteAllTestsAsync(null);
