@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Gardanix.Galileo.ServiceApp.Common.Views.Configuration
+{
+    /// <summary>
+    /// Interaction logic for ConfigurationView.xaml
+    /// </summary>
+    public partial class ConfigurationView : UserControl
+    {
+        public ConfigurationView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Gardanix.Galileo.ServiceApp.Common.Views.Device
+{
+    /// <summary>
+    /// Interaction logic for ModuleView.xaml
+    /// </summary>
+    public partial class ModuleView : UserControl
+    {
+        public ModuleView()
+        {
+            InitializeComponent();
+        }
+    }
+}
