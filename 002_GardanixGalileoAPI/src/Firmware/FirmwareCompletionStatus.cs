@@ -8,6 +8,7 @@ namespace Gardanix.Galileo.API.Firmware
         NotStarted,
         Complete,
         Cancelled,
-        Error
+        Error,
+        FileCouldNotBeRead
     }
 }

@@ -20,6 +20,11 @@ namespace Gardanix.Galileo.API.System
         /// </summary>
         public int getAllInfoDelay = 40000;
 
+        // Device IDs a module lists for the drive it controls.
+        public const ushort IDRIVE_DEVICE_ID = 40010;
+        public const ushort XR2_C3_DEVICE_ID = 40021;
+        public const ushort XR2_ROBOTEQ_DEVICE_ID = 40022;
+
         protected static class SystemPacketType
         {
             internal const byte RequestInformation = 0x01;

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Linq;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.API.C3;
-using Gardanix.Galileo.API.USB;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Debugging;
 
@@ -142,7 +141,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     if (!string.Equals(readVal.ElementAt(i),
                         temp_listval.ElementAt(i)))
                     {
-                        match_completion = C3CompletionStatus.Failed;
+                        match_completion = C3CompletionStatus.Error;
                         DebugMessage.Log(DebugMessageType.Info, string.Format("Tag 0x{0} Actual 0x{1} Expected 0x{2}", 
                             listval.ElementAt(i).HexTag, 
                             readVal.ElementAt(i), 

@@ -5,7 +5,6 @@ using Gardanix.Galileo.API.System;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.Debugging;
-using Gardanix.Galileo.Library.Extensions;
 using Gardanix.Galileo.Library.FileSystem;
 using Gardanix.Galileo.Library.Firmware;
 using Gardanix.Galileo.Library.MachineConfiguration;
@@ -151,7 +150,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
                 // This compares enum order, so reordering MachineRelationship members changes
                 // which machines get an unconditional master write.
-                if (relationship > MachineRelationship.Family)
+                if (relationship > MachineRelationship.InFamily)
                 {
                     return isValidForVersion();
                 }
@@ -201,7 +200,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 return;
             }
 
-            complete(FirmwareCompletionStatus.Success);
+            complete(FirmwareCompletionStatus.Complete);
         }
 
         /// <summary>
@@ -240,7 +239,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 return;
             }
 
-            complete(FirmwareCompletionStatus.Success);
+            complete(FirmwareCompletionStatus.Complete);
         }
 
         public async Task<List<DriveInfo>> MountMassStorageAsync(byte targetNode, int storageLocation)
@@ -416,14 +415,14 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 if (!module.IsOnline)
                 {
                     DebugMessage.Log(DebugMessageType.Info, "Module is not online. Skipping firmware write.");
-                    complete(FirmwareCompletionStatus.Success);
+                    complete(FirmwareCompletionStatus.Complete);
                     return;
                 }
 
                 if (target.FirmwareFiles.Count == 0)
                 {
                     DebugMessage.Log(DebugMessageType.Info, "Package does not contain any files.");
-                    complete(FirmwareCompletionStatus.Success);
+                    complete(FirmwareCompletionStatus.Complete);
                     return;
                 }
 
@@ -448,19 +447,19 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     else
                     {
                         DebugMessage.Log(DebugMessageType.Info, "Package version is same as machine version. Firmware update will not occur.");
-                        complete(FirmwareCompletionStatus.Success);
+                        complete(FirmwareCompletionStatus.Complete);
                     }
                 }
                 else
                 {
                     DebugMessage.Log(DebugMessageType.Info, String.Format("Firmware version {0} is not valid for module {1}.", target.CheckFileRevisionString(target.FileRevision), target.ModuleID.ToString("X")));
-                    complete(FirmwareCompletionStatus.Success);
+                    complete(FirmwareCompletionStatus.Complete);
                 }
             }
             else
             {
                 DebugMessage.Log(DebugMessageType.Info, String.Format("Could not write firmware to module {0} because it was not found on machine.", target.ModuleID.ToString("X")));
-                complete(FirmwareCompletionStatus.Success);
+                complete(FirmwareCompletionStatus.Complete);
             }
         }
 
@@ -571,7 +570,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
             // For Family, or Corporation when eol is set, only master module targets must fit the
             // machine's hardware and software bounds. Otherwise every target must fit.
-            if (relationship != null && (relationship == MachineRelationship.Family || eol == true && relationship == MachineRelationship.Corporation))
+            if (relationship != null && (relationship == MachineRelationship.InFamily || eol == true && relationship == MachineRelationship.ModelProductIDMatch))
             {
                 DebugMessage.Log(DebugMessageType.Info, $"This is an extended family");
 
@@ -649,7 +648,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             {
                 // The update check includes the master module and uses Corporation, so the master
                 // is version-checked like any other module.
-                if (GetFirmwareToUpdate(config, systemInfo, packageManifest, true, MachineRelationship.Corporation, UpdateCheckRequiresNewer).Any())
+                if (GetFirmwareToUpdate(config, systemInfo, packageManifest, true, MachineRelationship.ModelProductIDMatch, UpdateCheckRequiresNewer).Any())
                 {
                     return true;
                 }

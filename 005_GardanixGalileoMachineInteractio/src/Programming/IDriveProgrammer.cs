@@ -4,7 +4,6 @@ using System.Threading;
 using System.Linq;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.API.IDrive;
-using Gardanix.Galileo.API.USB;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Debugging;
 
@@ -81,15 +80,15 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                         }
                         else
                         {
-                            current_state = (int)IDriveCompletionStatus.Failed;
-                            complete(IDriveCompletionStatus.Failed);
+                            current_state = (int)IDriveCompletionStatus.Error;
+                            complete(IDriveCompletionStatus.Error);
                         }
                     });
                 }, IDRIVE_START_DELAY_MILLISECONDS);
             }
             catch(Exception)
             {
-               complete(IDriveCompletionStatus.Failed);
+               complete(IDriveCompletionStatus.Error);
             }
         }
         
@@ -148,7 +147,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 {
                     if (!string.Equals(readVal.ElementAt(i),temp_listval.ElementAt(i)))
                     {
-                        match_completion = IDriveCompletionStatus.Failed;
+                        match_completion = IDriveCompletionStatus.Error;
                         
                         DebugMessage.Log(DebugMessageType.Info, string.Format("Tag 0x{0} Actual 0x{1} Expected 0x{2}", 
                             listval.ElementAt(i).HexTag, 

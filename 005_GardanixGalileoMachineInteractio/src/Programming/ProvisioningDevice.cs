@@ -7,7 +7,6 @@ using Caliburn.Micro;
 using Gardanix.Galileo.Library.Debugging;
 using System.IO;
 using Newtonsoft.Json;
-using Gardanix.Galileo.Library.Extensions;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Repository;
 using Gardanix.Galileo.Library.Reporting;

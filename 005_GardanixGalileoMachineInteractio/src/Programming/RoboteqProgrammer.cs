@@ -91,7 +91,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                         // listval; the parameters argument is not used.
                         RoboteqCompletionStatus status = VerifyReadingValue();
                         int comp = (int)status;
-                        if (comp == (int)RoboteqCompletionStatus.Success)
+                        if (comp == (int)RoboteqCompletionStatus.Complete)
                         {
                             DebugMessage.Log(DebugMessageType.RoboteqMessage, string.Format("The Roboteq reading value matches the selected Roboteq configuration."));
                         }
@@ -154,7 +154,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
                                         calcomp = (int)calstatus;
                                     }
-                                    if (calcomp == (int)RoboteqCompletionStatus.Success)
+                                    if (calcomp == (int)RoboteqCompletionStatus.Complete)
                                     {
                                         // On success the status passed on is the one from
                                         // CalibrateMachine, not the read-back result.
@@ -213,7 +213,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         private RoboteqCompletionStatus VerifyReadingValue()
         {
             RoboteqCompletionStatus status;
-            status = RoboteqCompletionStatus.Success;
+            status = RoboteqCompletionStatus.Complete;
             // Starts as true and is cleared by any X6 entry that matches, or by any nonzero HSAT
             // reading, so callers learn that calibration is still needed only when none of those
             // were seen.
@@ -238,7 +238,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                         if (listval[j].ReadValue < X6.MinimumValue || listval[j].ReadValue > X6.MaximumValue)
                         {
                             DebugMessage.Log(DebugMessageType.RoboteqMessage, string.Format("!!!! X6 Command {0} out of bounds. Should be greater than {1} and less than {2}", listval[j].WriteString(), X6.MinimumValue, X6.MaximumValue));
-                            status = RoboteqCompletionStatus.ConfigurationMismatch;
+                            status = RoboteqCompletionStatus.Error;
                             // Skips the exact-value check so an out-of-range reading cannot also
                             // clear CalibrationRequired.
                             continue;
@@ -247,7 +247,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     if (!isRange && listval[j].ReadValue != X6.Value)
                     {
                         DebugMessage.Log(DebugMessageType.RoboteqMessage, string.Format("X6 Command {0} Actual {1}, Expected {2}", listval[j].WriteString(), listval[j].ReadValue, X6.Value));
-                        status = RoboteqCompletionStatus.ConfigurationMismatch;
+                        status = RoboteqCompletionStatus.Error;
                     }
                     else
                     {
@@ -256,7 +256,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 }
                 else if (!listval[j].Command.Contains("HSAT") && !listval[j].Command.Contains("MMOD") && listval[j].Value != listval[j].ReadValue)
                 {
-                    status = RoboteqCompletionStatus.ConfigurationMismatch;
+                    status = RoboteqCompletionStatus.Error;
                     DebugMessage.Log(DebugMessageType.RoboteqMessage, string.Format("Command {0} Actual {1} Expected {2}", listval[j].WriteString(), listval[j].ReadValue, listval[j].Value));
                 }
 
@@ -268,7 +268,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     // the channel grouping.
                     if (listval[j].ReadValue == 0)
                     {
-                        status = RoboteqCompletionStatus.ConfigurationMismatch;
+                        status = RoboteqCompletionStatus.Error;
                     }
                     // The character at index 6 of Node keys the motor channel, so every HSAT entry
                     // sharing that character is grouped and compared against the first
@@ -304,7 +304,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 // fails the whole verification.
                 if (hsatConsistent.Any(x=>x.Value))
                 {
-                    status = RoboteqCompletionStatus.ConfigurationMismatch;
+                    status = RoboteqCompletionStatus.Error;
                     DebugMessage.Log(DebugMessageType.RoboteqMessage, "!!! Failure Case: All HSAT Values of a motor channel are the same !!!");
                 }
             }
@@ -319,14 +319,14 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         /// </summary>
         private RoboteqCompletionStatus VerifyCalibrationValue(List<Item> callistval)
         {
-            RoboteqCompletionStatus status = RoboteqCompletionStatus.Success;
+            RoboteqCompletionStatus status = RoboteqCompletionStatus.Complete;
 
             for (int j = 0; j < callistval.Count; j++)
             {
                 DebugMessage.Log(DebugMessageType.RoboteqMessage, "!!!! HSAT VALUES = " + callistval[j].ReadValue + " !!!!");
                 if (callistval[j].ReadValue == 0)
                 {
-                    status = RoboteqCompletionStatus.ConfigurationMismatch;
+                    status = RoboteqCompletionStatus.Error;
                 }
 
             }
