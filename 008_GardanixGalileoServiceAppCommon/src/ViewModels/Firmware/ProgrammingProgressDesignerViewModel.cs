@@ -13,9 +13,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
         {
             // This relies on the base constructor filling Values with at least three entries;
             // fewer would throw here.
-            Values[0].Progress = MachineInteraction.Programming.ProgrammingProgress.Failure;
-            Values[1].Progress = MachineInteraction.Programming.ProgrammingProgress.Failure;
-            Values[2].Progress = MachineInteraction.Programming.ProgrammingProgress.Success;
+            Values[0].Progress = MachineInteraction.Programming.ProgrammingProgress.Error;
+            Values[1].Progress = MachineInteraction.Programming.ProgrammingProgress.Error;
+            Values[2].Progress = MachineInteraction.Programming.ProgrammingProgress.Completed;
         }
     }
 }
