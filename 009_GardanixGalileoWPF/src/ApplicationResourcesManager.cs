@@ -435,7 +435,7 @@ namespace Gardanix.Galileo.WPF
 
         public string GetScriptPath(MachineConfig config, ProductionApplication application)
         {
-            if (application == ProductionApplication.Production)
+            if (application == ProductionApplication.EOL)
             {
                 return Path.Combine(config.FileDirectory, "tests");
             }

@@ -45,7 +45,7 @@ namespace Gardanix.Galileo.WPF
         }
         public static BitmapImage GetImageSourceFromResource(string key)
         {
-            object potentialImage = Application.Current.FindResource(key);
+            object potentialImage = System.Windows.Application.Current.FindResource(key);
             // FindResource throws when the key is absent, so null is returned only for a resource
             // that is not a BitmapImage.
             if (potentialImage != null && potentialImage is BitmapImage)

@@ -13,7 +13,7 @@ namespace Gardanix.Galileo.WPF
             InitializeComponent();
             // Owner is the first open window whose title does not begin with "debug", so debug
             // windows never own the prompt.
-            this.Owner = Application.Current.Windows.Cast<Window>().FirstOrDefault(w => !w.Title.StartsWith("debug", System.StringComparison.OrdinalIgnoreCase));
+            this.Owner = System.Windows.Application.Current.Windows.Cast<Window>().FirstOrDefault(w => !w.Title.StartsWith("debug", System.StringComparison.OrdinalIgnoreCase));
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
         }
         public PromptWindow(string message) : this()

@@ -24,6 +24,9 @@ namespace Gardanix.Galileo.Library.MachineConfiguration
         [XmlArray]
         public List<ControlParameter> Parameters { get; set; }
 
+        [XmlIgnore]
+        public string DisplayName { get; set; }
+
         /// <summary>
         /// A copy whose parameters can take values without changing this template.
         /// </summary>

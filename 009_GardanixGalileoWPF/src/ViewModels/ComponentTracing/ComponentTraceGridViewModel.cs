@@ -124,7 +124,7 @@ namespace Gardanix.Galileo.WPF.ViewModels.ComponentTracing
         {
             // A module serial that is null or whitespace counts as unknown, so the caller falls
             // back to the logged value.
-            if (systemInfo != null && systemInfo.Modules.TryGetValue(moduleID, out Module m) && !string.IsNullOrWhiteSpace(m.SerialNumber))
+            if (systemInfo != null && systemInfo.Modules.TryGetValue(moduleID, out API.System.Module m) && !string.IsNullOrWhiteSpace(m.SerialNumber))
             {
                 return m.SerialNumber;
             }
