@@ -1,5 +1,5 @@
 using Caliburn.Micro;
-using StructureMap.Configuration.DSL;
+using StructureMap;
 
 namespace Gardanix.Galileo.WPF
 {
