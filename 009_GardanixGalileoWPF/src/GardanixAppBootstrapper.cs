@@ -54,7 +54,6 @@ namespace Gardanix.Galileo.WPF
         {
             base.Configure();
             Conventions.VisibilityConvention.Configure();
-            AutoMapperConfig.Configure();
         }
 
         protected override object GetInstance(Type service, string key)
