@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist;
 
 namespace Gardanix.Galileo.ServiceApp.Common.Providers
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.MachineInteraction;
-using Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist;
 
 namespace Gardanix.Galileo.ServiceApp.Common.Providers
 {

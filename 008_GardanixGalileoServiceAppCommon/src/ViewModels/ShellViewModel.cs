@@ -98,9 +98,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
 
         public ShellViewModel(ViewModels.Device.TerminalViewModel terminalView,
                               USBConnectionManager connectionManager,
-                              GlobalErrorsViewModel globalErrorsView,
+                              ViewModels.Shared.GlobalErrorsViewModel globalErrorsView,
                               IApplicationResourcesManager resources,
-                              ErrorPopupViewModel errorPopupView,
+                              ViewModels.Shared.ErrorPopupViewModel errorPopupView,
                               FirmwarePackageHandler firmwarePackageHandler,
                               FirmwarePackager.PackagerViewModel packagerViewModel,
                               IEventAggregator eventAggregator,

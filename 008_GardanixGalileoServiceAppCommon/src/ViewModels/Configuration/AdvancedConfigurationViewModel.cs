@@ -7,7 +7,6 @@ using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.ServiceApp.Common.Events;
-using Gardanix.Galileo.MachineInteraction.Models;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
 {

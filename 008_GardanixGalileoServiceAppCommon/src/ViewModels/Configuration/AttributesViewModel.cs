@@ -10,7 +10,6 @@ using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.MachineInteraction.Programming;
 using Gardanix.Galileo.ServiceApp.Common.Events;
-using Gardanix.Galileo.ServiceApp.Common.Models.Configuration;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared;
 
@@ -353,12 +352,12 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
                         _eventAggregator.RaiseApplicationFault(this._translator.GetTranslation("Messages.ConfigurationProgrammingErrorOccurred", "Configuration programming error occurred."));
                     }
                     // When the profile is written, overall success needs both the parameter write
-                    // and an iDrive status other than Failure. HasChanges and the key cycle
+                    // and an iDrive status other than Error. HasChanges and the key cycle
                     // warning are then left to the caller's own callback.
                     if (commandsToSend)
                     {
                         iDriveProgrammer.WriteIDriveConfig(iDriveProfile,
-                            iDriveStatus => complete(status && iDriveStatus != IDriveCompletionStatus.Failure));
+                            iDriveStatus => complete(status && iDriveStatus != IDriveCompletionStatus.Error));
                     }
                     else
                     {

@@ -28,7 +28,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
                     {
                         // The image is built on the UI thread, because setters may run from
                         // background callbacks. This requires Application.Current to exist.
-                        Application.Current.Dispatcher.Invoke((Action)(() =>
+                        System.Windows.Application.Current.Dispatcher.Invoke((Action)(() =>
                         {
                             ImageSource = MediaExtensions.GetImageSource(value);
                             ImageSourceIsVisible = true;

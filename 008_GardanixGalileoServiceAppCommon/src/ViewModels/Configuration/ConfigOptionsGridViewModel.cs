@@ -9,7 +9,7 @@ using System.IO;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using System.Globalization;
 using System.Threading;
-using Gardanix.Galileo.Library.Extensions;
+using static Gardanix.Galileo.Library.Extensions;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
 {

@@ -5,11 +5,10 @@ using Caliburn.Micro;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.MachineConfiguration;
-using Gardanix.Galileo.Library.Extensions;
+using static Gardanix.Galileo.Library.Extensions;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.ServiceApp.Common.Events;
-using Gardanix.Galileo.ServiceApp.Common.Resources.Designer;
 using Gardanix.Galileo.MachineInteraction.Programming;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Caliburn.Micro;
 using System.Windows;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.Utilities;
+using static Gardanix.Galileo.Library.Utilities;
 using Gardanix.Galileo.Library.Application.Events;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.MachineInteraction;

@@ -8,9 +8,7 @@ using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.MachineInteraction;
-using Gardanix.Galileo.MachineInteraction.Testing;
 using Gardanix.Galileo.PythonTesting;
-using Gardanix.Galileo.PythonTesting.Runner;
 using Gardanix.Galileo.WPF;
 using Gardanix.Galileo.WPF.Converters;
 using Gardanix.Galileo.WPF.ViewModels.Testing;
@@ -91,7 +89,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
                                        MachineController machineController,
                                        IConfigTranslator configTranslator,
                                        string name,
-                                       Func<Device, Element, object, bool> hideGaugeOnRead = null)
+                                       Func<Library.MachineConfiguration.Device, Element, object, bool> hideGaugeOnRead = null)
         {
             // Defaults let the panel bind even when the device is absent from the config or
             // unsupported.
@@ -117,10 +115,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
                         if (name == "Cell Modem" && cellModemDetailsConverter != null)
                         {
                             cellModemDetailsConverter.GaugesView = GaugesView;
-                            gauge = new GaugeViewModel(configTranslator, cellModemDetailsConverter.TranslateGaugeTitle(element.DisplayName), element.Minimum, element.Maximum, GaugeType.LINEAR, element.DisplayFormat);
+                            gauge = new GaugeViewModel(configTranslator, cellModemDetailsConverter.TranslateGaugeTitle(element.DisplayName), element.Minimum, element.Maximum, GaugeType.Linear, element.DisplayFormat);
                         }
                         else
-                            gauge = new GaugeViewModel(configTranslator, element.DisplayName, element.Minimum, element.Maximum, GaugeType.LINEAR, element.DisplayFormat);
+                            gauge = new GaugeViewModel(configTranslator, element.DisplayName, element.Minimum, element.Maximum, GaugeType.Linear, element.DisplayFormat);
 
                         // Gauges start hidden and appear only after a read returns a usable value.
                         gauge.IsVisible = false;

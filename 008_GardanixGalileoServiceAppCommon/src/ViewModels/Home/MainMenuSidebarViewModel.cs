@@ -7,14 +7,12 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Gardanix.Galileo.API.ImpactTest;
 using Gardanix.Galileo.Azure.Library;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Home;
-using Gardanix.Galileo.ServiceApp.Common.ViewModels.Validation;
 using Gardanix.Galileo.WPF.Converters;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
@@ -134,7 +132,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
         /// at least one connection. hideGaugeOnRead decides, per reading, whether that element's
         /// gauge is hidden.
         /// </summary>
-        private void PollDevice(MachineConfig machineConfig, MachineController machineController, IConfigTranslator configTranslator, string name, Func<Device, Element, object, bool> hideGaugeOnRead = null)
+        private void PollDevice(MachineConfig machineConfig, MachineController machineController, IConfigTranslator configTranslator, string name, Func<Library.MachineConfiguration.Device, Element, object, bool> hideGaugeOnRead = null)
         {
             if (machineController.SupportsDevice(name))
             {
@@ -157,7 +155,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
             MachineController machineController,
             IConfigTranslator configTranslator,
             string serialNumber,
-            Func<Device, Element, object, bool> hideGaugeOnRead = null)
+            Func<Library.MachineConfiguration.Device, Element, object, bool> hideGaugeOnRead = null)
         {
             if (machineController.SupportsDevice("Cell Modem"))
             {

@@ -5,21 +5,14 @@ using System.Collections.Generic;
 using System.Linq;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.CMT.EOL;
 using Gardanix.Galileo.Library.Firmware;
 using Gardanix.Galileo.Library.MachineConfiguration;
-using Gardanix.Galileo.Library.ProductTransaction;
-using Gardanix.Galileo.Library.Provisioning;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.MachineInteraction.Programming;
-using Gardanix.Galileo.MachineInteraction.Testing;
-using Gardanix.Galileo.PythonTesting.Runner;
 using Gardanix.Galileo.ServiceApp.Common.Events;
-using Gardanix.Galileo.ServiceApp.Common.Extensions;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared;
 using Gardanix.Galileo.WPF;
-using Gardanix.Galileo.WPF.ViewModels.VisualBoard;
 using Action = System.Action;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
@@ -173,7 +166,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Home
                 {
                     // The sidebar is built on its own task because the view model constructor
                     // starts device polling.
-                    var configTranslator = new MachineConfigTranslator(_connectionManager.MachineConfig, _resources, skipOptionsTranslation: true);
+                    var configTranslator = new MachineConfigTranslator(_connectionManager.MachineConfig, _resources, isReadOnly: true);
                     MainMenuSidebarViewModel viewModel = new MainMenuSidebarViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, configTranslator);
                     SetSidebarView(viewModel);
                    

@@ -6,7 +6,6 @@ using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.ServiceApp.Common.Events;
-using Gardanix.Galileo.ServiceApp.Common.Extensions;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared;
 using Gardanix.Galileo.WPF;

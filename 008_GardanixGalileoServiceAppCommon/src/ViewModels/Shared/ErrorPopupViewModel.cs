@@ -1,16 +1,13 @@
 using Caliburn.Micro;
 using System.ComponentModel.Composition;
-using Gardanix.Galileo.MachineInteraction.Error;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.MachineInteraction;
 using System.Windows;
-using Gardanix.Galileo.Library.Presentation;
-using Gardanix.Galileo.Library.Extensions;
+using static Gardanix.Galileo.Library.Extensions;
 using System.Windows.Controls;
-using Gardanix.Galileo.Library.Enums;
 using Gardanix.Galileo.WPF.ViewModels.Shared;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared

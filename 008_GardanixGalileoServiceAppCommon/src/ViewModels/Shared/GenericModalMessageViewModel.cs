@@ -1,7 +1,6 @@
 using Caliburn.Micro;
 using System.ComponentModel.Composition;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.Presentation;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared

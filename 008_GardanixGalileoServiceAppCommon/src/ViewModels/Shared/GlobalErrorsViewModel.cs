@@ -1,6 +1,6 @@
 using Caliburn.Micro;
 using System.ComponentModel.Composition;
-using Gardanix.Galileo.Library.Extensions;
+using static Gardanix.Galileo.Library.Extensions;
 using Gardanix.Galileo.Library.Debugging;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared

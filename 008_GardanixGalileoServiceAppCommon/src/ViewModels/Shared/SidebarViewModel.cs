@@ -1,11 +1,8 @@
 using Caliburn.Micro;
 using System.ComponentModel.Composition;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.Extensions;
-using Gardanix.Galileo.Library.Enums;
-using Gardanix.Galileo.Library.Models;
+using static Gardanix.Galileo.Library.Extensions;
 using Gardanix.Galileo.Library.Debugging;
-using Gardanix.Galileo.Library.Status;
 using Gardanix.Galileo.MachineInteraction;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared

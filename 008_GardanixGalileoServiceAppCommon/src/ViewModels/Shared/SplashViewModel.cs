@@ -12,7 +12,6 @@ using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.MachineInteraction;
-using Gardanix.Galileo.Library.Objects;
 using Gardanix.Galileo.WPF;
 using Gardanix.Galileo.WPF.VersionCheck;
 

@@ -15,9 +15,7 @@ using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Windows;
 using Gardanix.Galileo.Library.Debugging;
-using Gardanix.Galileo.ServiceApp.Common.Helpers;
-using Gardanix.Galileo.Library.Presentation;
-using Gardanix.Galileo.Library.Extensions;
+using static Gardanix.Galileo.Library.Extensions;
 using System.IO.Compression;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
@@ -272,7 +270,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
                                                 var Lines = File.ReadAllLines(fileInfo.FullName);
                                                 // This keeps the last 100 lines in reverse order, so
                                                 // the newest line is shown first.
-                                                var bottomLines = Lines.Reverse().Take(100).ToArray();
+                                                var bottomLines = Lines.AsEnumerable().Reverse().Take(100).ToArray();
 
                                                 // The text is appended, so each matching plain log
                                                 // adds another block of up to 100 lines.
