@@ -447,7 +447,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                         // Meter values are read only when an existing registration is found in
                         // either stage, because a board that was never registered has no twin to
                         // carry readings from.
-                        if (primaryAzure.Status == AzureProvisioningStatus.AlreadyExist || secondaryAzure.Status == AzureProvisioningStatus.AlreadyExist)
+                        if (primaryAzure.Status == AzureProvisioningStatus.Found || secondaryAzure.Status == AzureProvisioningStatus.Found)
                         {
                             // GatherMeterValues calls GetLastUpdateFromTwin and
                             // GetParameterFromTwin on both provisioning objects, which can change
@@ -466,7 +466,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
                     // An enrollment that already exists is deleted and then created again.
                     // NotFound goes straight on; any other status stops enrollment.
-                    if (primaryAzure.Status == AzureProvisioningStatus.AlreadyExist)
+                    if (primaryAzure.Status == AzureProvisioningStatus.Found)
                     {
                         DebugMessage.Log(DebugMessageType.Application, "Start Updating Device to Azure Primary");
                         DebugMessage.Log(DebugMessageType.Application, "Enrollment is already found. Delete Enrollment in Azure Primary");
@@ -484,7 +484,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     }
                     if (!_registrationComplete) return;
 
-                    if (secondaryAzure.Status == AzureProvisioningStatus.AlreadyExist)
+                    if (secondaryAzure.Status == AzureProvisioningStatus.Found)
                     {
                         DebugMessage.Log(DebugMessageType.Application, "Start Updating Device to Azure Secondary");
                         DebugMessage.Log(DebugMessageType.Application, "Enrollment is already found. Delete Enrollment in Azure Secondary");
@@ -506,7 +506,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     // enrollments, so a stale hub device is not left behind when the enrollment is
                     // created again.
                     primaryAzure.GetIndividualIoTEnrollment().GetAwaiter().GetResult();
-                    if (primaryAzure.Status == AzureProvisioningStatus.AlreadyExist)
+                    if (primaryAzure.Status == AzureProvisioningStatus.Found)
                     {
                         //Update IoTHub
                         DebugMessage.Log(DebugMessageType.Application, "Removing IoTHub");
@@ -525,7 +525,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     if (!_registrationComplete) return;
 
                     secondaryAzure.GetIndividualIoTEnrollment().GetAwaiter().GetResult();
-                    if (secondaryAzure.Status == AzureProvisioningStatus.AlreadyExist)
+                    if (secondaryAzure.Status == AzureProvisioningStatus.Found)
                     {
                         DebugMessage.Log(DebugMessageType.Application, "Removing IoTHub");
                         secondaryAzure.DeleteIndividualIoTEnrollment().GetAwaiter().GetResult();
@@ -616,7 +616,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                             return false;
                         }
                     }
-                    else if (primaryAzure.Status == AzureProvisioningStatus.AlreadyExist)
+                    else if (primaryAzure.Status == AzureProvisioningStatus.Found)
                     {
                         DebugMessage.Log(DebugMessageType.Application, "Start Updating Device to Azure Primary");
                         DebugMessage.Log(DebugMessageType.Application, "Enrollment is already found. Delete Enrollment in Azure Primary");
@@ -682,7 +682,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     PublishProgress(ProgrammingStep.Enrollment, ProgrammingProgress.Completed);
                 }
             }
-            else if (secondaryAzure.Status == AzureProvisioningStatus.AlreadyExist)
+            else if (secondaryAzure.Status == AzureProvisioningStatus.Found)
             {
                 DebugMessage.Log(DebugMessageType.Application, "Enrollment is already found. Delete Enrollment in Azure Secondary");
                 secondaryAzure.DeleteIndividualEnrollment().GetAwaiter().GetResult();
@@ -778,8 +778,8 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     }
                     else
                     {
-                        primaryAzure.Status = AzureProvisioningStatus.Failed;
-                        secondaryAzure.Status = AzureProvisioningStatus.Failed;
+                        primaryAzure.Status = AzureProvisioningStatus.Error;
+                        secondaryAzure.Status = AzureProvisioningStatus.Error;
                         DebugMessage.Log(DebugMessageType.Application, "Device is Failed to provision.");
                         status(false);
                     }
@@ -802,10 +802,10 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             _continueRetrying = false;
             PublishProgress(ProgrammingStep.ProvisionCleanUp, ProgrammingProgress.Error);
             if (primaryAzure != null)
-                primaryAzure.Status = AzureProvisioningStatus.Failed;
+                primaryAzure.Status = AzureProvisioningStatus.Error;
 
             if (secondaryAzure != null)
-                secondaryAzure.Status = AzureProvisioningStatus.Failed;
+                secondaryAzure.Status = AzureProvisioningStatus.Error;
 
             DebugMessage.Log(DebugMessageType.Application, "Device Provisioning has been cancelled.");
 
@@ -848,7 +848,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         {
             var cleaningIoTHubDPS = new AzureProvisioning(_RegistrationIDResponse, _EndorsementKeyResponse, _DeviceID, connectionString, iotHubConnectionString);
             cleaningIoTHubDPS.CheckIfTheDeviceIsAlreadyExist(_RegistrationIDResponse).GetAwaiter().GetResult();
-            if (cleaningIoTHubDPS.Status == AzureProvisioningStatus.AlreadyExist)
+            if (cleaningIoTHubDPS.Status == AzureProvisioningStatus.Found)
             {
                 // The hub device entry is removed only when the enrollment exists; a hub device
                 // whose enrollment is already gone is left as it is.

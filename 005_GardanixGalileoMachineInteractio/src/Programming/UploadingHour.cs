@@ -132,7 +132,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             await uploadHour.SwitchEndpointCommand(cloudToDevice_primary, prod_secondary,
             async delegate (AzureUploadHourStatus status)
             {
-                if (status == AzureUploadHourStatus.Receiving)
+                if (status == AzureUploadHourStatus.Received)
                 {
                     // Waits 40 seconds after the switch command is acknowledged, then reads the
                     // endpoint parameters back from the machine over USB to confirm it really
@@ -165,7 +165,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                                             await uploadHour.SendUploadHourCommand(cloudToDevice_secondary, readDeviceToCloud_secondary, prod_secondary,
                                             delegate (AzureUploadHourStatus status1)
                                             {
-                                                if (status1 == AzureUploadHourStatus.Receiving)
+                                                if (status1 == AzureUploadHourStatus.Received)
                                                 {
                                                     _resultPrintOutput = ConvertJsonToDataTable(uploadHour.GetPayload());
                                                     PublishProgress(ProgrammingStep.ReceivedSecondaryUploadHour, ProgrammingProgress.Completed);
@@ -199,7 +199,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             await uploadHour.SwitchEndpointCommand(cloudToDevice_secondary, prod_primary,
             async delegate (AzureUploadHourStatus status)
             {
-                if (status == AzureUploadHourStatus.Receiving)
+                if (status == AzureUploadHourStatus.Received)
                 {
                     // Same 40 second settling delay as the primary-to-secondary switch, followed
                     // by a read-back of both endpoint parameters.
@@ -226,7 +226,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                                             await uploadHour.SendUploadHourCommand(cloudToDevice_primary, readDeviceToCloud_primary, prod_primary,
                                             delegate (AzureUploadHourStatus status1)
                                             {
-                                                if (status1 == AzureUploadHourStatus.Receiving)
+                                                if (status1 == AzureUploadHourStatus.Received)
                                                 {
                                                     DebugMessage.Log(DebugMessageType.Error, "Show the result");
                                                     PublishProgress(ProgrammingStep.RecievedPrimaryUploadHour, ProgrammingProgress.Completed);
@@ -344,12 +344,12 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 }
                 else if ((connectedEndpoint == device.Dev.IotHubEndpoint) && (connectedEndpointName == device.Dev.Name))
                 {
-                    environmentType = EnvironmentType.Development;
+                    environmentType = EnvironmentType.Dev;
                     return;
                 }
                 else if ((connectedEndpoint == device.DevSecondary.IotHubEndpoint) && (connectedEndpointName == device.DevSecondary.Name))
                 {
-                    environmentType = EnvironmentType.DevelopmentSecondary;
+                    environmentType = EnvironmentType.DevSecondary;
                     return;
                 }
             }
