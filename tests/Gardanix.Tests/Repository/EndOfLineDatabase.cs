@@ -10,14 +10,20 @@ namespace Gardanix.Tests.Repository
 {
     /// <summary>
     /// The EndOfLineDb tables, made from the shipped EndOfLineDb.sql in a fresh schema dbo of the
-    /// PostgreSQL test database (EOL_TEST_DB, default: the one .ci/run makes on 127.0.0.1), and
-    /// the start-up the program does before using the repositories.
+    /// PostgreSQL test database that .ci/run starts (PGHOST, PGPORT, PGUSER, PGPASSWORD,
+    /// PGDATABASE, with its values as defaults), and the start-up the program does before using
+    /// the repositories.
     /// </summary>
     public class EndOfLineDatabase
     {
         public static readonly string ConnectionString =
-            (Environment.GetEnvironmentVariable("EOL_TEST_DB") ?? "Host=127.0.0.1;Port=5432;Database=gardanix_test;Username=gardanix;Password=gardanix")
-            + ";Search Path=dbo";
+            $"Host={Env("PGHOST", "127.0.0.1")};Port={Env("PGPORT", "5432")};Username={Env("PGUSER", "postgres")};" +
+            $"Password={Env("PGPASSWORD", "postgres")};Database={Env("PGDATABASE", "gardanix_test")};Search Path=dbo";
+
+        private static string Env(string name, string fallback)
+        {
+            return Environment.GetEnvironmentVariable(name) ?? fallback;
+        }
 
         public EndOfLineDatabase()
         {
