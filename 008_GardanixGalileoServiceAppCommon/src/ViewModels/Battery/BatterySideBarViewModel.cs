@@ -11,7 +11,6 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
     using WPF.ViewModels;
     using WPF.ViewModels.Testing;
     using WPF;
-    using ServiceAppResources;
 
     /// <summary>
     /// Sidebar for the battery screen. It holds the owning screen so its bindings can reach the

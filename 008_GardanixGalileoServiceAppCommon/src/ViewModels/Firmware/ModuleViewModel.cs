@@ -98,7 +98,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                     NotifyOfPropertyChange(() => Image);
                     // The image source is rebuilt whenever the path changes, so binding the path
                     // alone keeps the picture in step.
-                    ImageSource = _Image.GetImageSource();
+                    ImageSource = MediaExtensions.GetImageSource(_Image);
                 }
             }
         }
