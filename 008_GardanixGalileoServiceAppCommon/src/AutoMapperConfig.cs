@@ -19,6 +19,8 @@ namespace Gardanix.Galileo.ServiceApp.Common
             // at startup, before any Mapper.Map call for these types.
             Mapper.CreateMap<PackageManifest, PackagerViewModel>()
                 .ForMember(m => m.ProductIDNumber, m => m.MapFrom(t => t.ProductID))
+                // ProductID is the hex view of ProductIDNumber, so it takes the number in hex.
+                .ForMember(m => m.ProductID, m => m.MapFrom(t => t.ProductID.ToString("X")))
                 .ReverseMap()
                 .ForMember(m => m.ProductID, m => m.MapFrom(t => t.ProductIDNumber));
 

@@ -7,7 +7,6 @@ using Gardanix.Galileo.Library.Logging;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace Gardanix.Galileo.MachineInteraction.Programming
@@ -72,7 +71,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 MachineModelName = product,
                 MachineHexProductID = productID.ToString("X"),
                 OldVersionNumber = modules[t.ModuleID].SoftwareMajorVersion + modules[t.ModuleID].SoftwareMinorVersion * 0.01M,
-                NewVersionNumber = decimal.TryParse(t.FileRevision, NumberStyles.Number, CultureInfo.InvariantCulture, out var version) ? version : 0,
+                NewVersionNumber = Version.TryParse(t.FileRevision, out var version) ? version.Major + version.Minor * 0.01M : 0,
                 LocalComputerName = Environment.MachineName,
                 HexModuleID = t.ModuleID.ToString("X"),
                 ModuleName = modules[t.ModuleID].Name
