@@ -1,9 +1,9 @@
 // Stands in for the machine's controller board, a USB HID device. It answers the packets the
 // protocol APIs send from the state it holds (protocol list, machine and module information,
-// config parameters, firmware images, drive tags, Roboteq values), and restarts on its reset
-// command. Where the program's MachineEmulator already answers a request (writes of config
-// parameters and drive tags, firmware packets), the board keeps what was written and lets the
-// emulator send the acknowledgement.
+// config parameters, firmware images, drive tags, Roboteq values, dashboard element bytes), and
+// restarts on its reset command. Where the program's MachineEmulator already answers a request
+// (writes of config parameters and drive tags, firmware packets), the board keeps what was written
+// and lets the emulator send the acknowledgement.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +42,10 @@ namespace ControllerBoard
         public Dictionary<uint, byte[]> ConfigValues { get; } = new Dictionary<uint, byte[]>();
         public Dictionary<ushort, ushort> DriveValues { get; } = new Dictionary<ushort, ushort>();
         public Dictionary<string, int> RoboteqValues { get; } = new Dictionary<string, int>();
+        /// <summary>
+        /// Dashboard element bytes by device ID, sent back as that device's status.
+        /// </summary>
+        public Dictionary<ushort, byte[]> DashboardValues { get; } = new Dictionary<ushort, byte[]>();
         /// <summary>
         /// Verified firmware images by target node.
         /// </summary>
@@ -152,6 +156,18 @@ namespace ControllerBoard
                     break;
                 case 52:
                     AnswerRoboteq(p);
+                    return;
+                case 80: // dashboard: a device status request gets the device's element bytes
+                    byte[] elements;
+                    if (p[0] == 0xFA && DashboardValues.TryGetValue(p.GetUInt16(4), out elements))
+                    {
+                        var status = new byte[6 + elements.Length];
+                        status[0] = 1;
+                        status[1] = (byte)(status.Length - 2);
+                        status.Set(4, p.GetUInt16(4));
+                        elements.CopyTo(status, 6);
+                        Reply(80, status);
+                    }
                     return;
                 case 64: // control: acknowledge, and restart on the reset command
                     Reply(64, new byte[] { 1, 0, 0 });
