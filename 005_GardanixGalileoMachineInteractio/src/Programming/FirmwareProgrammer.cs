@@ -119,7 +119,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         /// <summary>
         /// Decides whether one target should be written to a module that is present. When the
         /// master module is included, it is version-checked only for relationships ordered after
-        /// Family. For Family and anything before it in the enum, it is always targeted.
+        /// InFamily. For InFamily and anything before it in the enum, it is always targeted.
         /// </summary>
         private static bool CanTargetModule(MachineConfig config, Module module, PackageManifestTarget target, bool includeMasterModule, MachineRelationship relationship, bool requireNewer)
         {
@@ -166,7 +166,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         /// write, so a write begins only after the previous one reports back. FileCouldNotBeRead
         /// empties the queue and stops the chain. complete receives the status of the last write
         /// that ran, so an earlier failure other than FileCouldNotBeRead is only logged. An empty
-        /// list completes at once with Success.
+        /// list completes at once with Complete.
         /// </summary>
         public void WriteFirmwareTargets(List<PackageManifestTarget> targets, Action<FirmwareCompletionStatus> complete)
         {
@@ -206,7 +206,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         /// <summary>
         /// Files without a StorageLocation are never written. The rest are grouped so each location
         /// is mounted once and written in one pass. The locations are chained the same way as in
-        /// WriteFirmwareTargets, and no locations means immediate Success.
+        /// WriteFirmwareTargets, and no locations means immediate Complete.
         /// </summary>
         private void WriteFirmwareToMassStorage(PackageManifestTarget target, Action<FirmwareCompletionStatus> complete)
         {
@@ -402,7 +402,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
         /// <summary>
         /// Only the first firmware file of the target is written. An absent module, an offline
-        /// module, an empty file list and a version outside the target's bounds all report Success,
+        /// module, an empty file list and a version outside the target's bounds all report Complete,
         /// so a batch continues past them. Only a missing file reports FileCouldNotBeRead and halts
         /// the batch.
         /// </summary>
@@ -568,7 +568,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
             bool allModulesValid = false;
 
-            // For Family, or Corporation when eol is set, only master module targets must fit the
+            // For InFamily, or ModelProductIDMatch when eol is set, only master module targets must fit the
             // machine's hardware and software bounds. Otherwise every target must fit.
             if (relationship != null && (relationship == MachineRelationship.InFamily || eol == true && relationship == MachineRelationship.ModelProductIDMatch))
             {
@@ -646,7 +646,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         {
             if (config?.Firmware != null && config.Firmware.Any())
             {
-                // The update check includes the master module and uses Corporation, so the master
+                // The update check includes the master module and uses ModelProductIDMatch, so the master
                 // is version-checked like any other module.
                 if (GetFirmwareToUpdate(config, systemInfo, packageManifest, true, MachineRelationship.ModelProductIDMatch, UpdateCheckRequiresNewer).Any())
                 {

@@ -69,7 +69,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     _connectionManager.IDriveAPI.WriteParameters(iDriveConfig.ProfileID, _config.IDriveProfileStorageTag, iDriveConfig.Parameters, (status) =>
                     {
                         // Only a Complete status waits IDRIVE_END_DELAY_MILLISECONDS and passes
-                        // through unchanged. Any other status is reported as Failed at once, with
+                        // through unchanged. Any other status is reported as Error at once, with
                         // no log and no delay.
                         if (status == IDriveCompletionStatus.Complete)
                         {
