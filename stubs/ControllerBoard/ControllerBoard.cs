@@ -97,6 +97,12 @@ namespace ControllerBoard
                         Reply(0, new byte[] { 2, (byte)Protocols.Length }.Concat(Protocols).ToArray());
                     }
                     return;
+                case 8: // terminal: the console echoes each line it is sent
+                    if (p[0] == 1)
+                    {
+                        Reply(8, new byte[] { 2, p[1], 0 }.Concat(p.Skip(3).Take(p[1] - 1)).ToArray());
+                    }
+                    return;
                 case 16:
                     AnswerSystem(p[3], p[4]);
                     return;

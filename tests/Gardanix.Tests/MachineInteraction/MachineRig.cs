@@ -196,7 +196,7 @@ namespace Gardanix.Tests.MachineInteraction
 
         public List<CultureInfo> Locales => throw new NotSupportedException();
         public int SelectedLocationID { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public CultureInfo SelectedLocale { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public CultureInfo SelectedLocale { get => CultureInfo.InvariantCulture; set => throw new NotSupportedException(); }
         public string BarcodeResourcesPath => throw new NotSupportedException();
         public string ResourcesPath => throw new NotSupportedException();
         public string DefaultResourcesPath => throw new NotSupportedException();

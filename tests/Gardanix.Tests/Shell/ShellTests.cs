@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Gardanix.Galileo.API.System;
+using Gardanix.Galileo.Library;
+using Gardanix.Galileo.Library.Application;
+using Gardanix.Galileo.Library.MachineConfiguration;
+using Gardanix.Galileo.ServiceApp.Common.Providers;
+using Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration;
+using Gardanix.Galileo.ServiceApp.Common.ViewModels.Device;
+using Gardanix.Galileo.WPF.App;
+using Gardanix.Tests.MachineInteraction;
+using Xunit;
+
+namespace Gardanix.Tests.Shell
+{
+    /// <summary>
+    /// One connection to a machine with an iDrive, shared by the shell's screens.
+    /// </summary>
+    public class ShellMachine : IDisposable
+    {
+        public MachineRig Rig { get; } = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID).Connect();
+        public void Dispose() => Rig.Dispose();
+    }
+
+    [Collection("Machine")]
+    public class ShellTests : IClassFixture<ShellMachine>
+    {
+        private readonly MachineRig _rig;
+
+        public ShellTests(ShellMachine machine)
+        {
+            _rig = machine.Rig;
+        }
+
+        [Fact]
+        public void TerminalSendsACommandAndShowsTheReply()
+        {
+            var terminal = new TerminalViewModel(_rig.Manager, _rig.Events, _rig.Dialogs, new SavedCommandService());
+
+            terminal.RunCommand("get ver");
+
+            Eventually(() => (terminal.TerminalText ?? "").Contains("get ver"));
+        }
+
+        [Fact]
+        public void ConfigurationWritesAChangedParameterAndReadsItBack()
+        {
+            var brushPressure = _rig.Config.Parameters.Single(p => p.ParameterNumber == 10);
+            brushPressure.AccessLevel = 1;
+            brushPressure.Values[0].DataType = "Number";
+            brushPressure.Values[0].HighLimit = 20;
+            var advanced = new AdvancedConfigurationViewModel(new Resources(_rig.ConfigPath), _rig.Manager, _rig.Events, _rig.Translator, _rig.Dialogs);
+            var refreshed = new TaskCompletionSource<bool>();
+            advanced.RefreshSettings(new List<AccessLevel> { new AccessLevel { MaxAccessLevel = 5, Permission = AccessPermission.Write } }, () => refreshed.SetResult(true));
+            MachineRig.Within(refreshed);
+            var pressure = advanced.Parameters.Single(p => p.Name == "Brush Pressure");
+
+            pressure.BoundValue = "9";
+            advanced.WriteSingleParameter(pressure);
+            Eventually(() => pressure.ValueIsUpdated);
+            Assert.Equal(9, BitConverter.ToInt32(_rig.Board.ConfigValues[10], 0));
+
+            _rig.Board.ConfigValues[10] = BitConverter.GetBytes(8);
+            advanced.ReadSingleParameter(pressure);
+            Eventually(() => !pressure.ValueIsUpdated);
+            Assert.Equal("8", pressure.BoundValue);
+        }
+
+        private static void Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(50);
+            Assert.True(condition());
+        }
+    }
+}
