@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Gardanix.Galileo.Library;
-using Gardanix.Galileo.Library.USB;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Shared;
 using Gardanix.Galileo.MachineInteraction;
@@ -81,9 +80,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
             get
             {
                 if (ApplicationIndex == 1)
-                    return ProductionApplication.BG2008;
+                    return ProductionApplication.EOL;
                 else if (ApplicationIndex == 2)
-                    return ProductionApplication.TMIED2;
+                    return ProductionApplication.QC;
                 else
                     return null;
             }

@@ -9,14 +9,10 @@ using Gardanix.Galileo.API.Datalog.Events;
 using Gardanix.Galileo.API.Firmware.Events;
 using Gardanix.Galileo.API.System;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.Azure;
 using Gardanix.Galileo.Library.Firmware;
 using Gardanix.Galileo.Library.MachineConfiguration;
-using Gardanix.Galileo.Library.Utils;
 using Gardanix.Galileo.MachineInteraction;
-using Gardanix.Galileo.MachineInteraction.MachineConnections;
 using Gardanix.Galileo.MachineInteraction.Programming;
-using Gardanix.Galileo.ServiceApp.Common.AutoMapperProfiles;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.WPF;
@@ -232,7 +228,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                 //Generate this now (outside the UI thread) because it uses Linq
                 var completed = Modules.Where(m => m.UploadPercentComplete == 1).Select(m => m.ModuleID).ToList();
 
-                Application.Current.Dispatcher.Invoke(() =>
+                System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     //Updating the UI needs to be on the UI thread
                     Modules = new BindableCollection<ModuleViewModel>(modules.Select(m => new ModuleViewModel()

@@ -7,12 +7,10 @@ using Caliburn.Micro;
 using Gardanix.Galileo.API.IDrive;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.MachineConfiguration;
-using Gardanix.Galileo.Library.Serialization;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.MachineInteraction.Programming;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
-using Gardanix.Galileo.ServiceApp.Common.Views.IDrive;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
 {
@@ -131,7 +129,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                 // validation or showing the failure panel.
                 Action complete = () => {
                     _cancellationTokenSource.Cancel();
-                    if(status_mode == IDriveCompletionStatus.Success)
+                    if(status_mode == IDriveCompletionStatus.Complete)
                     {
                         // This mirrors the DefaultContentIsVisible rule. When a default profile
                         // exists and at most one accessible profile is listed, the screen is
@@ -192,7 +190,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                                 _connectionManager.StartErrorPolling();
                                 // complete reads status_mode, so it must be assigned before the
                                 // call.
-                                status_mode = iDriveProgrammer.current_state;
+                                status_mode = iDriveProgrammer.get_current_state();
                                 complete();
                             },true);
                
@@ -202,7 +200,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                     {
                         _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportIDriveProgramming", "This machine does not support iDrive programming."));
                         complete();
-                        status_mode = iDriveProgrammer.current_state;
+                        status_mode = iDriveProgrammer.get_current_state();
                     }
                 }
                 else
@@ -233,7 +231,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                 // button that was hidden at the start.
                 Action complete = () => {
                     _cancellationTokenSource.Cancel();
-                    if(status_mode == IDriveCompletionStatus.Success)
+                    if(status_mode == IDriveCompletionStatus.Complete)
                     {
                         StatusUpdateMessage = string.Empty;
                         ValidatingCompleteIsVisible = true;
@@ -266,7 +264,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                         iDriveProgrammer.VerifyIDriveConfig(iDriveConfig, (status) =>
                         {
                             _connectionManager.StartErrorPolling();
-                            status_mode = iDriveProgrammer.current_state;
+                            status_mode = iDriveProgrammer.get_current_state();
                             complete();
                             
                         });
@@ -276,7 +274,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                     {
                         _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportIDriveProgramming", "This machine does not support iDrive programming."));
                         complete();
-                        status_mode = iDriveProgrammer.current_state;
+                        status_mode = iDriveProgrammer.get_current_state();
 
                     }
                 }

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Application;
-using Gardanix.Galileo.Library.Application.MachineConfiguration;
-using Gardanix.Galileo.Library.FirmwareFiles;
 using Gardanix.Galileo.Library.Logging;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.Library.Reporting;
@@ -13,7 +11,6 @@ using Gardanix.Galileo.Library.Reporting.MachineReports;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.WPF;
 using Gardanix.Galileo.WPF.ViewModels.ComponentTracing;
-using Gardanix.Galileo.WPF.ViewModels.NightlyTest;
 using Gardanix.Galileo.WPF.ViewModels.Testing;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
@@ -331,11 +328,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
 
             int resultNumber = 0;
             displayModel.Values = results.Select(r => new TestViewModel(
-                sequence: null,
-                display: displayModel,
-                number: ++resultNumber,
-                details: new TestFile(r.First().TestName, ""),
-                configTranslator: _configTranslator)
+                sequenceViewModel: null,
+                sequenceDisplayModel: displayModel,
+                step: ++resultNumber,
+                testFile: new TestFile(r.First().TestName, ""),
+                scriptTranslator: _configTranslator)
             {
                 // A test counts as passed only if, for every distinct log message in it, the
                 // newest result (highest TestResultID) passed. Older failures are overridden by a
@@ -389,7 +386,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Reports
                 _configTranslator);
             ReportPopupViewModel reportPopup = new ReportPopupViewModel(
                 _textTranslator.GetTranslation(
-                    nameof(TranslationTerms.QualityReport),
+                    "QualityReport",
                     "Quality Report"),
                 reportresults);
             _windowManager.ShowDialog(reportPopup);
