@@ -181,7 +181,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
             {
                 // The splash is skipped during a reconnect wait or provisioning, so it does not
                 // cover the provisioning screen that is waiting for the board.
-                _eventAggregator.PublishOnCurrentThread(new ShowOverlayEvent(new SplashViewModel(_resources, _connectionManager, _eventAggregator, _optionsProvider)));
+                _eventAggregator.PublishOnCurrentThread(new ShowOverlayEvent(new SplashViewModel(_resources, _connectionManager, _eventAggregator, _optionsProvider, true)));
             }
 
             // Update Buttons
@@ -259,7 +259,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
             _shellViewModel.ClearErrors();
             // The shared archive is emptied along with the shell's list. Errors from one machine
             // must not carry over to the next one attached.
-            GlobalErrorsViewModel.ErrorsArchive.Clear();
+            ViewModels.Shared.GlobalErrorsViewModel.ErrorsArchive.Clear();
 
             // Update Buttons
             _shellViewModel.SetConnectButtonsVisibility();
@@ -391,9 +391,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                 {
                     // The image is set on the UI thread, because this method can run from device
                     // event threads.
-                    Application.Current.Dispatcher.Invoke(() =>
+                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        _shellViewModel.MachineImage = path.GetImageSource();
+                        _shellViewModel.MachineImage = MediaExtensions.GetImageSource(path);
                         _shellViewModel.MachineImageIsVisible = true;
                     });
                 }

@@ -234,7 +234,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                     // been read yet, for example before the first connection.
                     if (this._connectionManager != null && this._connectionManager.SystemAPI != null && this._connectionManager.SystemAPI.SystemInfo != null && this._connectionManager.SystemAPI.SystemInfo.Modules != null)
                     {
-                        foreach (KeyValuePair<byte, Module> module in this._connectionManager.SystemAPI.SystemInfo.Modules)
+                        foreach (KeyValuePair<byte, API.System.Module> module in this._connectionManager.SystemAPI.SystemInfo.Modules)
                             streamWriter.WriteLine(module.Value.Name + " Module Information - SW Version: " + module.Value.SoftwareVersion + ", HW Version: " + module.Value.HardwareVersion.ToString() + ", isOnline: " + module.Value.IsOnline.ToString());
                     }
                     streamWriter.WriteLine(string.Empty);

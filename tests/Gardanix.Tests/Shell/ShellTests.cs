@@ -21,6 +21,15 @@ namespace Gardanix.Tests.Shell
     /// </summary>
     public class ShellMachine : IDisposable
     {
+        public ShellMachine()
+        {
+            // Brush pressure is open to level 1 and takes 0 to 20.
+            var brushPressure = Rig.Config.Parameters.Single(p => p.ParameterNumber == 10);
+            brushPressure.AccessLevel = 1;
+            brushPressure.Values[0].DataType = "Number";
+            brushPressure.Values[0].HighLimit = 20;
+        }
+
         public MachineRig Rig { get; } = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID).Connect();
         public void Dispose() => Rig.Dispose();
     }
@@ -48,10 +57,6 @@ namespace Gardanix.Tests.Shell
         [Fact]
         public void ConfigurationWritesAChangedParameterAndReadsItBack()
         {
-            var brushPressure = _rig.Config.Parameters.Single(p => p.ParameterNumber == 10);
-            brushPressure.AccessLevel = 1;
-            brushPressure.Values[0].DataType = "Number";
-            brushPressure.Values[0].HighLimit = 20;
             var advanced = new AdvancedConfigurationViewModel(new Resources(_rig.ConfigPath), _rig.Manager, _rig.Events, _rig.Translator, _rig.Dialogs);
             var refreshed = new TaskCompletionSource<bool>();
             advanced.RefreshSettings(new List<AccessLevel> { new AccessLevel { MaxAccessLevel = 5, Permission = AccessPermission.Write } }, () => refreshed.SetResult(true));
@@ -67,6 +72,19 @@ namespace Gardanix.Tests.Shell
             advanced.ReadSingleParameter(pressure);
             Eventually(() => !pressure.ValueIsUpdated);
             Assert.Equal("8", pressure.BoundValue);
+        }
+
+        [Fact]
+        public void ConfigurationRefusesAValueOutOfRangeAndWritesNothing()
+        {
+            var before = _rig.Board.ConfigValues[10];
+            var advanced = new AdvancedConfigurationViewModel(new Resources(_rig.ConfigPath), _rig.Manager, _rig.Events, _rig.Translator, _rig.Dialogs);
+            var pressure = new ParameterViewModel(_rig.Config.Parameters.Single(p => p.ParameterNumber == 10), true) { BoundValue = "500" };
+
+            advanced.WriteSingleParameter(pressure);
+
+            Assert.Contains("Please make sure all parameters have been entered correctly.", _rig.Dialogs.Prompts);
+            Assert.Same(before, _rig.Board.ConfigValues[10]);
         }
 
         private static void Eventually(Func<bool> condition)
