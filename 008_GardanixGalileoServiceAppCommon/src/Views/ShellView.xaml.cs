@@ -22,6 +22,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.Views
         private RawInput _rawinput = null;
         private static DebugViewModel _debugViewModel;
 
+        public ShellView()
+        {
+            InitializeComponent();
+        }
+
         /// <summary>
         /// Runs once the window handle exists; the USB notification hook and raw input capture both
         /// need it.
