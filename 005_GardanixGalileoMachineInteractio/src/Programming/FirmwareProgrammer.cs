@@ -5,7 +5,6 @@ using Gardanix.Galileo.API.System;
 using Gardanix.Galileo.Library;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.Debugging;
-using Gardanix.Galileo.Library.Extensions;
 using Gardanix.Galileo.Library.FileSystem;
 using Gardanix.Galileo.Library.Firmware;
 using Gardanix.Galileo.Library.MachineConfiguration;
@@ -120,7 +119,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         /// <summary>
         /// Decides whether one target should be written to a module that is present. When the
         /// master module is included, it is version-checked only for relationships ordered after
-        /// Family. For Family and anything before it in the enum, it is always targeted.
+        /// InFamily. For InFamily and anything before it in the enum, it is always targeted.
         /// </summary>
         private static bool CanTargetModule(MachineConfig config, Module module, PackageManifestTarget target, bool includeMasterModule, MachineRelationship relationship, bool requireNewer)
         {
@@ -151,7 +150,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
                 // This compares enum order, so reordering MachineRelationship members changes
                 // which machines get an unconditional master write.
-                if (relationship > MachineRelationship.Family)
+                if (relationship > MachineRelationship.InFamily)
                 {
                     return isValidForVersion();
                 }
@@ -167,7 +166,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         /// write, so a write begins only after the previous one reports back. FileCouldNotBeRead
         /// empties the queue and stops the chain. complete receives the status of the last write
         /// that ran, so an earlier failure other than FileCouldNotBeRead is only logged. An empty
-        /// list completes at once with Success.
+        /// list completes at once with Complete.
         /// </summary>
         public void WriteFirmwareTargets(List<PackageManifestTarget> targets, Action<FirmwareCompletionStatus> complete)
         {
@@ -201,13 +200,13 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 return;
             }
 
-            complete(FirmwareCompletionStatus.Success);
+            complete(FirmwareCompletionStatus.Complete);
         }
 
         /// <summary>
         /// Files without a StorageLocation are never written. The rest are grouped so each location
         /// is mounted once and written in one pass. The locations are chained the same way as in
-        /// WriteFirmwareTargets, and no locations means immediate Success.
+        /// WriteFirmwareTargets, and no locations means immediate Complete.
         /// </summary>
         private void WriteFirmwareToMassStorage(PackageManifestTarget target, Action<FirmwareCompletionStatus> complete)
         {
@@ -240,7 +239,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 return;
             }
 
-            complete(FirmwareCompletionStatus.Success);
+            complete(FirmwareCompletionStatus.Complete);
         }
 
         public async Task<List<DriveInfo>> MountMassStorageAsync(byte targetNode, int storageLocation)
@@ -403,7 +402,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
         /// <summary>
         /// Only the first firmware file of the target is written. An absent module, an offline
-        /// module, an empty file list and a version outside the target's bounds all report Success,
+        /// module, an empty file list and a version outside the target's bounds all report Complete,
         /// so a batch continues past them. Only a missing file reports FileCouldNotBeRead and halts
         /// the batch.
         /// </summary>
@@ -416,14 +415,14 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 if (!module.IsOnline)
                 {
                     DebugMessage.Log(DebugMessageType.Info, "Module is not online. Skipping firmware write.");
-                    complete(FirmwareCompletionStatus.Success);
+                    complete(FirmwareCompletionStatus.Complete);
                     return;
                 }
 
                 if (target.FirmwareFiles.Count == 0)
                 {
                     DebugMessage.Log(DebugMessageType.Info, "Package does not contain any files.");
-                    complete(FirmwareCompletionStatus.Success);
+                    complete(FirmwareCompletionStatus.Complete);
                     return;
                 }
 
@@ -448,19 +447,19 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     else
                     {
                         DebugMessage.Log(DebugMessageType.Info, "Package version is same as machine version. Firmware update will not occur.");
-                        complete(FirmwareCompletionStatus.Success);
+                        complete(FirmwareCompletionStatus.Complete);
                     }
                 }
                 else
                 {
                     DebugMessage.Log(DebugMessageType.Info, String.Format("Firmware version {0} is not valid for module {1}.", target.CheckFileRevisionString(target.FileRevision), target.ModuleID.ToString("X")));
-                    complete(FirmwareCompletionStatus.Success);
+                    complete(FirmwareCompletionStatus.Complete);
                 }
             }
             else
             {
                 DebugMessage.Log(DebugMessageType.Info, String.Format("Could not write firmware to module {0} because it was not found on machine.", target.ModuleID.ToString("X")));
-                complete(FirmwareCompletionStatus.Success);
+                complete(FirmwareCompletionStatus.Complete);
             }
         }
 
@@ -569,9 +568,9 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
             bool allModulesValid = false;
 
-            // For Family, or Corporation when eol is set, only master module targets must fit the
+            // For InFamily, or ModelProductIDMatch when eol is set, only master module targets must fit the
             // machine's hardware and software bounds. Otherwise every target must fit.
-            if (relationship != null && (relationship == MachineRelationship.Family || eol == true && relationship == MachineRelationship.Corporation))
+            if (relationship != null && (relationship == MachineRelationship.InFamily || eol == true && relationship == MachineRelationship.ModelProductIDMatch))
             {
                 DebugMessage.Log(DebugMessageType.Info, $"This is an extended family");
 
@@ -647,9 +646,9 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         {
             if (config?.Firmware != null && config.Firmware.Any())
             {
-                // The update check includes the master module and uses Corporation, so the master
+                // The update check includes the master module and uses ModelProductIDMatch, so the master
                 // is version-checked like any other module.
-                if (GetFirmwareToUpdate(config, systemInfo, packageManifest, true, MachineRelationship.Corporation, UpdateCheckRequiresNewer).Any())
+                if (GetFirmwareToUpdate(config, systemInfo, packageManifest, true, MachineRelationship.ModelProductIDMatch, UpdateCheckRequiresNewer).Any())
                 {
                     return true;
                 }
