@@ -10,6 +10,7 @@ using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Device;
+using Gardanix.Galileo.ServiceApp.Common.ViewModels.Home;
 using Gardanix.Galileo.WPF.App;
 using Gardanix.Tests.MachineInteraction;
 using Xunit;
@@ -42,6 +43,22 @@ namespace Gardanix.Tests.Shell
         public ShellTests(ShellMachine machine)
         {
             _rig = machine.Rig;
+        }
+
+        [Fact]
+        public void MainMenuListsTheItemsWhoseMachineRulesHold()
+        {
+            // The machine offers a default iDrive profile; it has no Roboteq and no battery pack.
+            _rig.Config.IDriveConfigs.Add(new IDriveConfig { IsDefault = true, Parameters = { new IDriveParameter() } });
+            var menu = new MainMenuViewModel(_rig.Events, new TrueConnectivityTest(), new LEOptions(_rig.Translator), new Resources(_rig.ConfigPath), _rig.Manager, _rig.Translator, _rig.PackageHandler);
+
+            menu.OnDisplay();
+            menu.OnHide();
+
+            Assert.Equal(new[] { MainAreaContent.Configuration, MainAreaContent.IDrive, MainAreaContent.Firmware },
+                menu.MenuItems.Where(i => i.IsVisible).Select(i => i.MainAreaContent).ToArray());
+            Assert.Equal(new[] { MainAreaContent.Roboteq, MainAreaContent.Battery },
+                menu.MenuItems.Where(i => !i.IsVisible).Select(i => i.MainAreaContent).ToArray());
         }
 
         [Fact]
@@ -92,6 +109,30 @@ namespace Gardanix.Tests.Shell
             for (int i = 0; i < 100 && !condition(); i++)
                 Thread.Sleep(50);
             Assert.True(condition());
+        }
+
+        /// <summary>
+        /// The LE edition's menu: configuration, drive, motor controller, firmware, battery.
+        /// </summary>
+        private class LEOptions : IApplicationOptionsProvider
+        {
+            private readonly ITextTranslator _translator;
+            public LEOptions(ITextTranslator translator) { _translator = translator; }
+            public List<MainMenuItem> MainMenuItems => this.MainMenu(_translator).Configuration(true).IDrive().Roboteq().Firmware(true).Battery().ToList();
+            public string ApplicationName => "LE";
+            public string DisplayName => "LE";
+            public bool ForceNewBoardWizard => true;
+            public bool HasUnrestrictedParameterAccess => false;
+            public bool CanDisconnect => false;
+            public bool CanSelectFirmwareFile => false;
+            public bool CanSelectBinaryFile => false;
+            public bool CanSelectAlternatePackageFile => false;
+            public List<AccessLevel> AdvancedParameterAccess => new List<AccessLevel>();
+            public AccessLevel IDriveProfileAccess => null;
+            public AccessLevel C3ProfileAccess => null;
+            public AccessLevel RoboteqProfileAccess => null;
+            public bool IsOnlyforCE => false;
+            public bool IsRequiredX509Validation => false;
         }
     }
 }
