@@ -212,8 +212,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         /// <param name="complete"></param>
         private async Task GetUploadHour(Action<bool> complete)
         {
-            // environmentType is never assigned in this file, so the enum default is passed unless
-            // it is set elsewhere.
+            // The endpoint just read picks the environment, whose cloud modules are built for the
+            // device ID now known.
+            VerifyConnectedEndpoint();
+            InitializeEndpoint();
             await ProceedToGetUploadHour(environmentType, complete);
         }
 
