@@ -23,19 +23,7 @@ namespace Gardanix.Tests.Screens
     [Collection("Machine")]
     public class HourUploadScreenTests
     {
-        private readonly string _hub = "hub" + Guid.NewGuid().ToString("N") + ".azure-devices.net";
-
-        /// <summary>
-        /// Points a setting the program reads at a value, as its App.config would.
-        /// </summary>
-        public static void AppSetting(string key, string value)
-        {
-            var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove(key);
-            config.AppSettings.Settings.Add(key, value);
-            config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-        }
+        private readonly string _hub = "hub-hour-upload.azure-devices.net";
 
         private static Message Event(string type, string status, object uid, object data = null)
         {
@@ -50,8 +38,9 @@ namespace Gardanix.Tests.Screens
         [Fact]
         public async Task HoursAreUploadedFromTheConnectedEndpoint()
         {
-            string dps = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "-dps.json");
-            File.WriteAllText(dps, JsonConvert.SerializeObject(new
+            // The DPS settings file the test App.config's AzureProdPath names (Mono reads a config
+            // file once, so the path is fixed and the test writes the file).
+            File.WriteAllText(ConfigurationManager.AppSettings["AzureProdPath"], JsonConvert.SerializeObject(new
             {
                 Primary = new
                 {
@@ -59,7 +48,6 @@ namespace Gardanix.Tests.Screens
                     IotHubEventEndpoint = "sb://ns.servicebus.windows.net/", EntityPath = _hub.Split('.')[0], SharedAccessKeyName = "service", SharedAccessKey = "a2V5"
                 }
             }));
-            AppSetting("AzureProdPath", dps);
             using (var rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID))
             {
                 rig.Board.ConfigValues[0x02] = Encoding.ASCII.GetBytes("SN0001");
