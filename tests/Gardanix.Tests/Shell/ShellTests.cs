@@ -53,6 +53,8 @@ namespace Gardanix.Tests.Shell
             var menu = new MainMenuViewModel(_rig.Events, new TrueConnectivityTest(), new LEOptions(_rig.Translator), new Resources(_rig.ConfigPath), _rig.Manager, _rig.Translator, _rig.PackageHandler);
 
             menu.OnDisplay();
+            // The sidebar comes up in the background and polls the machine until the menu hides.
+            Eventually(() => menu.SidebarView != null);
             menu.OnHide();
 
             Assert.Equal(new[] { MainAreaContent.Configuration, MainAreaContent.IDrive, MainAreaContent.Firmware },
