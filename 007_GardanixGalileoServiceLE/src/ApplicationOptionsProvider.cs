@@ -27,25 +27,25 @@ namespace Gardanix.Galileo.Service.LE
                     {
                         // Two entries: up to level 6 is read-only and up to level 5 is read-write.
                         MaxAccessLevel = 6,
-                        Permission = AccessPermission.ReadOnly
+                        Permission = AccessPermission.Read
                     },
                     new AccessLevel
                     {
                         MaxAccessLevel = 5,
-                        Permission = AccessPermission.ReadWrite
+                        Permission = AccessPermission.Write
                     }
                 }));
 
             _idriveAccess = new Lazy<AccessLevel>(() => new AccessLevel
             {
                 MaxAccessLevel = 10,
-                Permission = AccessPermission.ReadWrite
+                Permission = AccessPermission.Write
             });
 
             _roboteqAccess = new Lazy<AccessLevel>(() => new AccessLevel
             {
                 MaxAccessLevel = 10,
-                Permission = AccessPermission.ReadWrite
+                Permission = AccessPermission.Write
             });
         }
 
