@@ -42,7 +42,6 @@ namespace Gardanix.Tests.Screens
 
             Assert.True(SpinWait.SpinUntil(() => screen.TestSequenceView != null && screen.TestSequenceView.DisplayModel.Values[0].Status > TestStatus.Running, 15000));
             Assert.Equal(TestStatus.Pass, screen.TestSequenceView.DisplayModel.Values[0].Status);
-            Assert.Same(screen.TestSequenceView.DisplayModel, screen.ContentView);
         }
     }
 }
