@@ -2,11 +2,13 @@ using AutoMapper;
 using Caliburn.Micro;
 using Gardanix.Galileo.API.System;
 using Gardanix.Galileo.Library.Debugging;
+using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library.Firmware;
 using Gardanix.Galileo.Library.Logging;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Device;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.FirmwarePackager;
+using Gardanix.Galileo.WPF.ViewModels;
 using Gardanix.Galileo.WPF.ViewModels;
 
 namespace Gardanix.Galileo.ServiceApp.Common
@@ -50,6 +52,12 @@ namespace Gardanix.Galileo.ServiceApp.Common
             // Only the mapping from translation to question is declared here; mapping a question
             // back to a translation needs its own CreateMap.
             Mapper.CreateMap<ChecklistQuestionTranslationViewModel, ChecklistQuestionViewModel>();
+
+            // The maps of the WPF library's copy, which is not built: the checklist repository's and
+            // the debug log's.
+            Mapper.CreateMap<ChecklistQuestionFilterRuleSet, FullChecklistQuestionFilterRuleSet>().ReverseMap();
+            Mapper.CreateMap<FullChecklistQuestion, ChecklistQuestion>();
+            Mapper.CreateMap<LogData, LogDataModel>();
 
             // The maps of the shared WPF library (its AutoMapperConfig copy is not built).
             Mapper.CreateMap<ChecklistQuestionFilterRuleSet, FullChecklistQuestionFilterRuleSet>().ReverseMap();
