@@ -58,11 +58,6 @@ namespace Gardanix.Galileo.ServiceApp.Common
             Mapper.CreateMap<ChecklistQuestionFilterRuleSet, FullChecklistQuestionFilterRuleSet>().ReverseMap();
             Mapper.CreateMap<FullChecklistQuestion, ChecklistQuestion>();
             Mapper.CreateMap<LogData, LogDataModel>();
-
-            // The maps of the shared WPF library (its AutoMapperConfig copy is not built).
-            Mapper.CreateMap<ChecklistQuestionFilterRuleSet, FullChecklistQuestionFilterRuleSet>().ReverseMap();
-            Mapper.CreateMap<FullChecklistQuestion, ChecklistQuestion>();
-            Mapper.CreateMap<LogData, LogDataModel>();
         }
     }
 }
