@@ -24,7 +24,7 @@ namespace Gardanix.Tests.Cloud
         DeviceClient Machine(string host, string id) => DeviceClient.CreateFromConnectionString($"HostName={host};DeviceId={id};SharedAccessKey=a2V5");
         AzureReadDevicesToCloud Reader(string host) => new AzureReadDevicesToCloud("sb://ns.servicebus.windows.net/", host.Split('.')[0], "service", "a2V5", "primary");
 
-        static Message Event(string type, string status, object uid, object data = null)
+        internal static Message Event(string type, string status, object uid, object data = null)
         {
             var body = JObject.FromObject(data ?? new { });
             if (status != null) body["status"] = status;

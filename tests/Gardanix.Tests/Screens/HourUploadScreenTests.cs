@@ -8,6 +8,7 @@ using Caliburn.Micro;
 using Gardanix.Galileo.API.System;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure;
+using Gardanix.Tests.Cloud;
 using Gardanix.Tests.MachineInteraction;
 using Microsoft.Azure.Devices.Client;
 using Newtonsoft.Json;
@@ -24,16 +25,6 @@ namespace Gardanix.Tests.Screens
     public class HourUploadScreenTests
     {
         private readonly string _hub = "hub-hour-upload.azure-devices.net";
-
-        private static Message Event(string type, string status, object uid, object data = null)
-        {
-            var body = JObject.FromObject(data ?? new { });
-            if (status != null) body["status"] = status;
-            body["metadata"] = JObject.FromObject(new { message_UUID = uid.ToString() });
-            var message = new Message(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { data = body.ToString() })));
-            message.Properties["type"] = type;
-            return message;
-        }
 
         [Fact]
         public async Task HoursAreUploadedFromTheConnectedEndpoint()
@@ -65,9 +56,9 @@ namespace Gardanix.Tests.Screens
                 var uid = JObject.Parse(Encoding.ASCII.GetString(command.GetBytes()))["uid"];
                 await machine.SendEventBatchAsync(new[]
                 {
-                    Event("commandack", "COMMAND_STATUS_RECEIVED", uid),
-                    Event("recorded", null, uid, new { hours = 1234 }),
-                    Event("commandack", "COMMAND_STATUS_SUCCESS", uid),
+                    AzureTests.Event("commandack", "COMMAND_STATUS_RECEIVED", uid),
+                    AzureTests.Event("recorded", null, uid, new { hours = 1234 }),
+                    AzureTests.Event("commandack", "COMMAND_STATUS_SUCCESS", uid),
                 });
                 Assert.True(SpinWait.SpinUntil(() => screen.UploadHourPopUpViewIsVisible, 20000));
                 Assert.Equal(1234, (int)((JObject)screen.JsonPayload)["hours"]);
