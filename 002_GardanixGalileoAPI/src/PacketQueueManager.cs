@@ -53,10 +53,10 @@ namespace Gardanix.Galileo.API
             if(_packetQueue.TryDequeue(out DataPacket nextPacket))
             {
                 var packetString = global::System.BitConverter.ToString(nextPacket.Payload);
-                _router.Send(nextPacket);
-                // Recorded after Send, so LastPacketSent is still the previous packet if Send
-                // throws.
+                // Recorded before Send, so a reply handled before Send returns finds the packet
+                // it answers.
                 _lastPacketSent = nextPacket;
+                _router.Send(nextPacket);
             }
         }
 

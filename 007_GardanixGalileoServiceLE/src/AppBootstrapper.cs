@@ -21,13 +21,14 @@ namespace Gardanix.Galileo.Service.LE
             // The base setup runs first, so the registrations below are added on top of it.
             base.Configure();
 
-            // Registries are added in this order; Service and Repository come after the Caliburn
-            // one.
+            // Registries are added in this order; the later registration of a type wins, so
+            // Service comes after Repository and its edition bindings (the connectivity check)
+            // hold.
             ObjectFactory.Initialize(x =>
             {
                 x.AddRegistry<CaliburnRegistry>();
-                x.AddRegistry<ServiceRegistry>();
                 x.AddRegistry<RepositoryRegistry>();
+                x.AddRegistry<ServiceRegistry>();
             });
 
             AutoMapperConfig.Configure();            

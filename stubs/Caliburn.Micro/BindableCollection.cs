@@ -1,4 +1,5 @@
-// Stand-in for Caliburn.Micro 2.x BindableCollection: an observable collection with range updates.
+// Stand-in for Caliburn.Micro 2.x BindableCollection: an observable collection with range updates,
+// each change made on the UI thread through Execute.OnUIThread.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -17,28 +18,59 @@ namespace Caliburn.Micro
         public void NotifyOfPropertyChange(string propertyName)
         {
             if (IsNotifying)
-                OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
+                Execute.OnUIThread(() => OnPropertyChanged(new PropertyChangedEventArgs(propertyName)));
         }
 
         public void Refresh()
         {
-            OnPropertyChanged(new PropertyChangedEventArgs("Count"));
-            OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
-            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            Execute.OnUIThread(RaiseReset);
+        }
+
+        protected override void InsertItem(int index, T item)
+        {
+            Execute.OnUIThread(() => base.InsertItem(index, item));
+        }
+
+        protected override void SetItem(int index, T item)
+        {
+            Execute.OnUIThread(() => base.SetItem(index, item));
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            Execute.OnUIThread(() => base.RemoveItem(index));
+        }
+
+        protected override void ClearItems()
+        {
+            Execute.OnUIThread(() => base.ClearItems());
         }
 
         public virtual void AddRange(IEnumerable<T> items)
         {
-            foreach (var item in items)
-                Items.Add(item);
-            Refresh();
+            Execute.OnUIThread(() =>
+            {
+                foreach (var item in items)
+                    Items.Add(item);
+                RaiseReset();
+            });
         }
 
         public virtual void RemoveRange(IEnumerable<T> items)
         {
-            foreach (var item in new List<T>(items))
-                Items.Remove(item);
-            Refresh();
+            Execute.OnUIThread(() =>
+            {
+                foreach (var item in new List<T>(items))
+                    Items.Remove(item);
+                RaiseReset();
+            });
+        }
+
+        private void RaiseReset()
+        {
+            OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+            OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
     }
 }

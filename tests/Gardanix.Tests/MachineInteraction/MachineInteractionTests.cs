@@ -119,7 +119,7 @@ namespace Gardanix.Tests.MachineInteraction
             var manifest = new PackageManifest { Model = "T100", ProductID = 0x9999 };
             string file = Path.Combine(_rig.Directory, "other.tuf");
             _rig.PackageHandler.WriteFile(file, manifest, null, null);
-            var config = new Resources(_rig.ConfigPath).FindAllMachineConfigs().Single();
+            var config = _rig.Resources.FindAllMachineConfigs().Single();
             config.Firmware = new List<FirmwarePackage> { new FirmwarePackage { Version = "9", File = file } };
 
             PackageManifest package;

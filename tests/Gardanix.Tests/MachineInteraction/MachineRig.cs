@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -14,6 +13,7 @@ using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.Library.Xml;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.USB;
+using Gardanix.Galileo.WPF;
 using Xunit;
 using Board = ControllerBoard.ControllerBoard;
 
@@ -27,7 +27,8 @@ namespace Gardanix.Tests.MachineInteraction
 
     /// <summary>
     /// A machine as the program joins it: a board on the USB layer whose attach and detach reach the
-    /// connection manager through the event aggregator, and a machine config file for its model.
+    /// connection manager through the event aggregator, and the program's resources manager over a
+    /// Resources folder with a machine config file for its model.
     /// </summary>
     public class MachineRig : IDisposable, IHandle<object>
     {
@@ -37,16 +38,19 @@ namespace Gardanix.Tests.MachineInteraction
         public MachineRig(ushort driveDevice)
         {
             Directory = Path.Combine(Path.GetTempPath(), "machine-" + Guid.NewGuid());
-            ConfigPath = Path.Combine(Directory, "T100", "MachineConfig.xml");
+            ConfigPath = Path.Combine(Directory, "Resources", "T100", "MachineConfig.xml");
             new XmlFileSerializer().WriteXml(ConfigPath, MakeConfig());
             Board = new Board(new USBDeviceInfo { DevicePath = "board-" + Guid.NewGuid(), Product = "T100", ProductID = 0x1234, VendorID = USBManager.GARDANIX_VENDOR_ID })
             {
                 SerialNumber = "SN0001", ResetDeviceID = 0x0100, ResetCommandID = 5
             };
             Board.AddModule(1, 1, 2, 0x0100, driveDevice);
-            PackageHandler = new FirmwarePackageHandler(Path.Combine(Directory, "temp"));
+            // As the program's registry makes them: one temp folder for the manager and the package
+            // handler, translations read-only (the LE edition).
+            Resources = new ApplicationResourcesManager(Directory, Path.Combine(Directory, "temp"), Path.Combine(Directory, "user"), true);
+            PackageHandler = new FirmwarePackageHandler(Resources.TempPath);
             Events.Subscribe(this);
-            Manager = new USBConnectionManager(Events, new Resources(ConfigPath), Translator, Dialogs, PackageHandler);
+            Manager = new USBConnectionManager(Events, Resources, Translator, Dialogs, PackageHandler);
             _attached = () => Events.PublishOnCurrentThread(new DeviceAttachedEvent());
             _detached = () => Events.PublishOnCurrentThread(new DeviceDetachedEvent());
             USBManager.DeviceAttached += _attached;
@@ -58,6 +62,7 @@ namespace Gardanix.Tests.MachineInteraction
         public ITextTranslator Translator { get; } = new Translator();
         public string Directory { get; }
         public string ConfigPath { get; }
+        public ApplicationResourcesManager Resources { get; }
         public Board Board { get; }
         public FirmwarePackageHandler PackageHandler { get; }
         public USBConnectionManager Manager { get; }
@@ -157,73 +162,5 @@ namespace Gardanix.Tests.MachineInteraction
         public T ReadUserInput<T>(string message) where T : IConvertible => default(T);
         public bool ShowPromptQuestion(string message) => true;
         public string ShowPasswordPrompt(string message) => "";
-    }
-
-    /// <summary>
-    /// Resources folder with the one machine config file; the members the connection does not use
-    /// are not there.
-    /// </summary>
-    public class Resources : IApplicationResourcesManager
-    {
-        private readonly string _configPath;
-
-        public Resources(string configPath)
-        {
-            _configPath = configPath;
-        }
-
-        public List<MachineConfig> FindAllMachineConfigs()
-        {
-            var configs = new List<MachineConfig>();
-            if (File.Exists(_configPath))
-            {
-                MachineConfig config = new XmlFileSerializer().ReadXml(_configPath, new MachineConfig());
-                config.FileDirectory = Path.GetDirectoryName(_configPath);
-                configs.Add(config);
-            }
-            return configs;
-        }
-
-        public bool TryLoadMachineConfig(string model, ushort productID, out MachineConfig machineConfig)
-        {
-            machineConfig = FindAllMachineConfigs().FirstOrDefault(c => c.GetModelValueOrDefault() == model && c.GetProductIDValueOrDefault() == productID);
-            return machineConfig != null;
-        }
-
-        public bool IsBlankModel(string model) => (model ?? "").StartsWith("Blank");
-        public bool IsNewModel(string model) => (model ?? "").StartsWith("New");
-        public bool IsNewOrBlankModel(string model) => IsNewModel(model) || IsBlankModel(model);
-
-        public List<CultureInfo> Locales => throw new NotSupportedException();
-        public int SelectedLocationID { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public CultureInfo SelectedLocale { get => CultureInfo.InvariantCulture; set => throw new NotSupportedException(); }
-        public string BarcodeResourcesPath => throw new NotSupportedException();
-        public string ResourcesPath => throw new NotSupportedException();
-        public string DefaultResourcesPath => throw new NotSupportedException();
-        public string TempPath => throw new NotSupportedException();
-        public void CleanupTempDirectory() => throw new NotSupportedException();
-        public void Save() => throw new NotSupportedException();
-        public void Load() => throw new NotSupportedException();
-        public void ChangeResourcesPath(string newResourcesPath) => throw new NotSupportedException();
-        public string GetCorrectModelName(string modelString) => throw new NotSupportedException();
-        public bool FindMatchingMachineConfig(ushort productID) => throw new NotSupportedException();
-        public List<MachineConfig> FindRelatedMachineConfigs(MachineConfig config) => throw new NotSupportedException();
-        public List<MachineConfig> FindRelatedMachineConfigs(ushort productID) => throw new NotSupportedException();
-        public bool TryLoadTestScripts(MachineConfig config, ProductionApplication application, out TestFile[] tests) => throw new NotSupportedException();
-        public List<SAPBarcodeOptions> GetAllSAPOptions() => throw new NotSupportedException();
-        public bool TryParseBarcode(string barcode, out Dictionary<string, string> rawValues) => throw new NotSupportedException();
-        public bool TryParseBarcode(string barcode, MachineConfig configParameters, out IEnumerable<MachineBarcodeParameter> machineParamConfig) => throw new NotSupportedException();
-        public MachineConfigValidityCheckResult CheckAllMachineConfigValidity() => throw new NotSupportedException();
-        public string CreateScriptFile(MachineConfig config, ProductionApplication application, string fileName) => throw new NotSupportedException();
-        public string GetConfigTranslationPath(MachineConfig config, CultureInfo culture) => throw new NotSupportedException();
-        public string GetScriptTranslationPath(MachineConfig config, CultureInfo culture) => throw new NotSupportedException();
-        public string GetSapTranslationPath(CultureInfo culture) => throw new NotSupportedException();
-        public bool OpenUserManual(string application) => throw new NotSupportedException();
-        public bool HasUserManual(string application) => throw new NotSupportedException();
-        public bool OpenDocument(string application, string filename) => throw new NotSupportedException();
-        public bool HasDocument(string application, string filename) => throw new NotSupportedException();
-        public bool OpenReleaseNotes(MachineConfig machine) => throw new NotSupportedException();
-        public bool HasReleaseNotes(MachineConfig machine) => throw new NotSupportedException();
-        public bool CheckConfigPassword(MachineConfig config, string password) => throw new NotSupportedException();
     }
 }

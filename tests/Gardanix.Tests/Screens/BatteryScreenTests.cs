@@ -34,7 +34,7 @@ namespace Gardanix.Tests.Screens
         {
             using (var rig = new MachineRig(PackID))
             {
-                var config = new Resources(rig.ConfigPath).FindAllMachineConfigs().Single();
+                var config = rig.Resources.FindAllMachineConfigs().Single();
                 // The pack serial is sent as three hex words, SN3 + SN2 + SN1 = "GX-001".
                 config.Devices.Add(Device(PackID, "BMS ID",
                     Element(1, "SN1", "unsigned", 2, "{0:X}"), Element(2, "SN2", "unsigned", 2, "{0:X}"), Element(3, "SN3", "unsigned", 2, "{0:X}"),

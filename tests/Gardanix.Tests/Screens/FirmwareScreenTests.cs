@@ -19,19 +19,33 @@ using Xunit;
 namespace Gardanix.Tests.Screens
 {
     /// <summary>
-    /// The firmware screen's update as its header runs it (MachineProgrammer; the sidebar's progress
-    /// list needs PresentationCore, so its events are read instead), on the controller stand-in,
-    /// with the update logs going to the database the program is given.
+    /// The firmware screen's update as its header runs it (the package as the connection manager
+    /// loads it, then MachineProgrammer; the sidebar's progress list needs PresentationCore, so its
+    /// events are read instead), on the controller stand-in, with the update logs going to the
+    /// database the program is given.
     /// </summary>
     [Collection("Machine")]
     public class FirmwareScreenTests : IClassFixture<EndOfLineDatabase>, IDisposable
     {
-        private readonly MachineRig _rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID).Connect();
-        private readonly FirmwareUpdateLogRepository _logs = new FirmwareUpdateLogRepository(EndOfLineDatabase.ConnectionString, NpgsqlFactory.Instance);
+        private readonly MachineRig _rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID);
+        private readonly byte[] _image = Enumerable.Range(0, 300).Select(i => (byte)(i * 3)).ToArray();
+        private FirmwareUpdateLogRepository _logs = new FirmwareUpdateLogRepository(EndOfLineDatabase.ConnectionString, NpgsqlFactory.Instance);
         private readonly Func<Type, System.Collections.Generic.IEnumerable<object>> _allInstances = IoC.GetAllInstances;
 
         public FirmwareScreenTests()
         {
+            // The machine config's package, which the connection manager loads on connect (manifest
+            // only, the files left in the package) and hands to the screen; it is cached
+            // process-wide by serial number: this machine's own.
+            string file = Path.Combine(_rig.Directory, "ui.bin");
+            File.WriteAllBytes(file, _image);
+            var manifest = new PackageManifest { Model = "T100", ProductID = 0x1234, Revision = "1.03" };
+            manifest.Targets.Add(new PackageManifestTarget { ModuleID = 1, TargetNode = 1, VerificationMode = FirmwareVerificationMode.CRC, UpdateMethod = FirmwareUpdateMethod.HID, FileType = FirmwareFileType.BIN, FileRevision = "1.03.0.0" });
+            manifest.Targets[0].FirmwareFiles.Add(new FirmwareFile { Name = file });
+            _rig.PackageHandler.WriteFile(Path.Combine(Path.GetDirectoryName(_rig.ConfigPath), "T100.tuf"), manifest, null, null);
+            File.Delete(file);
+            _rig.Board.SerialNumber = "SN0014";
+            _rig.Connect();
             // As the bootstrapper does when the program has a database.
             IoC.GetAllInstances = type => type == typeof(IFirmwareUpdateLogRepository) ? new object[] { _logs } : new object[0];
         }
@@ -55,26 +69,29 @@ namespace Gardanix.Tests.Screens
         }
 
         [Fact]
-        public void FirmwareFromAPackageIsWrittenWithProgressToDoneAndLogged()
+        public void TheLatestPackageIsExtractedWrittenVerifiedAndLogged()
         {
-            byte[] image = Enumerable.Range(0, 300).Select(i => (byte)(i * 3)).ToArray();
-            string file = Path.Combine(_rig.Directory, "ui.bin");
-            File.WriteAllBytes(file, image);
-            var manifest = new PackageManifest { Model = "T100", ProductID = 0x1234, Revision = "1.03" };
-            manifest.Targets.Add(new PackageManifestTarget { ModuleID = 1, TargetNode = 1, VerificationMode = FirmwareVerificationMode.CRC, UpdateMethod = FirmwareUpdateMethod.HID, FileType = FirmwareFileType.BIN, FileRevision = "1.03.0.0" });
-            manifest.Targets[0].FirmwareFiles.Add(new FirmwareFile { Name = file });
-            string package = Path.Combine(_rig.Directory, "T100_1234_1.03.tuf");
-            _rig.PackageHandler.WriteFile(package, manifest, null, null);
+            Assert.True(Program(_rig.Manager.GetLatestFirmware().Result));
 
-            Assert.True(Program(_rig.PackageHandler.ReadFile(package)));
-
-            Assert.Equal(image, _rig.Board.Firmware[1]);
-            var progress = _rig.Seen<ProgrammingProgressEvent>().Select(e => (e.Step, e.Progress)).ToList();
-            Assert.Contains((ProgrammingStep.UpdateModuleFirmware, ProgrammingProgress.Completed), progress);
-            Assert.Equal(new[] { (ProgrammingStep.Complete, ProgrammingProgress.Completed), (ProgrammingStep.NotStarted, ProgrammingProgress.Completed) }, progress.Skip(progress.Count - 2));
-            var log = _logs.GetFirmwareUpdateLogsBySerial("SN0001").Single();
+            Assert.Equal(_image, _rig.Board.Firmware[1]);
+            var steps = new[] { ProgrammingStep.ExtractFirmware, ProgrammingStep.ResetMachine, ProgrammingStep.UpdateModuleFirmware, ProgrammingStep.VerifyFirmware };
+            var expected = steps.SelectMany(s => new[] { (s, ProgrammingProgress.Started), (s, ProgrammingProgress.Completed) })
+                .Concat(new[] { (ProgrammingStep.Complete, ProgrammingProgress.Completed), (ProgrammingStep.NotStarted, ProgrammingProgress.Completed) });
+            Assert.Equal(expected, _rig.Seen<ProgrammingProgressEvent>().Select(e => (e.Step, e.Progress)));
+            var log = _logs.GetFirmwareUpdateLogsBySerial("SN0014").Single();
             Assert.Equal(("User Interface", 1.02m, 1.03m, "1234"), (log.ModuleName, log.OldVersionNumber, log.NewVersionNumber, log.MachineHexProductID));
             Assert.NotNull(log.UtcEndTime);
+        }
+
+        [Fact]
+        public void WithNoReachableDatabaseTheUpdateStillCompletes()
+        {
+            _logs = new FirmwareUpdateLogRepository("Host=127.0.0.1;Port=1;Username=none;Password=none;Timeout=2", NpgsqlFactory.Instance);
+
+            Assert.True(Program(_rig.Manager.GetLatestFirmware().Result));
+
+            Assert.Equal(_image, _rig.Board.Firmware[1]);
+            Assert.Equal(ProgrammingStep.NotStarted, _rig.Seen<ProgrammingProgressEvent>().Last().Step);
         }
 
         [Fact]
@@ -87,7 +104,7 @@ namespace Gardanix.Tests.Screens
 
             Assert.False(_rig.Board.Firmware.ContainsKey(1));
             Assert.Equal((ProgrammingStep.ExtractFirmware, ProgrammingProgress.Error), _rig.Seen<ProgrammingProgressEvent>().Select(e => (e.Step, e.Progress)).Single());
-            Assert.Empty(_logs.GetFirmwareUpdateLogsBySerial("SN0001"));
+            Assert.DoesNotContain(_logs.GetFirmwareUpdateLogsBySerial("SN0014"), log => log.NewVersionNumber == 2.00m);
         }
     }
 

@@ -42,7 +42,7 @@ namespace Gardanix.Tests.Screens
                 profile.Parameters.Add(new IDriveParameter { HexTag = "1a0", HexValue = "3e8" });
                 rig.Config.IDriveConfigs.Add(new IDriveConfig { ProfileID = 3, IsDefault = true });
                 rig.Config.IDriveConfigs.Add(profile);
-                var screen = new IDriveViewModel(rig.Manager, new Resources(rig.ConfigPath), rig.Dialogs, rig.Events, rig.Translator, new Options());
+                var screen = new IDriveViewModel(rig.Manager, rig.Resources, rig.Dialogs, rig.Events, rig.Translator, new Options());
 
                 screen.OnDisplay();
                 Assert.Equal(7, rig.Manager.IDriveProfileID);
@@ -65,7 +65,7 @@ namespace Gardanix.Tests.Screens
                 profile.Parameters.Add(new C3Parameter { HexTag = "1f71", HexValue = "0" });
                 profile.Parameters.Add(new C3Parameter { HexTag = "2b", HexValue = "12c" });
                 rig.Config.C3Configs.Add(profile);
-                var screen = new C3ViewModel(rig.Manager, new Resources(rig.ConfigPath), rig.Dialogs, rig.Events, rig.Translator, new Options());
+                var screen = new C3ViewModel(rig.Manager, rig.Resources, rig.Dialogs, rig.Events, rig.Translator, new Options());
 
                 screen.OnDisplay();
                 Assert.Same(profile, screen.SelectedC3Config);

@@ -50,7 +50,7 @@ namespace Gardanix.Tests.Shell
         {
             // The machine offers a default iDrive profile; it has no Roboteq and no battery pack.
             _rig.Config.IDriveConfigs.Add(new IDriveConfig { IsDefault = true, Parameters = { new IDriveParameter() } });
-            var menu = new MainMenuViewModel(_rig.Events, new TrueConnectivityTest(), new LEOptions(_rig.Translator), new Resources(_rig.ConfigPath), _rig.Manager, _rig.Translator, _rig.PackageHandler);
+            var menu = new MainMenuViewModel(_rig.Events, new TrueConnectivityTest(), new LEOptions(_rig.Translator), _rig.Resources, _rig.Manager, _rig.Translator, _rig.PackageHandler);
 
             menu.OnDisplay();
             // The sidebar comes up in the background and polls the machine until the menu hides.
@@ -76,7 +76,7 @@ namespace Gardanix.Tests.Shell
         [Fact]
         public void ConfigurationWritesAChangedParameterAndReadsItBack()
         {
-            var advanced = new AdvancedConfigurationViewModel(new Resources(_rig.ConfigPath), _rig.Manager, _rig.Events, _rig.Translator, _rig.Dialogs);
+            var advanced = new AdvancedConfigurationViewModel(_rig.Resources, _rig.Manager, _rig.Events, _rig.Translator, _rig.Dialogs);
             var refreshed = new TaskCompletionSource<bool>();
             advanced.RefreshSettings(new List<AccessLevel> { new AccessLevel { MaxAccessLevel = 5, Permission = AccessPermission.Write } }, () => refreshed.SetResult(true));
             MachineRig.Within(refreshed);
@@ -97,7 +97,7 @@ namespace Gardanix.Tests.Shell
         public void ConfigurationRefusesAValueOutOfRangeAndWritesNothing()
         {
             var before = _rig.Board.ConfigValues[10];
-            var advanced = new AdvancedConfigurationViewModel(new Resources(_rig.ConfigPath), _rig.Manager, _rig.Events, _rig.Translator, _rig.Dialogs);
+            var advanced = new AdvancedConfigurationViewModel(_rig.Resources, _rig.Manager, _rig.Events, _rig.Translator, _rig.Dialogs);
             var pressure = new ParameterViewModel(_rig.Config.Parameters.Single(p => p.ParameterNumber == 10), true) { BoundValue = "500" };
 
             advanced.WriteSingleParameter(pressure);

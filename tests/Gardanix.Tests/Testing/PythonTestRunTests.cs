@@ -26,7 +26,7 @@ namespace Gardanix.Tests.Testing
         public DashboardMachine()
         {
             Rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID);
-            var config = new Resources(Rig.ConfigPath).FindAllMachineConfigs().Single();
+            var config = Rig.Resources.FindAllMachineConfigs().Single();
             var device = new Device { IDNumber = Battery, Name = "Battery" };
             device.Dashboard.PollRate = 50;
             device.Dashboard.Elements = new List<Element> { new Element { ID = 1, Name = "Voltage", Type = "unsigned", Size = 2, Scale = true } };

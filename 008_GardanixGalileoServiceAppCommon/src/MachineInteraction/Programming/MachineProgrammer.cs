@@ -1,5 +1,6 @@
 using Caliburn.Micro;
 using Gardanix.Galileo.API.Firmware;
+using Gardanix.Galileo.API.Firmware.Events;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library.Firmware;
@@ -13,17 +14,20 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 {
     /// <summary>
     /// Programs a connected machine from a firmware package: refuses a package that is not for
-    /// the machine, writes the module firmware that differs from the package and reports each
-    /// step. Every module written is logged through the firmware update log repository when the
-    /// program has one (a database).
+    /// the machine, extracts the package's files, writes the module firmware that differs from the
+    /// package and reports each step. Every module written is logged through the firmware update
+    /// log repository when the program has one (a database); a log that cannot be saved is only
+    /// logged as a debug message.
     /// </summary>
-    public class MachineProgrammer
+    public class MachineProgrammer : IHandle<FirmwareWriteProgressEvent>
     {
         private MachineConfig _config;
         private USBConnectionManager _connectionManager;
         private PackageManifest _packageManifest;
         private IEventAggregator _eventAggregator;
         private ITextTranslator _translator;
+        private FirmwarePackageHandler _firmwarePackageHandler;
+        private ProgrammingStep _writeStep;
 
         public MachineProgrammer(MachineConfig config, USBConnectionManager connectionManager, PackageManifest packageManifest, IEnumerable<MachineBarcodeParameter> barcodeParameters,
             IEventAggregator eventAggregator, IDialogService dialogService, ITextTranslator translator, FirmwarePackageHandler firmwarePackageHandler)
@@ -33,6 +37,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             _packageManifest = packageManifest;
             _eventAggregator = eventAggregator;
             _translator = translator;
+            _firmwarePackageHandler = firmwarePackageHandler;
         }
 
         /// <summary>
@@ -60,7 +65,8 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
             var firmwareProgrammer = new FirmwareProgrammer(_config, _connectionManager, _eventAggregator, _translator);
             Publish(ProgrammingStep.ExtractFirmware, ProgrammingProgress.Started);
-            var targets = firmwareProgrammer.GetFirmwareToUpdate(_packageManifest, true, relationship);
+            var manifest = _firmwarePackageHandler.ReadFile(_packageManifest.PackageLocation);
+            var targets = firmwareProgrammer.GetFirmwareToUpdate(manifest, true, relationship);
             Publish(ProgrammingStep.ExtractFirmware, ProgrammingProgress.Completed);
 
             var modules = _connectionManager.SystemAPI.SystemInfo.Modules;
@@ -77,24 +83,55 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 ModuleName = modules[t.ModuleID].Name
             }).ToList();
 
-            Publish(ProgrammingStep.UpdateModuleFirmware, ProgrammingProgress.Started);
+            // The write resets the module into its loader, sends the image (progress from 0 to 1),
+            // then has it verified; its progress events move the step on.
+            _writeStep = ProgrammingStep.ResetMachine;
+            Publish(_writeStep, ProgrammingProgress.Started);
+            _eventAggregator.Subscribe(this);
             firmwareProgrammer.WriteFirmwareTargets(targets, status =>
             {
+                _eventAggregator.Unsubscribe(this);
                 var success = status == FirmwareCompletionStatus.Complete;
-                Publish(ProgrammingStep.UpdateModuleFirmware, success ? ProgrammingProgress.Completed : ProgrammingProgress.Error);
+                Publish(_writeStep, success ? ProgrammingProgress.Completed : ProgrammingProgress.Error);
                 if (success)
                 {
                     var repository = IoC.GetAll<IFirmwareUpdateLogRepository>().FirstOrDefault();
                     foreach (var log in logs)
                     {
                         log.UtcEndTime = DateTime.UtcNow;
-                        repository?.SaveFirmwareUpdateLog(log);
+                        try
+                        {
+                            repository?.SaveFirmwareUpdateLog(log);
+                        }
+                        catch (Exception ex)
+                        {
+                            DebugMessage.Log(DebugMessageType.Error, String.Format("The firmware update log of module {0} was not saved: {1}", log.HexModuleID, ex.Message));
+                        }
                     }
                     Publish(ProgrammingStep.Complete, ProgrammingProgress.Completed);
                     Publish(ProgrammingStep.NotStarted, ProgrammingProgress.Completed);
                 }
                 complete(success);
             });
+        }
+
+        public void Handle(FirmwareWriteProgressEvent message)
+        {
+            if (_writeStep == ProgrammingStep.ResetMachine && message.PercentComplete > 0)
+            {
+                NextWriteStep(ProgrammingStep.UpdateModuleFirmware);
+            }
+            if (_writeStep == ProgrammingStep.UpdateModuleFirmware && message.PercentComplete >= 1)
+            {
+                NextWriteStep(ProgrammingStep.VerifyFirmware);
+            }
+        }
+
+        private void NextWriteStep(ProgrammingStep step)
+        {
+            Publish(_writeStep, ProgrammingProgress.Completed);
+            _writeStep = step;
+            Publish(step, ProgrammingProgress.Started);
         }
 
         private void Publish(ProgrammingStep step, ProgrammingProgress progress)
