@@ -351,7 +351,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                     this.SetMainContentViewModel(this.MainMenuView);
                     break;
                 case MainAreaContent.NewBoardWizard:
-                    var vm = new NewBoardWizard.NewBoardWizardViewModel(_resources, _connectionManager, _eventAggregator, _firmwarePackageHandler, _dialogService, _optionsProvider, _translator);
+                    var vm = new NewBoardWizard.NewBoardWizardViewModel(_resources, _connectionManager, _eventAggregator, _firmwarePackageHandler, _dialogService, _optionsProvider, _translator, _reportRepository, _windowManager);
                     this.SetMainContentViewModel(vm);
                     // Set again after SetMainContentViewModel, so the wizard's own setting is what
                     // the home button ends up with.

@@ -1,16 +1,21 @@
 using Caliburn.Micro;
 using Gardanix.Galileo.Library.Application;
 using Gardanix.Galileo.Library.Firmware;
+using Gardanix.Galileo.Library.MachineConfiguration;
+using Gardanix.Galileo.Library.Reporting;
 using Gardanix.Galileo.MachineInteraction;
 using Gardanix.Galileo.MachineInteraction.Programming;
 using Gardanix.Galileo.ServiceApp.Common.Events;
 using Gardanix.Galileo.ServiceApp.Common.Providers;
+using Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
 {
     /// <summary>
-    /// Sets up a new or blank board in three steps: choose the model and serial number, pick the
-    /// board's attributes, then write that configuration to the machine. Finishing publishes the
+    /// Sets up a new or blank board: choose the model and serial number, pick the board's
+    /// attributes, then write that configuration to the machine and restart it, so that the
+    /// connection manager loads the written configuration when it reconnects. A board with the
+    /// cloud option is then registered in the provisioning step. Finishing publishes the
     /// CompleteViewModel, which the Director turns into the main menu.
     /// </summary>
     public class NewBoardWizardViewModel : MainAreaContentViewModel, IHandle<CanContinueEvent>, IHandle<CanGoBackEvent>
@@ -21,10 +26,13 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
         IDialogService _dialogService;
         IApplicationOptionsProvider _optionsProvider;
         ITextTranslator _translator;
+        IReportRepository _reportRepository;
+        IWindowManager _windowManager;
         ChooseModelViewModel _chooseModel;
 
         public NewBoardWizardViewModel(IApplicationResourcesManager resources, USBConnectionManager connectionManager, IEventAggregator eventAggregator,
-            FirmwarePackageHandler firmwarePackageHandler, IDialogService dialogService, IApplicationOptionsProvider optionsProvider, ITextTranslator translator)
+            FirmwarePackageHandler firmwarePackageHandler, IDialogService dialogService, IApplicationOptionsProvider optionsProvider, ITextTranslator translator,
+            IReportRepository reportRepository, IWindowManager windowManager)
         {
             _resources = resources;
             _connectionManager = connectionManager;
@@ -32,6 +40,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
             _dialogService = dialogService;
             _optionsProvider = optionsProvider;
             _translator = translator;
+            _reportRepository = reportRepository;
+            _windowManager = windowManager;
             _eventAggregator.Subscribe(this);
 
             // A known board offers the models related to its configuration; a blank one those of
@@ -45,7 +55,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
 
         /// <summary>
         /// Moves to the next step. From the attributes step the chosen configuration and serial
-        /// number are written to the machine, and the wizard completes only when that succeeds.
+        /// number are written to the machine and the machine is restarted; the wizard moves on only
+        /// when the write succeeds and the machine has reconnected.
         /// </summary>
         public void Next()
         {
@@ -57,20 +68,42 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
             else if (StepView is ConfigurationViewModel configuration)
             {
                 CanNext = false;
-                var programmer = new ConfigurationProgrammer(_chooseModel.SelectedMachineConfig.MachineConfig, _connectionManager, configuration.AttributesView.GetMachineParameters(), _eventAggregator);
+                MachineConfig config = _chooseModel.SelectedMachineConfig.MachineConfig;
+                var programmer = new ConfigurationProgrammer(config, _connectionManager, configuration.AttributesView.GetMachineParameters(), _eventAggregator);
                 programmer.WriteMachineConfig(_chooseModel.SerialNumber, success =>
                 {
                     if (success)
                     {
-                        StepView = new CompleteViewModel(_eventAggregator);
-                        CanBack = false;
+                        // The connection manager loads a machine's config only when it connects,
+                        // so the machine is restarted and the wizard goes on once it is back.
+                        new ModuleRebooter(config, _connectionManager, _eventAggregator, _dialogService, _translator).ResetMasterModule(reconnected =>
+                        {
+                            if (!reconnected)
+                            {
+                                _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ReconnectTimeout", "Timeout waiting for reconnection."));
+                                CanNext = true;
+                            }
+                            else if (_connectionManager.IsIoTCloudOptionAvialable)
+                            {
+                                ShowProvisioning();
+                            }
+                            else
+                            {
+                                ShowComplete();
+                            }
+                        }, 0);
                     }
                     else
                     {
                         _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ConfigurationProgrammingErrorOccurred", "Configuration programming error occurred."));
+                        CanNext = true;
                     }
-                    CanNext = true;
                 });
+            }
+            else if (StepView is AzureProvisioningViewModel)
+            {
+                OnHide();
+                ShowComplete();
             }
             else if (StepView is CompleteViewModel)
             {
@@ -80,9 +113,39 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
 
         public void Back()
         {
+            OnHide();
             StepView = _chooseModel;
             CanBack = false;
             CanNext = _chooseModel.CanContinue;
+        }
+
+        /// <summary>
+        /// The provisioning step is built and shown as the shell shows the provisioning screen; its
+        /// sidebar is the wizard's, and Next and Back follow the events it publishes.
+        /// </summary>
+        private void ShowProvisioning()
+        {
+            var provisioning = new AzureProvisioningViewModel(_reportRepository, _connectionManager.MachineConfig, _resources, _connectionManager, _eventAggregator, _optionsProvider, _translator, _dialogService, _chooseModel.SerialNumber, _connectionManager.MachineConfig.Name, _windowManager);
+            provisioning.PropertyChanged += (s, e) => { if (e.PropertyName == "SidebarView") NotifyOfPropertyChange(() => SidebarView); };
+            StepView = provisioning;
+            provisioning.OnDisplay();
+            CanBack = provisioning.CanGoBack;
+            CanNext = provisioning.CanContinue;
+        }
+
+        private void ShowComplete()
+        {
+            StepView = new CompleteViewModel(_eventAggregator);
+            CanBack = false;
+            CanNext = true;
+        }
+
+        /// <summary>
+        /// A provisioning step stops its sidebar's polling when it or the wizard leaves the screen.
+        /// </summary>
+        public override void OnHide()
+        {
+            (StepView as AzureProvisioningViewModel)?.OnHide();
         }
 
         public void Handle(CanContinueEvent message)
@@ -96,7 +159,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
         }
 
         private object _StepView;
-        public object StepView { get { return _StepView; } set { if (_StepView != value) { _StepView = value; NotifyOfPropertyChange(() => StepView); } } }
+        public object StepView { get { return _StepView; } set { if (_StepView != value) { _StepView = value; NotifyOfPropertyChange(() => StepView); NotifyOfPropertyChange(() => SidebarView); } } }
 
         private bool _CanNext;
         public bool CanNext { get { return _CanNext; } set { if (_CanNext != value) { _CanNext = value; NotifyOfPropertyChange(() => CanNext); } } }
@@ -104,7 +167,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
         private bool _CanBack;
         public bool CanBack { get { return _CanBack; } set { if (_CanBack != value) { _CanBack = value; NotifyOfPropertyChange(() => CanBack); } } }
 
-        public override object SidebarView { get { return null; } }
+        public override object SidebarView { get { return (StepView as AzureProvisioningViewModel)?.SidebarView; } }
 
         public override object HeaderView { get { return null; } }
 
