@@ -36,7 +36,9 @@ namespace Gardanix.Galileo.ServiceApp.Common
             Mapper.CreateMap<Module, ModuleViewModel>();
 
             Mapper.CreateMap<ChecklistQuestionViewModel, FullChecklistQuestion>()
-                .ReverseMap();
+                .ForMember(m => m.SortOrder, m => m.MapFrom(t => t.Step))
+                .ReverseMap()
+                .ForMember(m => m.Step, m => m.MapFrom(t => t.SortOrder));
             Mapper.CreateMap<ChecklistQuestionTranslationViewModel, ChecklistQuestionTranslation>()
                 .ReverseMap();
             Mapper.CreateMap<ChecklistQuestionFilterRuleViewModel, ChecklistQuestionFilterRule>()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using AutoMapper;
@@ -48,7 +49,7 @@ namespace Gardanix.Tests.Screens
 
             // What the edit screen's Save publishes: the question with its first full translation
             // copied onto it and the locations it may be used at.
-            var question = new ChecklistQuestionViewModel(1, null) { Action = ChecklistQuestionEditAction.Save };
+            var question = new ChecklistQuestionViewModel(3, null) { Action = ChecklistQuestionEditAction.Save };
             question.Translations.Add(new ChecklistQuestionTranslationViewModel { Locale = "en", Inspection = "Squeegee fitted", AcceptanceCriteria = "No gap", Method = "Look" });
             Mapper.Map(question.Translations.First(), question);
             question.LocationAssignments.Add(new ChecklistQuestionLocationAssignmentViewModel { LocationID = 1, EndOfLineCanUse = true });
@@ -57,11 +58,27 @@ namespace Gardanix.Tests.Screens
             var saved = screen.Questions.Single(q => q.Inspection == "Squeegee fitted");
             Assert.Equal("No gap", saved.Translations.Single(t => t.Locale == "en").AcceptanceCriteria);
             Assert.True(saved.LocationAssignments.Single().EndOfLineCanUse);
+            Assert.Equal(3, checklist.SearchQuestions(new ChecklistQuestionSearch { QuestionIDs = new List<int> { saved.ChecklistQuestionID } }).Single().SortOrder);
 
             var session = Session("CHK-SCREEN");
             new SessionRepository(Db, Provider).SaveEOLSession(session);
             checklist.InsertAnswers(new[] { new ChecklistAnswer { ChecklistQuestionID = saved.ChecklistQuestionID, SessionID = session.SessionID, Answer = "A", UtcAnswerTime = DateTime.UtcNow } });
             Assert.Equal("A", checklist.GetLatestAnswers("CHK-SCREEN", ProductionApplication.EOL).Single().Answer);
+        }
+
+        [Fact]
+        public void AQuestionMovedUpInTheMasterListIsStoredInItsNewPlace()
+        {
+            var checklist = new ChecklistRepository(Db, Provider);
+            var screen = new ChecklistViewModel(_events, _resources, checklist, new Dialogs(), new LocationRepository(Db, Provider));
+            SpinWait.SpinUntil(() => screen.Questions != null, 5000);
+            screen.SaveQuestion(new ChecklistQuestionViewModel(1, null) { Inspection = "Brush fitted" });
+            screen.SaveQuestion(new ChecklistQuestionViewModel(2, null) { Inspection = "Belt tight" });
+
+            screen.SelectedQuestion = screen.Questions.Last();
+            screen.SortQuestionUp();
+
+            Assert.Equal(screen.Questions.Select(q => q.ChecklistQuestionID), checklist.SearchQuestions(new ChecklistQuestionSearch()).Select(q => q.ChecklistQuestionID));
         }
 
         [Fact]

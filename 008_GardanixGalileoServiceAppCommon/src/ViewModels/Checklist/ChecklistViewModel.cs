@@ -105,8 +105,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
                 selectedQuestionID = SelectedQuestion.ChecklistQuestionID;
             }
 
-            // step++ inside Select numbers the questions 1, 2, 3 in search order. This holds only
-            // because the sequence is enumerated once, while the collection is built.
+            // step++ inside Select numbers the questions 1, 2, 3 in search order; the map then sets
+            // each Step to the question's stored SortOrder.
             short step = 1;
             Questions = new BindableCollection<ChecklistQuestionViewModel>(checklistQuestions.Select(q => Mapper.Map(q,
                 new ChecklistQuestionViewModel(step++, _HeaderView.SelectedMachineConfig))));
@@ -233,7 +233,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
         /// </summary>
         private void SortRepositoryQuestion(short sort, ChecklistQuestionViewModel question)
         {
-            if (_HeaderView.SelectedMachineConfig != null)
+            if (_HeaderView.SelectedMachineConfig != null
+                && _HeaderView.SelectedMachineConfig.MachineConfig != null)
             {
                 var sortMachineAssignment = question.MachineAssignments
                     .FirstOrDefault(m => m.MachineModel == _HeaderView.SelectedMachineConfig.MachineModel
