@@ -53,6 +53,7 @@ namespace Gardanix.Tests.Screens
                 Message command = null;
                 for (var wait = DateTime.Now.AddSeconds(40); command == null && DateTime.Now < wait;)
                     command = await machine.ReceiveAsync();
+                Assert.Equal("SN0001", command.Properties["devices"]);
                 var uid = JObject.Parse(Encoding.ASCII.GetString(command.GetBytes()))["uid"];
                 await machine.SendEventBatchAsync(new[]
                 {

@@ -39,9 +39,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             switch (SelectedEnvironment)
             {
                 case EnvironmentType.Staging:
-                    config.id_scope_primary = dps.IDScope.Staging;
+                    config.id_scope_primary = dps.Staging.IDScope;
                     config.stage_name_primary = dps.Staging.Name;
-                    config.iothub_endpoint_primary = dps.IotHubEndpoint.Staging;
+                    config.iothub_endpoint_primary = dps.Staging.IotHubEndpoint;
                     // Staging fills only the primary slot, taking the staging scope, stage name and hub
                     // endpoint.
                     config.id_scope_secondary = null;
@@ -56,24 +56,24 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                     config.iothub_endpoint_primary = null;
 
                     
-                    config.id_scope_secondary = dps.IDScope.Secondary;
-                    config.iothub_endpoint_secondary = dps.IotHubEndpoint.Secondary;
+                    config.id_scope_secondary = dps.Secondary.IDScope;
+                    config.iothub_endpoint_secondary = dps.Secondary.IotHubEndpoint;
                     config.stage_name_secondary = dps.Secondary.Name;
                     break;
 
                 case EnvironmentType.Primary:
-                    config.id_scope_primary = dps.IDScope.Primary;
+                    config.id_scope_primary = dps.Primary.IDScope;
                     config.stage_name_primary = dps.Primary.Name;
-                    config.iothub_endpoint_primary = dps.IotHubEndpoint.Primary;
+                    config.iothub_endpoint_primary = dps.Primary.IotHubEndpoint;
                     config.id_scope_secondary = null;
                     config.iothub_endpoint_secondary = null;
                     config.stage_name_secondary = null;
                     break;
 
                 case EnvironmentType.DevPrimary:
-                    config.id_scope_primary = dps.IDScope.Dev;
+                    config.id_scope_primary = dps.Dev.IDScope;
                     config.stage_name_primary = dps.Dev.Name;
-                    config.iothub_endpoint_primary = dps.IotHubEndpoint.Dev;
+                    config.iothub_endpoint_primary = dps.Dev.IotHubEndpoint;
                     config.id_scope_secondary = null;
                     config.iothub_endpoint_secondary = null;
                     config.stage_name_secondary = null;
@@ -88,30 +88,30 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                     config.iothub_endpoint_primary = null;
 
 
-                    config.id_scope_secondary = dps.IDScope.DevSecondary;
-                    config.iothub_endpoint_secondary = dps.IotHubEndpoint.DevSecondary;
+                    config.id_scope_secondary = dps.DevSecondary.IDScope;
+                    config.iothub_endpoint_secondary = dps.DevSecondary.IotHubEndpoint;
                     config.stage_name_secondary = dps.DevSecondary.Name;
                     break;
 
                 // Both Dev stages together: Dev in the primary slot and DevSecondary in the
                 // secondary slot.
                 case EnvironmentType.Dev:
-                    config.id_scope_primary = dps.IDScope.Dev;
+                    config.id_scope_primary = dps.Dev.IDScope;
                     config.stage_name_primary = dps.Dev.Name;
-                    config.iothub_endpoint_primary = dps.IotHubEndpoint.Dev;
+                    config.iothub_endpoint_primary = dps.Dev.IotHubEndpoint;
 
-                    config.id_scope_secondary = dps.IDScope.DevSecondary;
-                    config.iothub_endpoint_secondary = dps.IotHubEndpoint.DevSecondary;
+                    config.id_scope_secondary = dps.DevSecondary.IDScope;
+                    config.iothub_endpoint_secondary = dps.DevSecondary.IotHubEndpoint;
                     config.stage_name_secondary = dps.DevSecondary.Name;
                     break;
 
                 default:
-                    config.id_scope_primary = dps.IDScope.Primary;                  
+                    config.id_scope_primary = dps.Primary.IDScope;                  
                     config.stage_name_primary = dps.Primary.Name;
-                    config.iothub_endpoint_primary = dps.IotHubEndpoint.Primary;
+                    config.iothub_endpoint_primary = dps.Primary.IotHubEndpoint;
 
-                    config.id_scope_secondary = dps.IDScope.Secondary;
-                    config.iothub_endpoint_secondary = dps.IotHubEndpoint.Secondary;
+                    config.id_scope_secondary = dps.Secondary.IDScope;
+                    config.iothub_endpoint_secondary = dps.Secondary.IotHubEndpoint;
                     config.stage_name_secondary = dps.Secondary.Name;
                     break;
             }

@@ -67,8 +67,6 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             GetDPSInfo(prodpath);
             GetBoardParameters();
 
-            // The upload hour process is built while _deviceID is still unset, because it is only
-            // filled in StartUploadingHour.
             uploadHour = new AzureUploadHourProcess(_deviceID, cloudToDevice_primary, readDeviceToCloud_primary);
         }
         
@@ -165,6 +163,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             // The device ID is taken from the serial number read over USB; if that read has not
             // answered yet, the ID here is null.
             _deviceID = _serialNumber; //Set DeviceId
+            uploadHour = new AzureUploadHourProcess(_deviceID, cloudToDevice_primary, readDeviceToCloud_primary);
 
             //Get Connected Primary Endpoint
             await GetConnectedEndpoint(async delegate (bool success)
