@@ -2,13 +2,11 @@ using AutoMapper;
 using Caliburn.Micro;
 using Gardanix.Galileo.API.System;
 using Gardanix.Galileo.Library.Debugging;
-using Gardanix.Galileo.Library.Debugging;
 using Gardanix.Galileo.Library.Firmware;
 using Gardanix.Galileo.Library.Logging;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.Device;
 using Gardanix.Galileo.ServiceApp.Common.ViewModels.FirmwarePackager;
-using Gardanix.Galileo.WPF.ViewModels;
 using Gardanix.Galileo.WPF.ViewModels;
 
 namespace Gardanix.Galileo.ServiceApp.Common

@@ -26,8 +26,7 @@ namespace Gardanix.Tests.Screens
     {
         private readonly string _hub = "hub-hour-upload.azure-devices.net";
 
-        [Fact]
-        public async Task HoursAreUploadedFromTheConnectedEndpoint()
+        public HourUploadScreenTests()
         {
             // The DPS settings file the test App.config's AzureProdPath names (Mono reads a config
             // file once, so the path is fixed and the test writes the file).
@@ -39,22 +38,32 @@ namespace Gardanix.Tests.Screens
                     IotHubEventEndpoint = "sb://ns.servicebus.windows.net/", EntityPath = _hub.Split('.')[0], SharedAccessKeyName = "service", SharedAccessKey = "a2V5"
                 }
             }));
+        }
+
+        /// <summary>Connects the machine and starts the upload on the screen; returns the screen, the machine's cloud side and the uid of the command it receives.</summary>
+        private async Task<(AzureUploadHourViewModel, DeviceClient, JToken)> StartUpload(MachineRig rig)
+        {
+            rig.Board.ConfigValues[0x02] = Encoding.ASCII.GetBytes("SN0001");
+            rig.Board.ConfigValues[0x7F] = Encoding.ASCII.GetBytes(_hub);
+            rig.Board.ConfigValues[0x92] = Encoding.ASCII.GetBytes("prod-primary");
+            rig.Connect();
+            var screen = new AzureUploadHourViewModel(rig.Config, null, rig.Manager, rig.Events, new Options(), rig.Translator, rig.Dialogs, "SN0001", "T100", null, null);
+            var machine = DeviceClient.CreateFromConnectionString($"HostName={_hub};DeviceId=SN0001;SharedAccessKey=a2V5");
+            screen.StartUploadingHour();
+            Assert.True(screen.WaitContentIsVisible);
+            Message command = null;
+            for (var wait = DateTime.Now.AddSeconds(40); command == null && DateTime.Now < wait;)
+                command = await machine.ReceiveAsync();
+            Assert.Equal("SN0001", command.Properties["devices"]);
+            return (screen, machine, JObject.Parse(Encoding.ASCII.GetString(command.GetBytes()))["uid"]);
+        }
+
+        [Fact]
+        public async Task HoursAreUploadedFromTheConnectedEndpoint()
+        {
             using (var rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID))
             {
-                rig.Board.ConfigValues[0x02] = Encoding.ASCII.GetBytes("SN0001");
-                rig.Board.ConfigValues[0x7F] = Encoding.ASCII.GetBytes(_hub);
-                rig.Board.ConfigValues[0x92] = Encoding.ASCII.GetBytes("prod-primary");
-                rig.Connect();
-                var screen = new AzureUploadHourViewModel(rig.Config, null, rig.Manager, rig.Events, new Options(), rig.Translator, rig.Dialogs, "SN0001", "T100", null, null);
-                var machine = DeviceClient.CreateFromConnectionString($"HostName={_hub};DeviceId=SN0001;SharedAccessKey=a2V5");
-
-                screen.StartUploadingHour();
-                Assert.True(screen.WaitContentIsVisible);
-                Message command = null;
-                for (var wait = DateTime.Now.AddSeconds(40); command == null && DateTime.Now < wait;)
-                    command = await machine.ReceiveAsync();
-                Assert.Equal("SN0001", command.Properties["devices"]);
-                var uid = JObject.Parse(Encoding.ASCII.GetString(command.GetBytes()))["uid"];
+                var (screen, machine, uid) = await StartUpload(rig);
                 await machine.SendEventBatchAsync(new[]
                 {
                     AzureTests.Event("commandack", "COMMAND_STATUS_RECEIVED", uid),
@@ -66,6 +75,22 @@ namespace Gardanix.Tests.Screens
 
                 rig.Events.PublishOnCurrentThread(new UploadHourPopUpValidEvent());
                 Assert.True(screen.UploadingHourCompleteIsVisible);
+            }
+        }
+
+        [Fact]
+        public async Task AFailureReportedByTheMachineIsShownWithoutWaitingForTheTimeout()
+        {
+            using (var rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID))
+            {
+                var (screen, machine, uid) = await StartUpload(rig);
+                await machine.SendEventBatchAsync(new[]
+                {
+                    AzureTests.Event("commandack", "COMMAND_STATUS_RECEIVED", uid),
+                    AzureTests.Event("commandack", "COMMAND_STATUS_FAILURE", uid),
+                });
+                Assert.True(SpinWait.SpinUntil(() => screen.UploadingHourInCompleteIsVisible, 20000));
+                Assert.False(screen.UploadHourPopUpViewIsVisible);
             }
         }
     }

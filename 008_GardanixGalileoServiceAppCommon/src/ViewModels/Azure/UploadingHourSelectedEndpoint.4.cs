@@ -143,12 +143,14 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
            
             await this.uploadHour.SendUploadHourCommand(cloudToDevice_primary, readDeviceToCloud_primary, prod_primary, delegate (AzureUploadHourStatus status1)
             {
-                // complete is called only on success, so a failed upload status leaves the caller
-                // without a result.
                 if (status1 == AzureUploadHourStatus.Success)
                 {
                     isRequiredToSwitchEndpoint = false;
                     complete(true);
+                }
+                else
+                {
+                    complete(false);
                 }
 
 
