@@ -53,6 +53,7 @@ namespace Gardanix.Galileo.Repository
                 else
                 {
                     Db.Insert("FirmwareUpdateLog", "FirmwareUpdateLogID", true, legacylog);
+                    log.FirmwareUpdateLogID = legacylog.FirmwareUpdateLogID;
                 }
             }
         }
