@@ -47,10 +47,10 @@ INSERT INTO @@Data(StartDate, EndDate, Grp, TotalMachineCount, FailureCount)
 SELECT
 	CONVERT(datetime2, Date),
 	DATEADD(MILLISECOND, -1, CONVERT(datetime2, Date + 1)),
-	CASE WHEN @3 = 'Week' THEN DATEPART(WK, Date)
-		WHEN @3 = 'Month' THEN DATEPART(MONTH, Date)
+	CASE WHEN @3 = 'Week' THEN DATEPART(YEAR, Date) * 100 + DATEPART(WK, Date)
+		WHEN @3 = 'Month' THEN DATEPART(YEAR, Date) * 100 + DATEPART(MONTH, Date)
 		WHEN @3 = 'Year' THEN DATEPART(YEAR, Date)
-		ELSE DATEPART(DAY, Date) END AS Grp,
+		ELSE DATEDIFF(DAY, 0, Date) END AS Grp,
 	0,
 	0
 FROM Dates
