@@ -63,8 +63,8 @@ namespace Gardanix.Galileo.Repository {
         }
 
         /// <summary>
-        /// Failures of both the lookup and the write are swallowed, so a caller cannot tell whether
-        /// the result was stored.
+        /// A failed lookup is treated as no existing row; failures of the write are passed on to
+        /// the caller.
         /// </summary>
         public void SaveEOLSessionResult(EOLSessionResult sessionResult) {
             try {
@@ -74,7 +74,7 @@ namespace Gardanix.Galileo.Repository {
                     Db.Update("EOLSessionResult", "SerialNumber", sessionResult);
                 }
             } catch {
-
+                throw;
             }
         }
 
