@@ -47,9 +47,8 @@ namespace Gardanix.Galileo.Repository {
 
         private static string ComputeMD5(string data) {
             using(var algo = MD5.Create()) {
-                // ASCII encoding maps every non-ASCII character to '?', so texts differing only in
-                // such characters hash the same.
-                var bytes = Encoding.ASCII.GetBytes(data);
+                // UTF-8 keeps every character distinct and matches ASCII for plain ASCII text.
+                var bytes = Encoding.UTF8.GetBytes(data);
                 return Convert.ToBase64String(algo.ComputeHash(bytes));
             }
         }
