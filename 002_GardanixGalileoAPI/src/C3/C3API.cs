@@ -166,9 +166,9 @@ namespace Gardanix.Galileo.API.C3
                 Source = "C3API"
             });
             _packetManager.Clear();
-            // Calls the write callback even for a query from RequestError; if no write has run
-            // yet, that callback is null.
-            _writeContinuation(C3CompletionStatus.Error);
+            Mode = C3APIMode.Idle;
+            // Calls the write callback even for a query from RequestError, when one has been set.
+            if (_writeContinuation != null) _writeContinuation(C3CompletionStatus.Error);
         }
 
         private void HandleAcknowledge(DataPacket packet)
@@ -196,13 +196,15 @@ namespace Gardanix.Galileo.API.C3
             {
                 if (_resentPacketCount >= RESEND_LIMIT)
                 {
-                    // The batch is dropped and Mode is not set back to Idle on this path.
+                    // The batch is dropped and Mode is set back to Idle on this path.
                     _packetManager.Clear();
-                    if (_writeContinuation != null)
+                    C3APIMode failedMode = Mode;
+                    Mode = C3APIMode.Idle;
+                    if (failedMode == C3APIMode.Writing && _writeContinuation != null)
                     {
                         _writeContinuation(C3CompletionStatus.ResendLimitHit);
                     }
-                    else if (_readContinuation != null)
+                    else if (failedMode == C3APIMode.Reading && _readContinuation != null)
                     {
                         _readContinuation(new List<C3Parameter>());
                     }
@@ -217,9 +219,9 @@ namespace Gardanix.Galileo.API.C3
                         Extension = packet.Payload[7],
                     };
 
-                    // The failed packet is rebuilt as a write of the echoed tag, value and
-                    // extension, whatever the current mode.
-                    packet = CreateWritePacket(parameter);
+                    // The failed packet is rebuilt as a read of the echoed tag while reading,
+                    // otherwise as a write of the echoed tag, value and extension.
+                    packet = Mode == C3APIMode.Reading ? CreateReadPacket(parameter) : CreateWritePacket(parameter);
                     _resentPacketCount++;
                     _packetManager.Enqueue(packet);
                     SendNextPacket();
