@@ -61,7 +61,11 @@ namespace Gardanix.Galileo.API.Dashboard
         public void StartErrorPolling()
         {
             if (_isErrorPolling)
+            {
+                // A loop whose stop its next tick has not yet seen is kept going.
+                _shouldBeErrorPolling = true;
                 return;
+            }
             if (_systemInfo != null && _configParameters != null)
             {
                 // Polling starts only if some module reported device 1 and the configuration also
@@ -71,22 +75,23 @@ namespace Gardanix.Galileo.API.Dashboard
                     var errorDevice = _configParameters.Devices.FirstOrDefault(d => d.IDNumber == ERROR_DEVICE);
                     if (errorDevice != null)
                     {
+                        // _shouldBeErrorPolling is set before RunMany starts, so a
+                        // StopErrorPolling made before this point gets overwritten.
+                        _isErrorPolling = true;
+                        _shouldBeErrorPolling = true;
                         TimedAction
                             .RunMany(
                             () =>
                             {
                                 var packet = CreateDeviceStatusPacket(ERROR_DEVICE);
                                 _router.Send(packet);
-                                _isErrorPolling = this.IsEnabled;
                                 // Returning false ends the repeated action, after the API is
                                 // disabled or StopErrorPolling is called.
-                                return this.IsEnabled && _shouldBeErrorPolling;
+                                var keepPolling = this.IsEnabled && _shouldBeErrorPolling;
+                                _isErrorPolling = keepPolling;
+                                return keepPolling;
                             },
                             errorDevice.Dashboard.PollRate);
-                        // _shouldBeErrorPolling is set after RunMany returns, so a
-                        // StopErrorPolling made before this point gets overwritten.
-                        _isErrorPolling = true;
-                        _shouldBeErrorPolling = true;
                     }
                 }
             }
