@@ -29,8 +29,8 @@ namespace Gardanix.Galileo.API.Datalog
         private int recordTotalCount = 0;
         private PacketQueueManager _loadingPacketManager;
         /// <summary>
-        /// These flags are never reset, so a second download on the same instance finds them
-        /// already set and stops waiting at once.
+        /// isCompleted is cleared before each log request and isRecordCountRecieved before each
+        /// count request.
         /// </summary>
         private bool isCompleted = false;
         private bool isRecordCountRecieved = false;
@@ -67,6 +67,7 @@ namespace Gardanix.Galileo.API.Datalog
         {
             Stopwatch timer = new Stopwatch();
             timer.Start();
+            isRecordCountRecieved = false;
             QueuePacket(DatalogPacketType.RecordCount);
             _loadingPacketManager.SendNext();
             do
@@ -148,6 +149,8 @@ namespace Gardanix.Galileo.API.Datalog
                         {
                             if (t)
                             {
+                                isCompleted = false;
+                                dataInfo = new DatalogInfo();
                                 byte[] payload;
                                 // The last payload byte is 0x00 when update is true and 0x01
                                 // otherwise.
