@@ -109,8 +109,8 @@ namespace Gardanix.Galileo.API.Datalog
         public int TotalLogEntries()
         {
             // errorPackets counts discarded entries that were never added to the list, so
-            // subtracting it undercounts whenever any entry was invalid.
-            return (ListLogEntries.Count - this.errorPackets); //Should subtract the number of errored packets.
+            // the list count alone is the total.
+            return ListLogEntries.Count; //Errored packets are not in the list.
         }
 
         //Returns last 100 log entries.
