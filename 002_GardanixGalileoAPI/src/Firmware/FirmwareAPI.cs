@@ -98,6 +98,7 @@ namespace Gardanix.Galileo.API.Firmware
         /// </summary>
         public void WriteFirmware(byte[] data, int memoryLocation, byte targetNodeID, byte moduleID, FirmwareVerificationMode verificationType, FirmwareFileType fileType, Action<FirmwareCompletionStatus> complete)
         {
+            var writing = false;
             try
             {
                 // The mode test and the switch to Writing happen together under the lock, so two
@@ -111,6 +112,7 @@ namespace Gardanix.Galileo.API.Firmware
                     }
 
                     Mode = FirmwareAPIMode.Writing;
+                    writing = true;
                 }
 
                 // A null callback is swapped for an empty one, because later code invokes
@@ -166,9 +168,15 @@ namespace Gardanix.Galileo.API.Firmware
             }
             catch (Exception)
             {
-                // If the failure happens after Mode became Writing, Mode stays Writing here, and
-                // every later write is refused with Error until CancelWrite or a finished write
-                // sets it back.
+                // If the failure happens after this call set Mode to Writing, Mode goes back to
+                // Idle so later writes can start.
+                if (writing)
+                {
+                    lock (_padlock)
+                    {
+                        Mode = FirmwareAPIMode.Idle;
+                    }
+                }
                 complete(FirmwareCompletionStatus.Error);
             }
         }
@@ -256,16 +264,29 @@ namespace Gardanix.Galileo.API.Firmware
 
             var fileList = files.Select(f => Tuple.Create(f.Name, f.DestinationName)).ToList();
 
-            new FileSystemUtility().CopyFiles(fileList, percentComplete =>
+            try
             {
-                var progressPacket = CreateProgressPacket(percentComplete, targetNodeID);
+                new FileSystemUtility().CopyFiles(fileList, percentComplete =>
+                {
+                    var progressPacket = CreateProgressPacket(percentComplete, targetNodeID);
 
-                _router.Send(progressPacket);
+                    _router.Send(progressPacket);
 
-                _eventAggregator.PublishOnCurrentThread(new FirmwareWriteProgressEvent { ModuleID = moduleID, PercentComplete = percentComplete });
-            });
+                    _eventAggregator.PublishOnCurrentThread(new FirmwareWriteProgressEvent { ModuleID = moduleID, PercentComplete = percentComplete });
+                });
+            }
+            catch (Exception)
+            {
+                lock (_padlock)
+                {
+                    Mode = FirmwareAPIMode.Idle;
+                }
 
-            // Not reached if CopyFiles throws, so Mode would stay Writing.
+                complete(FirmwareCompletionStatus.Error);
+                return;
+            }
+
+            // Reached only when CopyFiles succeeds; a failed copy resets Mode above.
             lock (_padlock)
             {
                 Mode = FirmwareAPIMode.Idle;
