@@ -181,7 +181,7 @@ namespace Gardanix.Galileo.API.IDrive
 
         /// <summary>
         /// A reply to QueryErrors carries one tag, value and extension. It is published as a
-        /// machine error and ends any queued work. Mode is left unchanged here.
+        /// machine error and ends any queued work; Mode goes back to Idle before the callback.
         /// </summary>
         private void HandleError(DataPacket packet)
         {
@@ -198,9 +198,10 @@ namespace Gardanix.Galileo.API.IDrive
                 Source = "IDriveAPI"
             });
             _packetManager.Clear();
+            Mode = IDriveAPIMode.Idle;
             // Calls the write callback even when the query came from RequestError; if no write has
-            // run yet, that callback is null.
-            _writeContinuation(IDriveCompletionStatus.Error);
+            // run yet, that callback is null and is skipped.
+            if (_writeContinuation != null) _writeContinuation(IDriveCompletionStatus.Error);
         }
 
         private void HandleAcknowledge(DataPacket packet)
@@ -228,17 +229,16 @@ namespace Gardanix.Galileo.API.IDrive
             {
                 if (_resentPacketCount >= RESEND_LIMIT)
                 {
-                    // Once the limit is reached the batch is dropped. Mode is not set back to Idle
-                    // on this path.
+                    // Once the limit is reached the batch is dropped and Mode is set back to Idle.
                     _packetManager.Clear();
-                    // _writeContinuation is set to a non-null delegate when a write starts and
-                    // never cleared, so after any write has run, a failed read reports to the
-                    // write callback.
-                    if (_writeContinuation != null)
+                    IDriveAPIMode failedMode = Mode;
+                    Mode = IDriveAPIMode.Idle;
+                    // The callback of the batch that failed is the one that is called.
+                    if (failedMode == IDriveAPIMode.Writing && _writeContinuation != null)
                     {
                         _writeContinuation(IDriveCompletionStatus.ResendLimitHit);
                     }
-                    else if (_readContinuation != null)
+                    else if (failedMode == IDriveAPIMode.Reading && _readContinuation != null)
                     {
                         _readContinuation(new List<IDriveParameter>());
                     }
@@ -253,9 +253,9 @@ namespace Gardanix.Galileo.API.IDrive
                         Extension = packet.Payload[7],
                     };
 
-                    // The failed packet is rebuilt as a write of the tag, value and extension
-                    // echoed in the reply, even during a read.
-                    packet = CreateWritePacket(parameter);
+                    // The failed packet is rebuilt from the tag, value and extension echoed in
+                    // the reply: as a read during a read, otherwise as a write.
+                    packet = Mode == IDriveAPIMode.Reading ? CreateReadPacket(parameter) : CreateWritePacket(parameter);
                     _resentPacketCount++;
                     _packetManager.Enqueue(packet);
                     SendNextPacket();
@@ -309,7 +309,7 @@ namespace Gardanix.Galileo.API.IDrive
                         if (_writeContinuation != null) _writeContinuation(IDriveCompletionStatus.Complete);
                         break;
                     case IDriveAPIMode.ErrorCheck:
-                        // ErrorCheck is not set back to Idle here.
+                        Mode = IDriveAPIMode.Idle;
                         break;
                 }
             }
