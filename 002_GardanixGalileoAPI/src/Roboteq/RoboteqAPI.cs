@@ -44,7 +44,7 @@ namespace Gardanix.Galileo.API.Roboteq
         }
         /// <summary>
         /// Only one read, write or calibration runs at a time; Mode returns to Idle when the queue
-        /// drains or the save retry limit is hit.
+        /// drains, a write fails or the save retry limit is hit.
         /// </summary>
         RoboteqAPIMode Mode = RoboteqAPIMode.Idle;
         object padlock = new object();
@@ -357,7 +357,9 @@ namespace Gardanix.Galileo.API.Roboteq
             else
             {
                 DebugMessage.Log(DebugMessageType.ConsoleOnly, $"Write Packet Failed");
-                SendNextPacket();
+                _packetManager.Clear();
+                Mode = RoboteqAPIMode.Idle;
+                _writeContinuation?.Invoke(RoboteqCompletionStatus.Error);
             }
         }
 
