@@ -39,10 +39,9 @@ namespace Gardanix.Galileo.Azure.Library
         private string _message;
 
         /// <summary>
-        /// Static as well, so SendCommand targets the device id from the most recently built
-        /// instance.
+        /// Per instance, so SendCommand targets the device id given to this instance.
         /// </summary>
-        private static string _deviceId;
+        private string _deviceId;
 
         #endregion
 
@@ -67,25 +66,28 @@ namespace Gardanix.Galileo.Azure.Library
 
         #region Methods
         /// <summary>
-        /// Waits for one feedback batch, reports Success through the callback, then completes the
-        /// batch so the hub does not redeliver it.
+        /// Waits for feedback batches, completing each non-Success one, until one reports Success;
+        /// reports it through the callback, then completes that batch so the hub does not
+        /// redeliver it.
         /// </summary>
         public async Task ReceiveFeedbackAsync(Action<AzureUploadHourStatus> complete)
         {
             try
             {
                 var feedbackReceiver = serviceClient.GetFeedbackReceiver();
-                // Only one batch is received; the loop below never fetches another.
+                // Batches are received until one reports Success.
                 var feedback = await feedbackReceiver.ReceiveAsync();
                 while (true)
                 {
                     if (feedback != null)
                     {
-                        // Only the first record's status code is checked. If it is not Success, or
-                        // the batch is null, the loop never exits.
+                        // Only the first record's status code is checked. If it is not Success, the
+                        // batch is completed and another is received.
                         if (feedback.Records.Select(f => f.StatusCode).First().ToString() == "Success")
                             break;
+                        await feedbackReceiver.CompleteAsync(feedback);
                     }
+                    feedback = await feedbackReceiver.ReceiveAsync();
                 }
 
                 _status = AzureUploadHourStatus.Success;
