@@ -2,6 +2,7 @@ using Microsoft.Azure.Devices;
 using Microsoft.Azure.Devices.Provisioning.Service;
 using Microsoft.Azure.Devices.Shared;
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace Gardanix.Galileo.Azure.Library
@@ -132,10 +133,11 @@ namespace Gardanix.Galileo.Azure.Library
             try
             {
                 var query = await GetIndividualEnrollmentFromQuery(deviceid).ConfigureAwait(false);
-                // Status becomes Found whenever Items is not null, even if the result holds no
-                // entries.
-                if (query.Items != null)
+                // Status becomes Found only when the result holds at least one entry.
+                if (query.Items != null && query.Items.Any())
                     Status = AzureProvisioningStatus.Found;
+                else
+                    Status = AzureProvisioningStatus.NotFound;
                 
             }
             catch (Exception ex)
@@ -143,14 +145,15 @@ namespace Gardanix.Galileo.Azure.Library
                 if (ex.Message.Contains("Not Found"))
                     Status = AzureProvisioningStatus.NotFound;
                 else
-                    Status = AzureProvisioningStatus.Found;
+                    Status = AzureProvisioningStatus.Error;
             }
         }
 
         private async Task<Microsoft.Azure.Devices.Provisioning.Service.QueryResult> GetIndividualEnrollmentFromQuery(string deviceid)
         {
+            string escapedDeviceId = (deviceid ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
             return await _provisioningServiceClient.CreateIndividualEnrollmentQuery(
-                new QuerySpecification($"SELECT * FROM enrollments WHERE deviceId = {deviceid}")).NextAsync().ConfigureAwait(false);
+                new QuerySpecification($"SELECT * FROM enrollments WHERE deviceId = '{escapedDeviceId}'")).NextAsync().ConfigureAwait(false);
         }
 
         public async Task UpdateSpecificParameterIndividualEnrollmentAsync(string key,string value)
@@ -235,11 +238,11 @@ namespace Gardanix.Galileo.Azure.Library
             }
             catch (Exception ex)
             {
-                // Errors without "Not Found" in the message set Status to Found.
+                // Errors without "Not Found" in the message set Status to Error.
                 if (ex.Message.Contains("Not Found"))
                     Status = AzureProvisioningStatus.NotFound;
                 else
-                    Status = AzureProvisioningStatus.Found;
+                    Status = AzureProvisioningStatus.Error;
             }
         }
 
