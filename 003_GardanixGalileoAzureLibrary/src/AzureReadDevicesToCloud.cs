@@ -41,6 +41,7 @@ namespace Gardanix.Galileo.Azure.Library
         string _UUID;
         AzureRecordsType recordType;
         bool isCompressedPayload;
+        readonly object _sync = new object();
 
         public AzureReadDevicesToCloud( string endpointaddress,
                                         string entitypath,
@@ -183,6 +184,8 @@ namespace Gardanix.Galileo.Azure.Library
 
                             foreach (var eventData in data)
                             {
+                                lock (_sync)
+                                {
                                 // Decodes the whole backing array of the body segment as UTF-8, so
                                 // any bytes outside the segment's offset and count are decoded
                                 // too.
@@ -196,8 +199,8 @@ namespace Gardanix.Galileo.Azure.Library
                                         prop.Value);
  
                                     // Type and compression flags are kept in fields shared by all
-                                    // partitions, so the last property read by any partition
-                                    // decides how the next body is parsed.
+                                    // partitions; the lock keeps each message's flags with its
+                                    // own parsing.
                                     CheckTheResponseMessageType(prop.Key.ToString(), prop.Value.ToString());
                                 }
                                 foreach (var prop in eventData.SystemProperties)
@@ -210,6 +213,7 @@ namespace Gardanix.Galileo.Azure.Library
                                 }
                                
                                 CheckStatusFromTheMessage(myOutput, status);
+                                }
 
                             }
                             // Leaves after the first batch, even an empty one, so each consumer
@@ -223,6 +227,8 @@ namespace Gardanix.Galileo.Azure.Library
                             break;
                         }
                     }
+
+                    await eventHubReceiver.CloseAsync();
 
                 }
 
