@@ -211,6 +211,7 @@ namespace Gardanix.Galileo.Azure.Library
             {
                 Message message = new Message();
                 uuidMessage = Guid.NewGuid();
+                _status = AzureUploadHourStatus.NotStarted;
                 await readD2C.Connect();
                 string[] _partitions = readD2C.partitions();
                 List<Task> tasks;
@@ -225,7 +226,7 @@ namespace Gardanix.Galileo.Azure.Library
                     ("version", "v1"),
                      ("stage", currentstage),
                      ("type", "command"));
-                        tasks.Add(cloudToDevice.SendCommand(message));
+                        await cloudToDevice.SendCommand(message);
                         // The cloud-to-device connection is closed right after the send, so
                         // delivery feedback is not read here.
                         tasks.Add(cloudToDevice.CloseConnection());
@@ -276,7 +277,7 @@ namespace Gardanix.Galileo.Azure.Library
                                     await readD2C.CloseConnection();
                                     tasks.Add(cloudToDevice.CloseConnection());
                                     // Passes _status, which is Success only if a Recorded payload
-                                    // already set it; otherwise the value from before this call is
+                                    // already set it during this call; otherwise NotStarted is
                                     // reported.
                                     complete(_status);
                                     DebugMessage.Log(DebugMessageType.SEND, _debugLog, null);
