@@ -34,9 +34,12 @@ namespace Gardanix.Galileo.Library.FileSystem
             var fromSet = new SortedSet<string>();
             FindFilesRecursive(sourcePath, sourcePath, fromSet);
             var toSet = new SortedSet<string>();
-            // Throws if destinationPath does not exist, because the recursive scan calls
+            // A missing destinationPath is treated as empty, because the recursive scan calls
             // Directory.GetDirectories on it.
-            FindFilesRecursive(destinationPath, destinationPath, toSet);
+            if (Directory.Exists(destinationPath))
+            {
+                FindFilesRecursive(destinationPath, destinationPath, toSet);
+            }
             output.AddRange(fromSet.Except(toSet));
             // This step changes fromSet in place, so the files missing from the destination must
             // be taken before it.
@@ -123,7 +126,7 @@ namespace Gardanix.Galileo.Library.FileSystem
             }
             var filesToCopy = files
                 .Where(f => File.Exists(PathCombine(sourceRoot ?? "", f)))
-                .Select(f => new FileInfo(PathCombine(sourceRoot, f)))
+                .Select(f => new FileInfo(PathCombine(sourceRoot ?? "", f)))
                 .ToList()
                 .Select(file =>
                 {
