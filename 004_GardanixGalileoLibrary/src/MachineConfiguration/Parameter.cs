@@ -377,10 +377,15 @@ namespace Gardanix.Galileo.Library.MachineConfiguration
                     var arrayData = new List<byte>();
                     var arrayValues = actualValue as object[];
                     int offset = 0;
-                    // One slot of arrayValues is read per allowed value, in order. arrayValues
-                    // needs at least as many entries as possibleValues.
+                    // One slot of arrayValues is read per allowed value, in order. A shorter
+                    // arrayValues stops the loop and the rest is zero-padded below.
                     foreach (var value in possibleValues)
                     {
+                        if (offset >= arrayValues.Length)
+                        {
+                            break;
+                        }
+
                         string currentValue = arrayValues[offset++].ToString();
                         arrayData.AddRange(NumberToBytes(currentValue, value.Size));
                     }
@@ -430,8 +435,12 @@ namespace Gardanix.Galileo.Library.MachineConfiguration
                             // Each element takes the next pv.Size bytes. The decoded text is also
                             // written back into that element's Value.
                             var value = ValueFromBytes(data.Skip(offset).Take(pv.Size).ToArray(), pv.DataType ?? dataType, pv.Size, pv.Values);
-                            pv.Value = value.ToString();
-                            arrayData.Add(value);
+                            if (value != null)
+                            {
+                                pv.Value = value.ToString();
+                                arrayData.Add(value);
+                            }
+
                             offset += pv.Size;
                             // Decoding stops once the data runs out, so short data returns fewer
                             // elements than possibleValues holds.
