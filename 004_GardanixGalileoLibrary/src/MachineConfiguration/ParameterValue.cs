@@ -78,7 +78,7 @@ namespace Gardanix.Galileo.Library.MachineConfiguration
         /// </summary>
         public string ScaleValue()
         {
-            if (this.Value == null)
+            if (string.IsNullOrEmpty(this.Value))
             {
                 return null;
             }
@@ -102,7 +102,7 @@ namespace Gardanix.Galileo.Library.MachineConfiguration
         /// </summary>
         public object DescaleValue(object value)
         {
-            if (value == null)
+            if (value == null || value.ToString() == "")
             {
                 return null;
             }
@@ -112,7 +112,7 @@ namespace Gardanix.Galileo.Library.MachineConfiguration
                 double factor = (this.ScaleFactor == 0) ? 1 : this.ScaleFactor;
                 // Inverse of ScaleValue, with the fractional part dropped. Example: 1.5 / 0.001 =
                 // 1500, and 1.5004 also gives 1500.
-                return Math.Truncate(desiredValue / factor); // Div instead of Mul();
+                return (double)Math.Truncate((decimal)desiredValue / (decimal)factor); // Div instead of Mul();
             }
             return value;
         }
