@@ -12,7 +12,7 @@ namespace Gardanix.Galileo.Library.Xml
             XmlSerializer serializer = new XmlSerializer(obj.GetType());
 
             // Creates the target folder first so the StreamWriter does not fail.
-            if(!Directory.Exists(Path.GetDirectoryName(path)))
+            if(!string.IsNullOrEmpty(Path.GetDirectoryName(path)) && !Directory.Exists(Path.GetDirectoryName(path)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
             }
