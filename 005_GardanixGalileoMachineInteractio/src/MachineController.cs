@@ -29,7 +29,7 @@ namespace Gardanix.Galileo.MachineInteraction
 		private Dictionary<string, Device> _deviceMap = new Dictionary<string, Device>();
 		/// <summary>
 		/// One completion source per polled device ID. It completes with the first packet, and
-		/// later packets are appended to that same list.
+		/// later packets replace the single entry in that same list.
 		/// </summary>
 		private Dictionary<ushort, TaskCompletionSource<List<DataPacket>>> _collectedData = new Dictionary<ushort, TaskCompletionSource<List<DataPacket>>>();
 		private Dictionary<ushort, DashboardPacketReader> _packetReaders = new Dictionary<ushort, DashboardPacketReader>();
@@ -190,8 +190,8 @@ namespace Gardanix.Galileo.MachineInteraction
 					// see it through the same completed task.
 					if( myDataCollector.Task.IsCompleted == true )
 					{
-						//keep collecting
-						myDataCollector.Task.Result.Add( message.Data );
+						//keep only the latest packet
+						myDataCollector.Task.Result[0] = message.Data;
 					}
 					else
 					{
