@@ -128,8 +128,8 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
         /// <summary>
         /// Compares readings with the expected values by position and logs each mismatched tag. If
-        /// the counts differ, no element is compared and Complete is returned, so a short or empty
-        /// read counts as a match.
+        /// the counts differ, no element is compared and Error is returned, so a short or empty
+        /// read counts as a mismatch.
         /// </summary>
         C3CompletionStatus VerifyReadingValue()
         {
@@ -149,6 +149,10 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                             ));
                     }
                 }
+            }
+            else
+            {
+                match_completion = C3CompletionStatus.Error;
             }
             return match_completion;
         }
