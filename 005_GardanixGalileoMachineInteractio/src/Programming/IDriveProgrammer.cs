@@ -157,6 +157,10 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                     }
                 }
             }
+            else
+            {
+                match_completion = IDriveCompletionStatus.Error;
+            }
             return match_completion;
         }
 
