@@ -573,9 +573,9 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             {
                 PublishProgress(ProgrammingStep.Enrollment, ProgrammingProgress.Error);
                 // primaryAzure can still be null here if the exception came before it was created,
-                // and these log lines would then throw inside the handler.
-                DebugMessage.Log(DebugMessageType.Application, "StartEnrollmentError:" + primaryAzure.EnrollmentErrorMessage);
-                DebugMessage.Log(DebugMessageType.Application, "EnrollmentError:" + primaryAzure.EnrollmentErrorMessage);
+                // so it is read through a null-conditional access in these log lines.
+                DebugMessage.Log(DebugMessageType.Application, "StartEnrollmentError:" + primaryAzure?.EnrollmentErrorMessage);
+                DebugMessage.Log(DebugMessageType.Application, "EnrollmentError:" + primaryAzure?.EnrollmentErrorMessage);
                 DebugMessage.Log(DebugMessageType.Application, "HandleEnrollment error:" + ex.Message);
             }
         }
@@ -656,8 +656,8 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             catch (Exception ex)
             {
                 PublishProgress(ProgrammingStep.Enrollment, ProgrammingProgress.Error);
-                DebugMessage.Log(DebugMessageType.Application, "StartEnrollmentError:" + primaryAzure.EnrollmentErrorMessage);
-                DebugMessage.Log(DebugMessageType.Application, "EnrollmentError:" + primaryAzure.EnrollmentErrorMessage);
+                DebugMessage.Log(DebugMessageType.Application, "StartEnrollmentError:" + primaryAzure?.EnrollmentErrorMessage);
+                DebugMessage.Log(DebugMessageType.Application, "EnrollmentError:" + primaryAzure?.EnrollmentErrorMessage);
                 DebugMessage.Log(DebugMessageType.Application, "StartEnrollment error:" + ex.Message);
                 return false;
             }
@@ -839,8 +839,15 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             }
             catch { }
 
-            CleanUpRegistration(dps.Primary.ConnectionString, dps.Primary.IotHubConnectionString);
-            CleanUpRegistration(dps.Secondary.ConnectionString, dps.Secondary.IotHubConnectionString);
+            try
+            {
+                CleanUpRegistration(dps.Primary.ConnectionString, dps.Primary.IotHubConnectionString);
+                CleanUpRegistration(dps.Secondary.ConnectionString, dps.Secondary.IotHubConnectionString);
+            }
+            catch (Exception ex)
+            {
+                DebugMessage.Log(DebugMessageType.Application, "CleanAllRegistration error:" + ex.Message);
+            }
             PublishProgress(ProgrammingStep.RegisterationSuccess, ProgrammingProgress.Error);
         }
 
