@@ -30,6 +30,7 @@ namespace Gardanix.Galileo.PythonTesting
         Dictionary<string, string> barcodeParameters;
 
         readonly bool weOwnCancellationSource;
+        readonly CancellationTokenSource gaugeLoopSource;
 
         ReTestObject(GaugesViewModel gaugesViewModel,
                    EOLRetestViewModel testViewModel,
@@ -41,8 +42,7 @@ namespace Gardanix.Galileo.PythonTesting
                    CancellationTokenSource cancellationTokenSource = null)
         {
             // Only a source created here is cancelled in Dispose; a caller-supplied source stays
-            // under the caller's control, so its gauge loop keeps running until the caller cancels
-            // it.
+            // under the caller's control, while the gauge loop is stopped by its own linked source.
             this.weOwnCancellationSource = cancellationTokenSource == null ? true : false;
             // The field initializer already made a source, but it is replaced here, so the token
             // below always belongs to whichever source is kept.
@@ -54,7 +54,8 @@ namespace Gardanix.Galileo.PythonTesting
             this.machineInteraction = machineInteraction;
             this.logger = logger;
             this.scriptTranslator = scriptTranslator;
-            var token = this.source.Token;
+            this.gaugeLoopSource = CancellationTokenSource.CreateLinkedTokenSource(this.source.Token);
+            var token = this.gaugeLoopSource.Token;
 
             this.barcodeParameters = barcodeParameters ?? new Dictionary<string, string>();
             // Fire-and-forget gauge refresh loop. It ends only by throwing on cancellation, and
@@ -82,6 +83,8 @@ namespace Gardanix.Galileo.PythonTesting
             {
                 source.Cancel();
             }
+            gaugeLoopSource.Cancel();
+            gaugeLoopSource.Dispose();
         }
 
         /// <summary>
