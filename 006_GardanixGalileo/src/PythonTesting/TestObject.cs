@@ -29,6 +29,7 @@ namespace Gardanix.Galileo.PythonTesting
         Dictionary<string, string> barcodeParameters;
 
         readonly bool weOwnCancellationSource;
+        readonly CancellationTokenSource gaugeSource;
 
         TestObject(GaugesViewModel gaugesViewModel,
                    TestViewModel testViewModel,
@@ -40,8 +41,7 @@ namespace Gardanix.Galileo.PythonTesting
                    CancellationTokenSource cancellationTokenSource = null)
         {
             // Only a source created here is cancelled in Dispose; a caller-supplied source stays
-            // under the caller's control, so its gauge loop keeps running until the caller cancels
-            // it.
+            // under the caller's control, while the gauge loop uses its own linked source.
             this.weOwnCancellationSource = cancellationTokenSource == null ? true : false;
             // The field initializer already made a source, but it is replaced here, so the token
             // below always belongs to whichever source is kept.
@@ -53,7 +53,8 @@ namespace Gardanix.Galileo.PythonTesting
             this.machineInteraction = machineInteraction;
             this.logger = logger;
             this.scriptTranslator = scriptTranslator;
-            var token = this.source.Token;
+            this.gaugeSource = CancellationTokenSource.CreateLinkedTokenSource(this.source.Token);
+            var token = this.gaugeSource.Token;
 
             this.barcodeParameters = barcodeParameters ?? new Dictionary<string, string>();
             // Fire-and-forget gauge refresh loop. It ends only by throwing on cancellation, and
@@ -77,6 +78,8 @@ namespace Gardanix.Galileo.PythonTesting
         /// </summary>
         public void Dispose()
         {
+            gaugeSource.Cancel();
+            gaugeSource.Dispose();
             if(weOwnCancellationSource)
             {
                 source.Cancel();
@@ -142,8 +145,9 @@ namespace Gardanix.Galileo.PythonTesting
                     }
                     finally
                     {
-                        // The controller is disposed on every outcome, before the using block
-                        // disposes the host and stops the gauge loop.
+                        // The gauge loop is stopped and the controller is disposed on every
+                        // outcome, before the using block disposes the host.
+                        h.gaugeSource.Cancel();
                         machineInteraction.Dispose();
                     }
                 }
