@@ -56,7 +56,7 @@ namespace Gardanix.Galileo.PythonTesting
 		/// </summary>
 		public void EndTestRun()
 		{
-			testRun.EndTime = DateTime.Now;
+			testRun.EndTime = DateTime.UtcNow;
 
 			if (Results.Any(r => r.Status == TestStatus.Running)) {
 				testRun.Status = TestStatus.NotCompleted;
@@ -118,7 +118,7 @@ namespace Gardanix.Galileo.PythonTesting
 		/// </summary>
 		public void EndTestRun()
 		{
-			testRun.EndTime = DateTime.Now;
+			testRun.EndTime = DateTime.UtcNow;
 
 			if (Results.Any(r => r.Status == TestStatus.Running))
 			{
