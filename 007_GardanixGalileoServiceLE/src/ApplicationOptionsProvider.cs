@@ -42,6 +42,12 @@ namespace Gardanix.Galileo.Service.LE
                 Permission = AccessPermission.Write
             });
 
+            _c3Access = new Lazy<AccessLevel>(() => new AccessLevel
+            {
+                MaxAccessLevel = 10,
+                Permission = AccessPermission.Write
+            });
+
             _roboteqAccess = new Lazy<AccessLevel>(() => new AccessLevel
             {
                 MaxAccessLevel = 10,
