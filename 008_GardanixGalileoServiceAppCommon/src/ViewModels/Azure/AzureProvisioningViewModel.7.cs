@@ -466,10 +466,19 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 await Task.Delay(_displayTime);
             }
 
-            // Without a connection nothing is removed. The method returns with CleanupInProgress
-            // still true and no final view shown.
+            // Without a connection nothing is removed. The method clears CleanupInProgress, shows
+            // the final view and returns.
             if(!_connectionManager.IsConnected)
             {
+                CleanupInProgress = false;
+                if(errorMessage == null)
+                {
+                    ShowCancelledailureProvisioning();
+                }
+                else
+                {
+                    ShowFailureProvisioning(errorMessage, false);
+                }
                 return;
             }
 
