@@ -81,6 +81,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 {
                     // The flag is cleared once the re-read runs, whatever the read reports.
                     isRequiredToSwitchEndpoint = false;
+                    complete(newEndpoint);
                 }));
             }
             else
