@@ -174,7 +174,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
 
                     else if (view_model.elementListName.ElementAt(i) == "Module " + modulenumber.ToString() + " Manufacturing Date")
                     {
-                        string datemanufacturingmodule = ConvertIntegerToDate(Convert.ToInt16(view_model.elementListValue.ElementAt(i)));
+                        string datemanufacturingmodule = ConvertIntegerToDate(Convert.ToInt32(view_model.elementListValue.ElementAt(i)));
                         _csvStringFormatPackID = _csvStringFormatPackID + view_model.elementListName.ElementAt(i) + "," + datemanufacturingmodule + "\n";
                         _items.Add(new BatteryModuleViewModel(null, view_model.elementListName.ElementAt(i), datemanufacturingmodule));
                     }
@@ -234,6 +234,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
                     if (bytes[j] != 255) //255 character is end of string - cannot be displayed
                     {
                         j++;
+                    }
+                    else
+                    {
+                        bytes[j] = 0;
                     }
 
                 }
