@@ -24,6 +24,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             _eventAggregator = eventAggregator;
             _machineConfig = machineConfig;
             _configTranslator = configTranslator;
+            // The designer passes no connection manager.
+            if (_connectionManager == null) return;
             _connectionManager.DashboardAPI.IsEnabled = true;
             _machineController = new MachineController(_connectionManager, _machineConfig, _eventAggregator);
         }

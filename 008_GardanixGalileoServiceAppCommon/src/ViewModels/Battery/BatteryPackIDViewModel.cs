@@ -54,6 +54,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             IDevices = new BindableCollection<BatteryElementViewModel>();
             _items = new ItemHandler();
 
+            // The designer passes no connection manager.
+            if (connectionManager == null) return;
             connectionManager.DashboardAPI.IsEnabled = true;
             _machineController = new MachineController(connectionManager, machineConfig, eventAggregator);
         }

@@ -25,6 +25,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             _machineConfig = machineConfig;
             _configTranslator = configTranslator;
 
+            // The designer passes no connection manager.
+            if (_connectionManager == null) return;
             // Turns on the dashboard API of the shared connection manager before this page's
             // controller is created.
             _connectionManager.DashboardAPI.IsEnabled = true;

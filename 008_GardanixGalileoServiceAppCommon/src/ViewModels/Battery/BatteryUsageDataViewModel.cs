@@ -23,7 +23,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             _eventAggregator = eventAggregator;
             _machineConfig = machineConfig;
             _configTranslator = configTranslator;
-            _machinecontroller = new MachineController(_connectionManager, _machineConfig, _eventAggregator);
+            // The designer passes no connection manager.
+            if (_connectionManager == null) return;
+            _machinecontroller = new
+ MachineController(_connectionManager, _machineConfig, _eventAggregator);
             // Turns on the dashboard API of the shared connection manager. Every battery page does
             // this on construction.
             _connectionManager.DashboardAPI.IsEnabled = true;

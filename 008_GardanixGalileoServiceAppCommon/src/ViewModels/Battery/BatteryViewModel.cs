@@ -78,12 +78,15 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             _machinetypename = machineType;
             // One translator is shared by all four views created here. RefreshSettings builds a
             // fresh one with its own views.
-            var scriptProvider = new MachineConfigTranslator(_connectionManager.MachineConfig, _resources, true);
-           BatteryPackStatusView = new BatteryPackStatusViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator,scriptProvider);
-            BatteryPackIDView = new BatteryPackIDViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
-            BatteryUsageDataView = new BatteryUsageDataViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
-            BatteryPackIDView = new BatteryPackIDViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
-            BatteryCycleLoggedDataView = new BatteryCycleLoggedDataViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
+            if (_connectionManager != null)
+            {
+                var scriptProvider = new MachineConfigTranslator(_connectionManager.MachineConfig, _resources, true);
+                BatteryPackStatusView = new BatteryPackStatusViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator,scriptProvider);
+                BatteryPackIDView = new BatteryPackIDViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
+                BatteryUsageDataView = new BatteryUsageDataViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
+                BatteryPackIDView = new BatteryPackIDViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
+                BatteryCycleLoggedDataView = new BatteryCycleLoggedDataViewModel(_connectionManager, _connectionManager.MachineConfig, _eventAggregator, scriptProvider);
+            }
 
             DebugMessage.Log(DebugMessageType.Info, $"LIB SYSTEM is selected.");
 
