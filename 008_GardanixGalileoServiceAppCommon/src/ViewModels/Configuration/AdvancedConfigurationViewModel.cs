@@ -248,9 +248,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
                     {
                         foreach (var param in this.Parameters)
                         {
-                            // Locks or unlocks every row, including rows that do not require a
-                            // password.
-                            param.Locked = !value;
+                            // Locks or unlocks only rows that require a password.
+                            param.Locked = param.Parameter.RequiresPassword && !value;
                         }
                     }
                 }
