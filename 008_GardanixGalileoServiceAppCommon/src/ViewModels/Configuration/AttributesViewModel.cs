@@ -109,12 +109,12 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
                     {
                         foreach (var sapFieldCode in selectedParameter.SAPFieldCodes)
                         {
-                            // For each field code only the first SAP option is consulted. If that
-                            // option lacks the code, the result is null and the code is skipped.
+                            // For each field code the first SAP option that defines it is used. If
+                            // no option defines the code, the result is null and the code is skipped.
                             var sapAttribute =
                                 allSAPOptions
                                 .Select(s => s.SAPAttributes.FirstOrDefault(p => p.SAPFieldCode == sapFieldCode))
-                                .FirstOrDefault();
+                                .FirstOrDefault(a => a != null);
 
                             if (sapAttribute != null)
                             {
@@ -315,19 +315,17 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
                 if (parameter == null)
                 {
                     Gardanix.Galileo.Library.Debugging.DebugMessage.Log(Gardanix.Galileo.Library.Debugging.DebugMessageType.Info, $"*** Write parameter failed: unknown parameter ID {parameterFromBarcode.ParameterNumber}. ***", null);
+                    complete(false);
                     return;
                 }
 
                 parameter.AutoSend = parameterFromBarcode.AutoSend;
                 if (parameter != null && parameter.AutoSend)
                 {
-                    // Only the first occurrence of each parameter number is kept. Later feature
-                    // parameters with the same number are skipped and never applied.
-                    if (!parametersToWrite.ContainsKey(parameter.ParameterNumber))
-                    {
-                        parameter.SetValueFromFeatureParameter(parameterFromBarcode);
-                        parametersToWrite.Add(parameter.ParameterNumber, parameter);
-                    }
+                    // Each parameter number is kept once. Later feature parameters with the
+                    // same number overwrite the earlier value, so the last one applies.
+                    parameter.SetValueFromFeatureParameter(parameterFromBarcode);
+                    parametersToWrite[parameter.ParameterNumber] = parameter;
                 }
             }
 
