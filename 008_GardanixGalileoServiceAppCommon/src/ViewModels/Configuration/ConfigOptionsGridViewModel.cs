@@ -67,11 +67,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
 
             foreach (var kvp in barcodeValues)
             {
-                // Only the first option set is searched. If a field code lives only in a later
-                // set, this yields null and the field is skipped.
+                // Every option set is searched in order; the first set that defines the field
+                // code is used. If no set defines it, this yields null and the field is skipped.
                 var sapAttribute = sapBarcodeOptions
                     .Select(s => s.SAPAttributes
-                        .FirstOrDefault(p => p.SAPFieldCode == kvp.Key)).FirstOrDefault();
+                        .FirstOrDefault(p => p.SAPFieldCode == kvp.Key)).FirstOrDefault(a => a != null);
 
                 if (sapAttribute != null)
                 {
