@@ -68,7 +68,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
             // RefreshSettings starts a read.
             this.ConfigurationIsVisible = true;
 
-            this.AttributesView = new AttributesViewModel(_connectionManager.MachineConfig, resources, connectionManager, eventAggregator, translator, true, _applicationOptions, _dialogService);
+            this.AttributesView = new AttributesViewModel(_connectionManager?.MachineConfig, resources, connectionManager, eventAggregator, translator, true, _applicationOptions, _dialogService);
             // Single-parameter writes done inside the attributes list drive the same writing
             // overlay as a full write, so CanNavigateHome is false while one is in flight.
             this.AttributesView.WritingSingleParameterStarted += (s, e) => ShowWritingUI();
