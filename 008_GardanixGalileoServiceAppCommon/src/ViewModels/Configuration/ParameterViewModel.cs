@@ -42,7 +42,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
 
             Name = value.Name;
             DisplayName = value.DisplayName;
-            Values = new BindableCollection<ParameterValue>(value.Values);
+            Values = new BindableCollection<ParameterValue>(value.Values ?? Enumerable.Empty<ParameterValue>());
             // Nested values become child view models recursively; a null Values list gives an
             // empty ArrayContent rather than null.
             ArrayContent = new BindableCollection<ParameterViewModel>(value.Values == null ? Enumerable.Empty<ParameterViewModel>() : value.Values.Select(v => new ParameterViewModel(this, v, hasPermissionToEdit)));
@@ -84,7 +84,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
             this.Parameter = parameter;
             this.Name = parameter.Name;
             this.DisplayName = parameter.DisplayName;
-            this.Values = new BindableCollection<ParameterValue>(parameter.Values);
+            this.Values = new BindableCollection<ParameterValue>(parameter.Values ?? Enumerable.Empty<ParameterValue>());
             // CanEdit is read before SetParameter returns. The constructor sets
             // HasPermissionToEdit first, so children inherit the right permission.
             this.ArrayContent = new BindableCollection<ParameterViewModel>(parameter.Values == null ? Enumerable.Empty<ParameterViewModel>() : parameter.Values.Select(v => new ParameterViewModel(this, v, CanEdit)));
