@@ -57,9 +57,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Configuration
                     else if (this.IsString)
                     {
                         bytes = Value.GetBytesFromAscii();
-                        // For text, success is judged by round-tripping the sent bytes back to
-                        // ASCII and comparing with Value, not by what the device returned.
-                        _connectionManager.ConfigAPI.WriteData(this.ParameterNumber, this.Size, bytes, rval => SetResponse(bytes, this.Value == bytes.GetAsciiString(0, bytes.Length)));
+                        // For text, success means the bytes echoed back match the bytes sent,
+                        // padded to the parameter's size, element by element.
+                        _connectionManager.ConfigAPI.WriteData(this.ParameterNumber, this.Size, bytes, rval => SetResponse(bytes, rval.ElementsEqual(bytes.Resize(this.Size))));
                     }
                     else if (this.IsDecimal && UInt64.TryParse(this.Value, out ulong number))
                     {
