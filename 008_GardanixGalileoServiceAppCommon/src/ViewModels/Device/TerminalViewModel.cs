@@ -187,7 +187,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Device
 					currentCommandStart = 0;
 				}
 
-				return this.TerminalCommand.Substring(currentCommandStart, this.TerminalCommand.Length - currentCommandStart).Trim().Trim('>');
+				return this.TerminalCommand.Substring(currentCommandStart, this.TerminalCommand.Length - currentCommandStart).Trim('>').Trim();
 			}
 		}
 
