@@ -67,6 +67,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
 
             this.FirmwareUpdatesAvailable = firmwareUpdatesDetected;
             UpdateFirmwarePackageOptions();
+            this.CanUpdateFirmware = this.FirmwareUpdatesAvailable || (_optionsProvider.CanSelectAlternatePackageFile && SelectedFirmwarePackage != null);
 
             // Skipped in the designer so design-time instances do not register with the
             // aggregator.
@@ -105,6 +106,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
         /// </summary>
         public async void UpdateFirmwareAsync()
         {
+            // Disabled before the manifest is fetched, and re-enabled only inside the
+            // programmer's completion callback, so a second click is refused.
+            this.CanUpdateFirmware = false;
             PackageManifest packageManifest = null;
             if ((_optionsProvider.CanSelectAlternatePackageFile && SelectedFirmwarePackage != null))
             {
@@ -115,9 +119,6 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                 packageManifest = await this._connectionManager.GetLatestFirmware();
             }
 
-            // Disabled only after the manifest is fetched, and re-enabled only inside the
-            // programmer's completion callback, so a second click during programming is refused.
-            this.CanUpdateFirmware = false;
             // The step list and programming run on a pool thread. Events published from here reach
             // handlers on that thread, not the UI thread.
             await Task.Factory.StartNew(() =>
@@ -143,7 +144,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                     var machineSerialNumber = this._connectionManager.SystemAPI.SystemInfo.MachineSerialNumber;
                     var resPath = this._resources.ResourcesPath;
                     // Programming starts only from this callback and only when status is true.
-                    // With false, no programmer runs and CanUpdateFirmware is not set back here.
+                    // With false, no programmer runs; the step is marked Error and CanUpdateFirmware
+                    // is set back here.
                     this._connectionManager.DatalogAPI.GetDataLog(true, machineModel, machineSerialNumber, resPath, true, new Action<bool>((status) =>
                     {
                         if (status)
@@ -180,6 +182,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                                                     this.CanUpdateFirmware = true;
                                                 })
                                                 );
+                        }
+                        else
+                        {
+                            this._eventAggregator.PublishOnCurrentThread(new ProgrammingProgressEvent(ProgrammingStep.DownloadDataLog, ProgrammingProgress.Error));
+                            this.CanUpdateFirmware = true;
                         }
                     }));
                     // Returns from the lambda, not the method. The task can finish before the log
@@ -245,12 +252,12 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
 
         protected void UpdateFirmwarePackageOptions()
         {
-            // The Count() > 0 check guards Max below, which throws on an empty sequence.
+            // The Count() > 0 check guards Last below, which throws on an empty sequence.
             if (_connectionManager.MachineConfig != null && _connectionManager.MachineConfig.Firmware != null && _connectionManager.MachineConfig.Firmware.Count() > 0 && _optionsProvider.CanSelectAlternatePackageFile)
             {
-                // Max on strings compares ordinally, not numerically. For example, "9.0" ranks
-                // above "10.0".
-                string highestVersion = _connectionManager.MachineConfig.Firmware.Select(f => f.Version).Max();
+                // Versions are compared part by part, numerically where both parts parse, in the
+                // same order FirmwareProgrammer uses to pick the latest package.
+                string highestVersion = _connectionManager.MachineConfig.Firmware.Select(f => f.Version).OrderBy(v => v, System.Collections.Generic.Comparer<string>.Create(FirmwareProgrammer.CompareVersions)).Last();
                 this.FirmwarePackages = new BindableCollection<FirmwarePackageOptionViewModel>(_connectionManager.MachineConfig.Firmware.Select(f => new FirmwarePackageOptionViewModel() { Version = f.Version, File = f.File }));
                 // highestVersion comes from the same list, so First always finds a match.
                 // Assigning here goes through the setter and triggers LoadFirmwarePackage during
