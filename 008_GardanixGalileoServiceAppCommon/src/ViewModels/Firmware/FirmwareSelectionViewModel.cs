@@ -315,7 +315,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                         var firmware = File.ReadAllBytes(FileName);
 
                         // The write runs on a background task so the screen stays responsive; the
-                        // task is not awaited, and its exceptions are not observed here. The
+                        // task is not awaited, and a failure is raised as an application fault. The
                         // lambda reads TargetAddress, TargetNode, ModuleID and VerificationMode
                         // when it runs, not when it is queued.
                         Task.Factory.StartNew(() =>
@@ -334,7 +334,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                                     _eventAggregator.PublishOnCurrentThread(new ShowKeyCycleWarningEvent());
                                 }
                             );
-                        });
+                        }).ContinueWith((t) =>
+                        {
+                            _eventAggregator.RaiseApplicationFault(t.Exception.GetBaseException().Message);
+                        }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
 
                         break;
                     }
@@ -349,10 +352,16 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
 
         /// <summary>
         /// Needs TargetNode, StorageLocation and ModuleID to have values; CanUpdate does not check
-        /// StorageLocation, so a null one makes the cast throw.
+        /// StorageLocation, so a null one is raised as an application fault.
         /// </summary>
         private void WriteFirmwareToMassStorage()
         {
+            if (!StorageLocation.HasValue)
+            {
+                _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.NoStorageLocationSelected", "No storage location selected."));
+                return;
+            }
+
             var drives = MountMassStorage(
                 (byte)TargetNode,
                 (int)StorageLocation
@@ -372,7 +381,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
             var file = new FirmwareFile()
             {
                 Name = this.FileName,
-                DestinationName = Path.Combine(this.DestinationName, Path.GetFileName(this.FileName)).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), 
+                DestinationName = Path.Combine(this.DestinationName ?? String.Empty, Path.GetFileName(this.FileName)).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), 
                 Extract = this.Extract,
                 CustomerReplacementType = this.CustomerReplacementType,
                 StorageLocation = this.StorageLocation
