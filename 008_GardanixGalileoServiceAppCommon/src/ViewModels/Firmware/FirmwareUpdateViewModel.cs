@@ -185,6 +185,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
                     {
                         // Any failure while reading or programming ends here, shown from the
                         // background thread.
+                        foreach (var step in ProgressView.Values.Where(v => v.Progress != ProgrammingProgress.Completed).Select(v => v.Step).ToList())
+                            _eventAggregator.PublishOnCurrentThread(new ProgrammingProgressEvent(step, ProgrammingProgress.Error));
+                        _connectionManager.StartErrorPolling();
+                        _resources.CleanupTempDirectory();
                         MessageBox.Show("Error loading package file: " + ex.Message);
                     }
                 });
