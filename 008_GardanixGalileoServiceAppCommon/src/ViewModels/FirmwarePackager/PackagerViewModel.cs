@@ -366,9 +366,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.FirmwarePackager
 
             var idx = Targets.IndexOf(SelectedTarget);
 
-            // A draft target has index -1 and gets past this check, so reordering relies on the
-            // selection being a listed target.
-            if (idx >= Targets.Count - 1) return;
+            // A draft target has index -1 and stops here, as does the last listed target.
+            if (idx < 0 || idx >= Targets.Count - 1) return;
 
             var temp = Targets[idx + 1];
 
