@@ -97,7 +97,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 
 		public bool CanRoboteqProgramDefault
 		{
-			get { return !WaitRoboteqContentIsVisible && !this.WaitValidatingRoboteqContentIsVisible && this.WaitCalibrationRoboteqContentIsVisible && _connectionManager.MachineConfig.DefaultRoboteqConfig != null && this.RoboteqConfigs != null && this.RoboteqConfigs.Count <= 1; }
+			get { return !WaitRoboteqContentIsVisible && !this.WaitValidatingRoboteqContentIsVisible && !this.WaitCalibrationRoboteqContentIsVisible && _connectionManager.MachineConfig.DefaultRoboteqConfig != null && this.RoboteqConfigs != null && this.RoboteqConfigs.Count <= 1; }
 		}
 
 		public void ProgramRoboteqDefault()
