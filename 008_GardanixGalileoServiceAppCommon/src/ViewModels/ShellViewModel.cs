@@ -450,8 +450,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
                     this.SidebarView = MainContent.SidebarView;
                 this.HeaderView = MainContent.HeaderView;
                 // These three screens control the home button themselves, for example through
-                // ShowHideHomeButtonEvent, so a property change on them must not reset it.
-                if (!(vm is ViewModels.Azure.AzureProvisioningViewModel) && !(vm is ViewModels.IDrive.IDriveViewModel) && !(vm is ViewModels.SystemLog.SystemLogViewModel))
+                // ShowHideHomeButtonEvent, so while one of them is current a property change must not reset it.
+                if (!(MainContent is ViewModels.Azure.AzureProvisioningViewModel) && !(MainContent is ViewModels.IDrive.IDriveViewModel) && !(MainContent is ViewModels.SystemLog.SystemLogViewModel))
                     ShowMainMenuIsVisible = MainContent.CanNavigateHome;
                 SetConnectButtonsVisibility();
             };
