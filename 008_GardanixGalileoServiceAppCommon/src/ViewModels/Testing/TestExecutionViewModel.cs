@@ -27,6 +27,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Testing
         MachineConfig _machineConfig;
         TestFile[] _tests;
         Dictionary<string, string> _barcodeConfig;
+        bool _closed;
 
         public TestExecutionViewModel(
             USBConnectionManager connectionManager,
@@ -73,6 +74,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Testing
             // constructor. TestSequenceView stays null until then.
             TimedAction.RunOnce(() => 
             {
+                if (_closed) return;
                 var controller = new MachineController(_connectionManager, _machineConfig, _eventAggregator);
                 // Each window gets a fresh TestRun, so results from separate executions are never
                 // merged.
@@ -98,9 +100,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Testing
 
         protected override void OnDeactivate(bool close)
         {
-            // Calls TestSequenceView without a null check. Closing within the 500 ms delay would
-            // reach it while it is still unset; StopTests below does check for null.
-            if (close) TestSequenceView.StopTests();
+            // Closing within the 500 ms delay reaches TestSequenceView while it is still unset;
+            // StopTests below checks for null, and the delayed start is skipped once closed.
+            if (close) { _closed = true; StopTests(); }
             base.OnDeactivate(close);
         }
 
