@@ -127,9 +127,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Testing
 
         public void NewScript()
         {
-            // The name is passed on as entered. No check for empty or cancelled input is made
-            // here.
+            // The name is passed on as entered. Empty or cancelled input, or no selected model,
+            // creates nothing.
+            if (_HeaderView.SelectedMachineConfig == null) return;
             var displayName = _dialogService.ReadUserInput<string>("Enter a name for your new script.");
+            if (string.IsNullOrWhiteSpace(displayName)) return;
             this._resources.CreateScriptFile(_HeaderView.SelectedMachineConfig.MachineConfig, _HeaderView.TestApplication, displayName);
             this.RefreshScripts();
         }
