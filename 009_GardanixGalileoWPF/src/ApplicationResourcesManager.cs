@@ -225,9 +225,8 @@ namespace Gardanix.Galileo.WPF
         }
 
         /// <summary>
-        /// Reads every MachineConfig.xml again on each call, with no caching. Any exception,
-        /// including one from a single bad file, stops the scan and returns only the configs loaded
-        /// before it.
+        /// Reads every MachineConfig.xml again on each call, with no caching. A single bad file is
+        /// skipped and the remaining directories are still scanned.
         /// </summary>
         public List<MachineConfig> FindAllMachineConfigs()
         {
@@ -236,10 +235,16 @@ namespace Gardanix.Galileo.WPF
             {
                 foreach (string directory in Directory.GetDirectories(_resourcesDirectory))
                 {
-                    MachineConfig config;
-                    if (TryLoadMachineConfig(directory, out config))
+                    try
                     {
-                        configs.Add(config);
+                        MachineConfig config;
+                        if (TryLoadMachineConfig(directory, out config))
+                        {
+                            configs.Add(config);
+                        }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }
@@ -268,7 +273,7 @@ namespace Gardanix.Galileo.WPF
         }
 
         /// <summary>
-        /// Unlike FindAllMachineConfigs, this catches errors per directory, so one bad file is
+        /// Like FindAllMachineConfigs, this catches errors per directory, but each bad file is
         /// reported and the rest are still checked. Directory.GetDirectories itself is not guarded.
         /// </summary>
         public MachineConfigValidityCheckResult CheckAllMachineConfigValidity()
