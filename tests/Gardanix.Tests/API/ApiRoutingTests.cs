@@ -3,12 +3,14 @@ using System.Linq;
 using System.Text;
 using Caliburn.Micro;
 using Gardanix.Galileo.API;
+using Gardanix.Galileo.API.C3;
 using Gardanix.Galileo.API.Events.Terminal;
 using Gardanix.Galileo.API.Firmware;
 using Gardanix.Galileo.API.Firmware.Events;
 using Gardanix.Galileo.API.General.Events;
 using Gardanix.Galileo.API.System;
 using Gardanix.Galileo.Library.Firmware;
+using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.Library.Routing;
 using Xunit;
 
@@ -140,6 +142,25 @@ namespace Gardanix.Tests.API
             Assert.Contains(wire.Sent, p => p.Payload[0] == 1 && p.Payload[3] == 0x15 && p.Payload[4] == 9);
             Assert.Equal(5, errors.Got.Count);  // machine info, then details and devices of each module
             Assert.All(errors.Got, e => Assert.Equal(("SystemAPI", (ushort)2), (e.Source, e.ErrorNumber)));
+        }
+
+        [Fact]
+        public void C3FailedReadIsResentAsReadNeverAsWrite()
+        {
+            var (router, wire, events) = Line();
+            var c3 = new C3API(router, events) { IsEnabled = true };
+            router.AddProcessor(c3);
+            // Every read or write is acknowledged as failed, echoing the tag and a value.
+            wire.Reply = p => p.ProtocolNumber == 0x31 && (p.Payload[0] == 1 || p.Payload[0] == 2)
+                ? new DataPacket(0x31, new byte[] { 4, p.Payload[0], 0, p.Payload[1], p.Payload[2], 0x34, 0x12, p.Payload[3] })
+                : null;
+            List<C3Parameter> read = null;
+
+            c3.ReadParameters(new List<C3Parameter> { new C3Parameter { Tag = 0x1F71 } }, r => read = r);
+
+            Assert.NotNull(read);
+            Assert.DoesNotContain(wire.Sent, p => p.Payload[0] == 1);
+            Assert.Equal(3, wire.Sent.Count(p => p.Payload[0] == 2 && p.Payload[1] == 0x71 && p.Payload[2] == 0x1F));
         }
 
         [Fact]

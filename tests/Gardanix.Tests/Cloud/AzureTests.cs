@@ -127,6 +127,25 @@ namespace Gardanix.Tests.Cloud
         }
 
         [Fact]
+        public async Task UploadHourAfterASwitchWithoutPayloadIsNotSuccess()
+        {
+            var process = new AzureUploadHourProcess("SN-7", null, null);
+            var machine = Machine(hubHost, "SN-7");
+            var switching = process.SwitchEndpointCommand(new AzureCloudToDeviceMessages("SN-7", "primary", HubConnection), "secondary", s => { });
+            await machine.CompleteAsync(await machine.ReceiveAsync());
+            await switching;
+            Assert.Equal(AzureUploadHourStatus.Success, process.GetResult());
+
+            AzureUploadHourStatus? result = null;
+            var upload = process.SendUploadHourCommand(new AzureCloudToDeviceMessages("SN-7", "secondary", HubConnection), Reader(hubHost), "secondary", s => result = s);
+            var uid = JObject.Parse(Encoding.ASCII.GetString((await machine.ReceiveAsync()).GetBytes()))["uid"];
+            await machine.SendEventBatchAsync(new[] { Event("commandack", "COMMAND_STATUS_RECEIVED", uid), Event("commandack", "COMMAND_STATUS_SUCCESS", uid) });
+            await upload;
+            Assert.Equal(AzureUploadHourStatus.NotStarted, result);
+            Assert.Equal("", process.GetPayload());
+        }
+
+        [Fact]
         public async Task UploadHourFailsWhenTheMachineReportsFailure()
         {
             var cloudToDevice = new AzureCloudToDeviceMessages("SN-6", "primary", HubConnection);

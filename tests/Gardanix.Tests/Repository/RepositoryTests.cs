@@ -113,6 +113,10 @@ namespace Gardanix.Tests.Repository
             var reason = log.GetOrCreateRetestReason("Loose cable", "en-US");
             Assert.Equal(reason.RetestReasonID, log.GetOrCreateRetestReason("Loose cable", "en-US").RetestReasonID);
             Assert.Equal("Loose cable", log.GetRetestReasons("en-US").Single().ReasonText);
+
+            log.GetOrCreateRetestReason("Räder prüfen", "de-DE");
+            log.GetOrCreateRetestReason("Rüder prüfen", "de-DE");
+            Assert.Equal(new[] { "Räder prüfen", "Rüder prüfen" }, log.GetRetestReasons("de-DE").Select(r => r.ReasonText).OrderBy(t => t, StringComparer.Ordinal));
         }
 
         [Fact]

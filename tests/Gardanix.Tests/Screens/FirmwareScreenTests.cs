@@ -143,5 +143,29 @@ namespace Gardanix.Tests.Screens
             Assert.Equal(("User interface", (byte)1, "1.04.0.0", "HID"), (read.Description, read.ModuleID.Value, read.FileRevision, read.UpdateMethod));
             Assert.Equal("ui.bin", Path.GetFileName(read.Files.Single().Name));
         }
+
+        [Fact]
+        public void MovingTheUnlistedDraftTargetDownLeavesTheListedTargetsAlone()
+        {
+            var packager = new PackagerViewModel(new FirmwarePackageHandler(Path.Combine(Path.GetTempPath(), "packager-" + Guid.NewGuid())));
+            foreach (var name in new[] { "User interface", "Motor" })
+            {
+                var target = packager.SelectedTarget;
+                target.Description = name;
+                target.ModuleID = 1;
+                target.TargetAddress = "0";
+                target.MinimumHardwareRevision = 1;
+                target.MaximumHardwareRevision = 2;
+                target.MinimumSoftwareRevision = "1.00.0.0";
+                target.FileRevision = "1.04.0.0";
+                target.Files.Add(new FirmwareFileViewModel { Name = name + ".bin" });
+                packager.Add();
+            }
+            var listed = packager.Targets.ToList();
+            Assert.DoesNotContain(packager.SelectedTarget, listed);
+
+            Assert.Null(Record.Exception(() => packager.TargetDown()));
+            Assert.Equal(listed, packager.Targets);
+        }
     }
 }

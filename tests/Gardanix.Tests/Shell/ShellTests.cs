@@ -106,6 +106,19 @@ namespace Gardanix.Tests.Shell
             Assert.Same(before, _rig.Board.ConfigValues[10]);
         }
 
+        [Fact]
+        public void ArrayElementDescalesTheEnteredValue()
+        {
+            var parameter = MachineRig.Parameter(11, "Blade Speed", "Array", 4, "");
+            parameter.Values[0].DataType = "Number";
+            parameter.Values[0].ScaleFactor = 0.1;
+            var element = new ParameterViewModel(parameter, true).ArrayContent.Single();
+
+            element.BoundValue = "0.3";
+
+            Assert.Equal("3", element.ActualValue);
+        }
+
         private static void Eventually(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++)
