@@ -117,8 +117,8 @@ namespace Gardanix.Galileo.MachineInteraction
             _resetTimer = resetTimerInMilliseconds;
         }
         
-        public bool IsLiOnPackOptionAvialable { get { return _isLionPackInstalled; } }
-        public bool IsIoTCloudOptionAvialable { get { return _isHerculesBoard; } }
+        public bool IsLiOnPackOptionAvailable { get { return _isLionPackInstalled; } }
+        public bool IsIoTCloudOptionAvailable { get { return _isHerculesBoard; } }
         public bool IsLogOptionAvailable { get { return _isLogOptionAvailable; } }
         public bool TransferHoursMeters { get { return _transferHoursMeters; } set { _transferHoursMeters = value; } }
 
@@ -215,7 +215,7 @@ namespace Gardanix.Galileo.MachineInteraction
                         {
                             ConfigAPI.IsEnabled = true;
                         }
-                        if (availableProtocol == GeneralAPI.IDRIVE_PROTOCALE_ID)
+                        if (availableProtocol == GeneralAPI.IDRIVE_PROTOCOL_ID)
                         {
                             IDriveAPI.IsEnabled = true;
                         }

@@ -20,7 +20,7 @@ namespace Gardanix.Galileo.API.General
         public const byte SYSTEM_PROTOCOL_ID = 16;
         public const byte FIRMWARE_UPDATE_PROTOCOL_ID = 32;
         public const byte CONFIG_PROTOCOL_ID = 48;
-        public const byte IDRIVE_PROTOCALE_ID = 0x31;
+        public const byte IDRIVE_PROTOCOL_ID = 0x31;
         public const byte CONTROL_PROTOCOL_ID = 64;
         public const byte DASHBOARD_PROTOCOL_ID = 80;
         public const byte DATALOG_PROTOCOL_ID = 96;

@@ -57,14 +57,14 @@ namespace Gardanix.Galileo.API.Roboteq
             internal const byte Save = 0x03;
             internal const byte Acknowledge = 0x04;
             internal const byte AcknowledgeRead= 0x05;
-            internal const byte AckowledgeSave = 0x06;
+            internal const byte AcknowledgeSave = 0x06;
         }
 
         public RoboteqAPI(Router router, IEventAggregator eventAggregator) : base(router, eventAggregator)
         {
             _packetHandlers[RoboteqPacketType.Acknowledge] = HandleAcknowledge;
             _packetHandlers[RoboteqPacketType.AcknowledgeRead] = HandleAcknowledgeRead;
-            _packetHandlers[RoboteqPacketType.AckowledgeSave] = HandleAcknowledgeSave;
+            _packetHandlers[RoboteqPacketType.AcknowledgeSave] = HandleAcknowledgeSave;
         }
 
         /// <summary>

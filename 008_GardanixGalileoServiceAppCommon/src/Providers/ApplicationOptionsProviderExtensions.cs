@@ -101,11 +101,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.Providers
                 // pack option.
                 _requiresBattery = connectionManager => connectionManager.IsConnected
                                                             && connectionManager.MachineConfig != null
-                                                            && connectionManager.IsLiOnPackOptionAvialable;
+                                                            && connectionManager.IsLiOnPackOptionAvailable;
                 // Shared by Provisioning and UploadHour, so both appear and disappear together.
                 _requiresCloud = connectionManager => connectionManager.IsConnected
                                                            && connectionManager.MachineConfig != null
-                                                           && connectionManager.IsIoTCloudOptionAvialable;
+                                                           && connectionManager.IsIoTCloudOptionAvailable;
                 _requiresLog = connectionManager => connectionManager.IsConnected
                                                         && connectionManager.MachineConfig != null
                                                         && connectionManager.IsLogOptionAvailable;

@@ -30,7 +30,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         /// Each environment fills the primary slot, the secondary slot, or both; an unused slot is
         /// set to null.
         /// </summary>
-        private string CreateAfile()
+        private string CreateIrisConfigFile()
         {
             IrisConfigFile config = new IrisConfigFile();
 

@@ -403,7 +403,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         /// Shows the cancelled view. BeginCleanup reaches it when it was started without an error
         /// message.
         /// </summary>
-        private void ShowCancelledailureProvisioning()
+        private void ShowCancelledProvisioning()
         {
             _registrationInProgress = false;
             ProvisioningCompleteIsVisible = false;
@@ -473,7 +473,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 CleanupInProgress = false;
                 if(errorMessage == null)
                 {
-                    ShowCancelledailureProvisioning();
+                    ShowCancelledProvisioning();
                 }
                 else
                 {
@@ -499,7 +499,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 CleanupInProgress = false;
                 if(errorMessage == null)
                 {
-                    ShowCancelledailureProvisioning();
+                    ShowCancelledProvisioning();
                 }
                 else
                 {

@@ -35,7 +35,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 // File.Create truncates any existing config before the write. The returned stream
                 // must be closed here, or WriteAllText would fail on the still-open handle.
                 File.Create(_mountPath + @"IrisConfig.json").Close();
-                File.WriteAllText(_mountPath + @"IrisConfig.json", CreateAfile());
+                File.WriteAllText(_mountPath + @"IrisConfig.json", CreateIrisConfigFile());
                 DebugMessage.Log(DebugMessageType.CommunicationData, "Rebooting Mass Storage ....");
                 _connectionManager.FirmwareAPI.RebootMassStorage(1);
                 StatusUpdateMessage = _statusUpdateValues.Rebooting;

@@ -42,7 +42,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 ReadParameterEndpointName(complete);
         }
 
-        public async Task SwichConnectedEndpointAndWaitForResponse(Action<bool> complete)
+        public async Task SwitchConnectedEndpointAndWaitForResponse(Action<bool> complete)
         {            
             VerifyConnectedEndpoint();
 

@@ -83,7 +83,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.NewBoardWizard
                                 _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ReconnectTimeout", "Timeout waiting for reconnection."));
                                 CanNext = true;
                             }
-                            else if (_connectionManager.IsIoTCloudOptionAvialable)
+                            else if (_connectionManager.IsIoTCloudOptionAvailable)
                             {
                                 ShowProvisioning();
                             }

@@ -38,7 +38,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 
 			_WritingCompleteIsVisible = false;
 			_WritingInCompleteIsVisible = false;
-			this.CalbrationHighlighted = false;
+			this.CalibrationHighlighted = false;
 
 		}
 
@@ -143,7 +143,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 					ValidatingRoboteqInCompleteIsVisible = false;
 					CalibratingRoboteqCompleteIsVisible = false;
 					CalibratingRoboteqInCompleteIsVisible = false;
-					CalbrationHighlighted = false;
+					CalibrationHighlighted = false;
 
 
 					// Shared finish step for every path, so the wait panel is always cleared. A
@@ -189,7 +189,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 
 								   // Highlights the calibration border after every write, whatever
 								   // the result.
-								   CalbrationHighlighted = true;
+								   CalibrationHighlighted = true;
 							   
 								   complete();
 
@@ -272,7 +272,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 							{
 								// The highlight follows programmer.calibration_required, so a
 								// successful verify can still point the user to calibration.
-								CalbrationHighlighted = programmer.get_calibration_required();
+								CalibrationHighlighted = programmer.get_calibration_required();
 								
 								_connectionManager.StartErrorPolling();
 								status_mode = programmer.get_current_state();
@@ -314,7 +314,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 					ValidatingRoboteqInCompleteIsVisible = false;
 					CalibratingRoboteqCompleteIsVisible = false;
 					CalibratingRoboteqInCompleteIsVisible = false;
-					CalbrationHighlighted = false;
+					CalibrationHighlighted = false;
 
 
 					Action complete = () =>
@@ -411,7 +411,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Roboteq
 		/// The setter always notifies BorderHighlight, because the border brush is computed from
 		/// this flag.
 		/// </summary>
-		public bool CalbrationHighlighted
+		public bool CalibrationHighlighted
 		{
 			set
 			{
