@@ -552,7 +552,7 @@ namespace Gardanix.Galileo.WPF
         {
             // On failure, options is left as an empty instance, not null.
             options = new SAPBarcodeOptions();
-            string path = Path.Combine(_sapDirectory, string.Format("SAPFields_{0}.xml", (object)version));
+            string path = Path.Combine(_sapDirectory, string.Format("SAPFields_{0}.xml", version));
             if (!File.Exists(path))
             {
                 return false;

@@ -169,7 +169,7 @@ namespace Gardanix.Galileo.API.Dashboard
 			var payload = new byte[6];
 			payload[0] = DeviceDashboardPacketType.RequestDeviceStatus;
 			// The length is the packet size minus 2, which is 4 for this 6-byte payload.
-			payload[1] = (byte)0x04; //length in bytes (should be size of the packet - 2)
+			payload[1] = 0x04; //length in bytes (should be size of the packet - 2)
 			payload.Set(4, deviceID);
 			return new DataPacket(ProtocolNumber, payload);
 		}

@@ -38,13 +38,13 @@ namespace Gardanix.Galileo.API.Datalog
 
         protected static class DatalogPacketType
         {
-            internal const byte DataLogCommand = (byte)0x01;
-            internal const byte Error = (byte)0x02;
-            internal const byte Datalog = (byte)0x03;
-            internal const byte Ack = (byte)0x04;
-            internal const byte RecordCount = (byte)0x05;
-            internal const byte RecordClear = (byte)0x0A;
-            internal const byte EnableDisableLog = (byte)0x0B;
+            internal const byte DataLogCommand = 0x01;
+            internal const byte Error = 0x02;
+            internal const byte Datalog = 0x03;
+            internal const byte Ack = 0x04;
+            internal const byte RecordCount = 0x05;
+            internal const byte RecordClear = 0x0A;
+            internal const byte EnableDisableLog = 0x0B;
         }
 
         public DatalogAPI(Router router, IEventAggregator eventAggregator)

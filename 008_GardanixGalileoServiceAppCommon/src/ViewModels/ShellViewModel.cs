@@ -184,11 +184,11 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
         {
             if (this._connectionManager.IsConnected && this._connectionManager.MachineConfig != null)
             {
-                List<Parameter> machineParameters = this._connectionManager.MachineConfig.Parameters.ToList<Parameter>();
-                this._connectionManager.ConfigAPI.ReadParameters(machineParameters, (Action<List<Parameter>>)(parameters => this.SaveDebugInfo(parameters)));
+                List<Parameter> machineParameters = this._connectionManager.MachineConfig.Parameters.ToList();
+                this._connectionManager.ConfigAPI.ReadParameters(machineParameters, parameters => this.SaveDebugInfo(parameters));
             }
             else
-                this.SaveDebugInfo((List<Parameter>)null);
+                this.SaveDebugInfo(null);
         }
 
         /// <summary>
@@ -312,7 +312,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels
         {
             // A new snapshot of the current messages is taken each time the popup opens. Errors
             // added afterwards do not show until it is opened again.
-            this.ErrorPopupView.ErrorMessages = new BindableCollection<string>(this.ErrorsView.Errors.Select<ErrorViewModel, string>((Func<ErrorViewModel, string>)(e => e.Message)));
+            this.ErrorPopupView.ErrorMessages = new BindableCollection<string>(this.ErrorsView.Errors.Select(e => e.Message));
             this.ErrorPopupViewIsVisible = true;
         }
 

@@ -297,7 +297,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
                 {
                     // This is the fallback when no drive was mounted. The delegate runs when the
                     // download ends, and progress arrives through Handle.
-                    _connectionManager.DatalogAPI.GetDataLog(false, (string)null, (string)null, (string)null, false, delegate (bool status)
+                    _connectionManager.DatalogAPI.GetDataLog(false, null, null, null, false, delegate (bool status)
                     {
                         DebugMessage.Log(DebugMessageType.Application, "Total Record Count: ", _connectionManager.DatalogAPI.RecordCount);
                         if (status)

@@ -29,7 +29,7 @@ namespace ServiceApp.Common.Serializer
 
             using (TextReader textReader = new StringReader(json))
             {
-                someClassObject = (object) reader.Deserialize(textReader);
+                someClassObject = reader.Deserialize(textReader);
             }
             return someClassObject;
         }
