@@ -304,8 +304,7 @@ namespace Gardanix.Galileo.Library.AWS
             // newlines are not stripped, so the file must hold the bare region system name.
             try
             {
-                string currregions = File.ReadAllText(ConfigurationManager.AppSettings["AWSRegionPath"]);
-                return currregions;
+                return File.ReadAllText(ConfigurationManager.AppSettings["AWSRegionPath"]);
             }
             catch (Exception ex)
             {

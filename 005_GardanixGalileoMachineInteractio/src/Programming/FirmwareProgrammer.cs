@@ -110,8 +110,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             catch (Exception)
             {
                 DebugMessage.Log(DebugMessageType.Info, String.Format("Null Package. Can't find a package. Error Exception"));
-                List<PackageManifestTarget> list = new List<PackageManifestTarget>();
-                return list;
+                return new List<PackageManifestTarget>();
             }
            
         }

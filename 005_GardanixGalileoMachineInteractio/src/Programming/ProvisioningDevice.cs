@@ -747,8 +747,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             DebugMessage.Log(DebugMessageType.Application, "STAGE Name Primary IrisConfigFile:" + config.stage_name_primary);
             DebugMessage.Log(DebugMessageType.Application, "STAGE Name Secondary IrisConfigFile:" + config.stage_name_secondary);
 
-            string irisconfigfile = JsonConvert.SerializeObject(config);
-            return irisconfigfile;
+            return JsonConvert.SerializeObject(config);
         }
 
         /// <summary>

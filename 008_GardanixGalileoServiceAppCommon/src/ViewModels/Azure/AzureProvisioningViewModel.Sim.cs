@@ -93,9 +93,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         private async Task<bool> ActivateSim()
         {
             jasper = new JasperRESTAPI(jasperinfo.BaseURL, jasperinfo.SE.Username, jasperinfo.SE.Key, _DeviceID, _ICCIDResponse);
-            var ActivateSimResult = await jasper.ActivateSim();
-
-            return ActivateSimResult;
+            return await jasper.ActivateSim();
         }
 
         private void GatherMeterValues()
