@@ -281,7 +281,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
             // IndexOutOfRangeException. Only 0x01 marks completion. Any other value leaves
             // azure.Status and the visible screens as they were.
             _isCompleted = bytes[0];
-            if (_isCompleted == 0x01)
+            if (_isCompleted == _tpmRegisterSuccess)
             {
                 azure.Status = AzureProvisioningStatus.Success;
                 DebugMessage.Log(DebugMessageType.ConsoleAndFile, "Device Registration is Success");
