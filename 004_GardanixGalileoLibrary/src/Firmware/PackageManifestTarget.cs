@@ -93,12 +93,13 @@ namespace Gardanix.Galileo.Library.Firmware
         }
 
         /// <summary>
-        /// Compares dotted revisions part by part as numbers ("1.10" is newer than "1.9").
+        /// Compares dotted revisions part by part as numbers ("1.10" is newer than "1.9"); a
+        /// missing revision counts as 0.
         /// </summary>
-        private static int CompareRevisions(string left, string right)
+        public static int CompareRevisions(string left, string right)
         {
-            var l = left.Split('.');
-            var r = right.Split('.');
+            var l = (left ?? "").Split('.');
+            var r = (right ?? "").Split('.');
             for (int i = 0; i < Math.Max(l.Length, r.Length); i++)
             {
                 int a, b;

@@ -523,7 +523,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
                 // Newest version first, so the first package that passes validation is the one
                 // used.
-                foreach (var firmwarePackageConfig in config.Firmware.OrderByDescending(f => f.Version, Comparer<string>.Create(CompareVersions)))
+                foreach (var firmwarePackageConfig in config.Firmware.OrderByDescending(f => f.Version, Comparer<string>.Create(PackageManifestTarget.CompareRevisions)))
                 {
                     if (TryLoadFirmwarePackage(config, systemInfo, firmwarePackageHandler, extractAllFiles, firmwarePackageConfig, out packageManifest, relationship, eol))
                     {
@@ -539,24 +539,6 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
             packageManifest = null;
             return false;
-        }
-
-        public static int CompareVersions(string a, string b)
-        {
-            var pa = (a ?? string.Empty).Split('.');
-            var pb = (b ?? string.Empty).Split('.');
-            for (int i = 0; i < Math.Max(pa.Length, pb.Length); i++)
-            {
-                string sa = i < pa.Length ? pa[i] : "0";
-                string sb = i < pb.Length ? pb[i] : "0";
-                int na, nb;
-                int c = int.TryParse(sa, out na) && int.TryParse(sb, out nb) ? na.CompareTo(nb) : string.CompareOrdinal(sa, sb);
-                if (c != 0)
-                {
-                    return c;
-                }
-            }
-            return 0;
         }
 
         protected static bool TryLoadFirmwarePackage(MachineConfig config, SystemInfo systemInfo, FirmwarePackageHandler firmwarePackageHandler, bool extractAllFiles, FirmwarePackage firmwareVersion, out PackageManifest packageManifest, MachineRelationship? relationship = null, bool eol = false)

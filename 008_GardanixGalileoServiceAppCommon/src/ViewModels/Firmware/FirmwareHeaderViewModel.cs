@@ -255,9 +255,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
             // The Count() > 0 check guards Last below, which throws on an empty sequence.
             if (_connectionManager.MachineConfig != null && _connectionManager.MachineConfig.Firmware != null && _connectionManager.MachineConfig.Firmware.Count() > 0 && _optionsProvider.CanSelectAlternatePackageFile)
             {
-                // Versions are compared part by part, numerically where both parts parse, in the
-                // same order FirmwareProgrammer uses to pick the latest package.
-                string highestVersion = _connectionManager.MachineConfig.Firmware.Select(f => f.Version).OrderBy(v => v, System.Collections.Generic.Comparer<string>.Create(FirmwareProgrammer.CompareVersions)).Last();
+                // Versions are compared part by part as numbers, in the same order
+                // FirmwareProgrammer uses to pick the latest package.
+                string highestVersion = _connectionManager.MachineConfig.Firmware.Select(f => f.Version).OrderBy(v => v, System.Collections.Generic.Comparer<string>.Create(PackageManifestTarget.CompareRevisions)).Last();
                 this.FirmwarePackages = new BindableCollection<FirmwarePackageOptionViewModel>(_connectionManager.MachineConfig.Firmware.Select(f => new FirmwarePackageOptionViewModel() { Version = f.Version, File = f.File }));
                 // highestVersion comes from the same list, so First always finds a match.
                 // Assigning here goes through the setter and triggers LoadFirmwarePackage during
