@@ -25,6 +25,8 @@ namespace Gardanix.Galileo.API.Control
 
         private ushort previous_deviceID;
 
+        private static readonly global::System.TimeSpan AcknowledgeTimeout = global::System.TimeSpan.FromSeconds(5);
+
         // Constructors
         public ControlAPI(Galileo.Library.Routing.Router router, IEventAggregator eventAggregator) : base(router, eventAggregator)
         {
@@ -77,8 +79,8 @@ namespace Gardanix.Galileo.API.Control
                 if (_executeCommandAck != null)
                 {
                     // Blocks the calling thread until the acknowledgement arrives; with no reply
-                    // this never returns.
-                    return _executeCommandAck.Task.Result;
+                    // within the timeout the command counts as failed and the lock is released.
+                    return _executeCommandAck.Task.Wait(AcknowledgeTimeout) && _executeCommandAck.Task.Result;
                 }
                 else
                 {
