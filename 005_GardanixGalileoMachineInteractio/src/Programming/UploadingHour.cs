@@ -74,8 +74,10 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             // process objects are passed again explicitly to each command call.
             uploadHour = new AzureUploadHourProcess(_deviceID, cloudToDevice_primary, readDeviceToCloud_primary);
 
+            var finished = new TaskCompletionSource<bool>();
             var task = StartUploadingHour(delegate (bool status)
             {
+                finished.TrySetResult(status);
                 if (status)
                 {
                     completeWrapper(true);
@@ -94,7 +96,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
             // complete invoked twice.
             var timeoutTask = Task.Delay(240000);
 
-            if (await Task.WhenAny(task, timeoutTask) != task)
+            if (await Task.WhenAny(finished.Task, timeoutTask) != finished.Task)
             {
                 DebugMessage.Log(DebugMessageType.Error, "Requesting UploadHour is expired.");
                 PublishProgress(ProgrammingStep.SwitchToSecondaryEndPoint, ProgrammingProgress.Error);
@@ -149,10 +151,8 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                                     if (s1)
                                     {
                                         VerifyConnectedEndpoint();
-                                        // If the machine still reports a different hub, or either
-                                        // parameter read does not succeed, no callback is invoked
-                                        // here and the run ends only through the four minute
-                                        // timeout.
+                                        // A different hub, or a parameter read that does not
+                                        // succeed, completes the run with false.
                                         if (connectedEndpoint == device.Secondary.IotHubEndpoint)
                                         {
                                             PublishProgress(ProgrammingStep.SwitchToSecondaryEndPoint, ProgrammingProgress.Completed);
@@ -179,11 +179,24 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
 
                                             });
                                         }
+                                        else
+                                        {
+                                            PublishProgress(ProgrammingStep.SwitchToSecondaryEndPoint, ProgrammingProgress.Error);
+                                            complete(false);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        complete(false);
                                     }
                                 });
                             }
+                            else
+                            {
+                                complete(false);
+                            }
                         });
-                    });
+                    }).Unwrap();
 
                 }
                 else
@@ -215,9 +228,8 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                                     if (s1)
                                     {
                                         VerifyConnectedEndpoint();
-                                        // Unlike the other direction, a mismatch here is reported
-                                        // as a SwitchToPrimaryEndPoint error and completes with
-                                        // false.
+                                        // As in the other direction, a mismatch is reported as a
+                                        // SwitchToPrimaryEndPoint error and completes with false.
                                         if (connectedEndpoint == device.Primary.IotHubEndpoint)
                                         {
                                             PublishProgress(ProgrammingStep.SwitchToPrimaryEndPoint, ProgrammingProgress.Completed);
@@ -253,10 +265,18 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                                             complete(false);
                                         }
                                     }
+                                    else
+                                    {
+                                        complete(false);
+                                    }
                                 });
                             }
+                            else
+                            {
+                                complete(false);
+                            }
                         });
-                    });
+                    }).Unwrap();
 
 
                 }
@@ -302,8 +322,7 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 {
                     if (status)
                     {
-                        // If either read reports nothing, complete is never called and the timeout
-                        // decides the outcome.
+                        // If either read fails, complete is called with false.
                         await ReadParameterEndpointName(delegate (bool status2)
                         {
                             if (status2)
@@ -312,7 +331,15 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                                 InitializeCloudModules(environmentType);
                                 complete(true);
                             }
+                            else
+                            {
+                                complete(false);
+                            }
                         });
+                    }
+                    else
+                    {
+                        complete(false);
                     }
                 });
             });
@@ -414,22 +441,29 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
         }
         private async Task ReadParameterEndpoint(Action<bool> complete)
         {
-            // When the machine is not connected, complete is never called.
+            // When the machine is not connected, complete is called with false.
             if (_connectionManager.IsConnected)
             {
                 await Task.Run(delegate
                 {
                     _connectionManager.ConfigAPI.ReadData(endpointParam, delegate (bool status, byte size, byte[] bytes)
                     {
-                        // The status flag of the read is not checked; the whole returned buffer is
-                        // decoded as ASCII.
-                        connectedEndpoint = bytes.GetAsciiString(0, bytes.Length);
+                        // Only a successful read is decoded; the whole returned buffer is taken
+                        // as ASCII.
+                        if (status)
+                        {
+                            connectedEndpoint = bytes.GetAsciiString(0, bytes.Length);
+                        }
                         DebugMessage.Log(DebugMessageType.Error, "Connected IoTHubEndpoint:" + connectedEndpoint);
-                        complete(true);
+                        complete(status);
                         return;
                     });
                 });
 
+            }
+            else
+            {
+                complete(false);
             }
         }
         private async Task ReadParameterEndpointName(Action<bool> complete)
@@ -440,13 +474,20 @@ namespace Gardanix.Galileo.MachineInteraction.Programming
                 {
                     _connectionManager.ConfigAPI.ReadData(endpointNameParam, delegate (bool status, byte size, byte[] bytes)
                     {
-                        connectedEndpointName = bytes.GetAsciiString(0, bytes.Length);
+                        if (status)
+                        {
+                            connectedEndpointName = bytes.GetAsciiString(0, bytes.Length);
+                        }
                         DebugMessage.Log(DebugMessageType.Error, "Connected IoTHubEndpoint Name:" + connectedEndpointName);
-                        complete(true);
+                        complete(status);
                         return;
                     });
                 });
 
+            }
+            else
+            {
+                complete(false);
             }
         }
         private void PublishProgress(ProgrammingStep step, ProgrammingProgress progress)
