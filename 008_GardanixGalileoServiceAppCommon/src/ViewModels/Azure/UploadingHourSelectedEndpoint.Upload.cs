@@ -45,8 +45,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                                         // read before it is compared with the target hub.
                                         VerifyConnectedEndpoint();
                                         // If the connected hub is not the secondary one, or either
-                                        // parameter read fails, complete is never called, so the
-                                        // caller gets no result on those paths.
+                                        // parameter read fails, complete is called with false.
                                         if (connectedEndpoint == device.Secondary.IotHubEndpoint)
                                         {
                                             // Cloud modules are rebuilt for the current
@@ -65,11 +64,23 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                                                 }
                                             });
                                         }
+                                        else
+                                        {
+                                            complete(false);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        complete(false);
                                     }
                                 });
                             }
+                            else
+                            {
+                                complete(false);
+                            }
                         });
-                    });
+                    }).Unwrap();
                 }
                 else
                 {
@@ -121,11 +132,23 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                                                 }
                                             });
                                         }
+                                        else
+                                        {
+                                            complete(false);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        complete(false);
                                     }
                                 });
                             }
+                            else
+                            {
+                                complete(false);
+                            }
                         });
-                    });
+                    }).Unwrap();
                 }
                 else
                 {

@@ -116,21 +116,27 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         /// <param name="complete"></param>
         private async Task ReadParameterEndpoint(Action<bool> complete)
         {
-            // When the USB link is down, complete is never called, so a caller waiting on the
-            // callback gets no answer at all.
+            // When the USB link is down, complete is called with false.
             if (_connectionManager.IsConnected)
             {
                 await Task.Run(() =>
                 {
                     _connectionManager.ConfigAPI.ReadData(endpointParam, (status, size, bytes) =>
                     {
-                        // The whole byte buffer becomes the endpoint string, and the callback
-                        // always reports true, whatever status the read returned.
-                        connectedEndpoint = bytes.GetAsciiString(0, bytes.Length);
+                        // On a successful read the whole byte buffer becomes the endpoint string;
+                        // the callback reports the status the read returned.
+                        if (status)
+                        {
+                            connectedEndpoint = bytes.GetAsciiString(0, bytes.Length);
+                        }
                         DebugMessage.Log(DebugMessageType.Info, "Connected IoTHubEndpoint:" + connectedEndpoint);
-                        complete(true);
+                        complete(status);
                     });
                 });
+            }
+            else
+            {
+                complete(false);
             }
         }
         
@@ -146,11 +152,18 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
                 {
                     _connectionManager.ConfigAPI.ReadData(endpointNameParam, (status, size, bytes) =>
                     {
-                        connectedEndpointName = bytes.GetAsciiString(0, bytes.Length);
+                        if (status)
+                        {
+                            connectedEndpointName = bytes.GetAsciiString(0, bytes.Length);
+                        }
                         DebugMessage.Log(DebugMessageType.Info, "Connected IoTHubEndpoint Name:" + connectedEndpointName);
-                        complete(true);
+                        complete(status);
                     });
                 });
+            }
+            else
+            {
+                complete(false);
             }
         }
 
