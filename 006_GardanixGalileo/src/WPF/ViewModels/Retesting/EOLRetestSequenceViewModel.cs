@@ -188,9 +188,9 @@ namespace Gardanix.Galileo.WPF.ViewModels.Retesting
                 }
                 else if (ranToCompletion)
                 {
-                    // Failed only when every step failed; with mixed results a warning wins,
-                    // otherwise Passed, including when the script added no steps.
-                    if (model.Details.Any() && model.Details.All(r => r.Status == TestStatus.Fail))
+                    // Failed when any step failed; otherwise a warning wins, else Passed,
+                    // including when the script added no steps.
+                    if (model.Details.Any(r => r.Status == TestStatus.Fail))
                     {
                         model.Status = TestStatus.Fail;
                     }

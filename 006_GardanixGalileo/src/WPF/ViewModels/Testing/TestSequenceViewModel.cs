@@ -126,9 +126,9 @@ namespace Gardanix.Galileo.WPF.ViewModels.Testing
                 }
                 else if (ranToCompletion)
                 {
-                    // Failed only when every step failed; one failed step among passes still falls
-                    // through to Warning or Passed. A run with no steps counts as Passed.
-                    if (model.Details.Any() && model.Details.All(r => r.Status == TestStatus.Fail))
+                    // Failed when any step failed; otherwise Warning or Passed. A run with no steps
+                    // counts as Passed.
+                    if (model.Details.Any(r => r.Status == TestStatus.Fail))
                     {
                         model.Status = TestStatus.Fail;
                     }
