@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Gardanix.Galileo.Azure.Library;
 
 namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
@@ -11,7 +12,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
         /// Clears registrations on every hub that belongs to the chosen environment, one hub at a
         /// time in the order listed.
         /// </summary>
-        public async void ProvisionProductionAsync(EnvironmentType environment)
+        public async Task ProvisionProductionAsync(EnvironmentType environment)
         {
             switch (environment)
             {
