@@ -9,10 +9,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Firmware
     /// </summary>
     public class ProgrammingProgressDesignerViewModel : ProgrammingProgressViewModel
     {
-        public ProgrammingProgressDesignerViewModel() : base(null, new TextTranslator())
+        public ProgrammingProgressDesignerViewModel() : base(null, new TextTranslator(), MachineInteraction.Programming.ProgrammingStep.ReadingFile, MachineInteraction.Programming.ProgrammingStep.PreparingDevice, MachineInteraction.Programming.ProgrammingStep.UpdateModuleFirmware)
         {
-            // This relies on the base constructor filling Values with at least three entries;
-            // fewer would throw here.
+            // The three steps passed to the base constructor fill Values with the three entries
+            // set here.
             Values[0].Progress = MachineInteraction.Programming.ProgrammingProgress.Error;
             Values[1].Progress = MachineInteraction.Programming.ProgrammingProgress.Error;
             Values[2].Progress = MachineInteraction.Programming.ProgrammingProgress.Completed;
