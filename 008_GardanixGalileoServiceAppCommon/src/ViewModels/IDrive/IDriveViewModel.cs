@@ -128,7 +128,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                 // no write can happen. It stops this run's timeout before handing off to
                 // validation or showing the failure panel.
                 Action complete = () => {
-                    _cancellationTokenSource.Cancel();
+                    _cancellationTokenSource?.Cancel();
                     if(status_mode == IDriveCompletionStatus.Complete)
                     {
                         // This mirrors the DefaultContentIsVisible rule. When a default profile
@@ -199,8 +199,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                     else
                     {
                         _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportIDriveProgramming", "This machine does not support iDrive programming."));
-                        complete();
                         status_mode = iDriveProgrammer.get_current_state();
+                        complete();
                     }
                 }
                 else
@@ -230,7 +230,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                 // On any outcome this clears the validating wait panel and brings back the home
                 // button that was hidden at the start.
                 Action complete = () => {
-                    _cancellationTokenSource.Cancel();
+                    _cancellationTokenSource?.Cancel();
                     if(status_mode == IDriveCompletionStatus.Complete)
                     {
                         StatusUpdateMessage = string.Empty;
@@ -273,8 +273,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
                     else
                     {
                         _eventAggregator.RaiseApplicationFault(_translator.GetTranslation("Messages.ThisMachineDoesNotSupportIDriveProgramming", "This machine does not support iDrive programming."));
-                        complete();
                         status_mode = iDriveProgrammer.get_current_state();
+                        complete();
 
                     }
                 }
@@ -520,6 +520,7 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.IDrive
             {
                 _cancellationTokenSource.Cancel();
                 _cancellationTokenSource.Dispose();
+                _cancellationTokenSource = null;
             }
             base.OnHide();
         }
