@@ -296,7 +296,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
                 else
                 {
                     // This is the fallback when no drive was mounted. The delegate runs when the
-                    // download ends, and progress arrives through Handle.
+                    // download ends, and progress arrives through Handle. The modules are reset
+                    // below only once the download has ended.
+                    var downloaded = new TaskCompletionSource<bool>();
                     _connectionManager.DatalogAPI.GetDataLog(false, null, null, null, false, delegate (bool status)
                     {
                         DebugMessage.Log(DebugMessageType.Application, "Total Record Count: ", _connectionManager.DatalogAPI.RecordCount);
@@ -324,7 +326,9 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
                             SystemLogText = "Download is Incomplete.";
                             complete.Invoke(true);
                         }
+                        downloaded.SetResult(status);
                     });
+                    await downloaded.Task;
                 }
 
                 if (_connectionManager.MachineConfig.DebugLogMethod == "FILE")
@@ -344,9 +348,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.SystemLog
       
         private void ReadingLogs()
         {
-            // The task is started without being awaited. Because the lambda is async, the task
-            // finishes at the first await, and any exception after that is not seen here.
-            var thread = new Task(async () =>
+            // The task is started without being awaited. The async lambda's own task is its
+            // result, so an exception after the first await stays in that task instead of
+            // reaching the thread pool.
+            var thread = new Task<Task>(async () =>
             {
                 DebugMessage.Log(DebugMessageType.Application, "Get Syslog with MountMass Storage");
 
