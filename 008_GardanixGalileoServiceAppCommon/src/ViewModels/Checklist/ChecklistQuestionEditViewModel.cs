@@ -289,12 +289,12 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Checklist
 
             MachineAssignments.RemoveRange(MachineAssignments.Where(f => f.SelectedMachineConfig == null).ToList());
             
-            // Only locations with at least one usage flag survive. Because this collection is
-            // handed to the question on success, unticked locations are not saved as assignments.
-            LocationAssignments.RemoveRange(LocationAssignments.Where(l => !l.EndOfLineCanUse && !l.QualityCanUse).ToList());
-
             if (Validate())
             {
+                // Only locations with at least one usage flag survive. Because this collection is
+                // handed to the question, unticked locations are not saved as assignments; after a
+                // failed validation they all stay in the editor.
+                LocationAssignments.RemoveRange(LocationAssignments.Where(l => !l.EndOfLineCanUse && !l.QualityCanUse).ToList());
                 _question.Translations.Clear();
                 _question.Translations.AddRange(Translations.Where(t => t.HasAllData()));
                 // Copies the first complete translation onto the question itself, so which locale
