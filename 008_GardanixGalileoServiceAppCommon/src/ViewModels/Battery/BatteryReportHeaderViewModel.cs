@@ -140,9 +140,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Battery
             }
             catch (Exception ae)
             {
-                // Failures are only logged. The user gets no message, and the remaining files are
-                // not attempted.
+                // Failures are logged and shown to the user. The remaining files are not
+                // attempted.
                 DebugMessage.Log(DebugMessageType.Info, string.Format("Unable to write a file" + ae.Message));
+                MessageBox.Show("Unable to write a file: " + ae.Message);
             }
 
 
