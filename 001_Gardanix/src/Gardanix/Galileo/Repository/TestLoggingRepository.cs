@@ -91,9 +91,10 @@ namespace Gardanix.Galileo.Repository {
                 if(testResults.Count == 0) {
                     return false;
                 }
-                // Keeps only the newest result (highest TestResultID) per test name and log
-                // message; a later pass therefore overrides an earlier failure of the same check.
-                return !testResults.GroupBy(r => $"{r.TestName}---{r.LogMessage}").ToList().Select(g => g.OrderByDescending(r => r.TestResultID).First()).ToList().Any(r => r.Status == TestStatus.Fail);
+                // Keeps only the results of each test's newest run (highest TestRunID); a later
+                // pass therefore overrides an earlier failure of the same test, whatever its log
+                // message.
+                return !testResults.GroupBy(r => r.TestName).ToList().SelectMany(g => g.Where(r => r.TestRunID == g.Max(l => l.TestRunID))).ToList().Any(r => r.Status == TestStatus.Fail);
             
         }
 
