@@ -266,7 +266,16 @@ namespace Gardanix.Galileo.Library.MachineConfiguration
         /// </summary>
         public bool IsValidValue(string input)
         {
-            object actualValue = this.GetValueFromString(input);
+            object actualValue;
+            try
+            {
+                actualValue = this.GetValueFromString(input);
+            }
+            catch (OverflowException)
+            {
+                // A number outside the parameter's unsigned type is not a valid value.
+                return false;
+            }
             if (actualValue == null)
             {
                 return false;
