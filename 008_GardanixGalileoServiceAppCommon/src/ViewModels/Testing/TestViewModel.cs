@@ -215,9 +215,15 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Testing
 
             // reset the current script
             int selectedIndex = this.Scripts.IndexOf(this.SelectedScript);
+            var editedScripts = this.Scripts.Where(s => s.IsChanged).ToList();
             this.RefreshScripts();
             // The reload creates new view models, so the selection is restored by position, since
-            // the old instance is no longer in the list.
+            // the old instance is no longer in the list. Unsaved edits are carried over to the
+            // reloaded script of the same display name.
+            foreach (var edited in editedScripts)
+            {
+                this.Scripts.First(s => TestFile.GetDisplayName(s.Filename) == TestFile.GetDisplayName(edited.Filename)).Contents = edited.Contents;
+            }
             this.SelectedScript = this.Scripts[selectedIndex];
         }
 
