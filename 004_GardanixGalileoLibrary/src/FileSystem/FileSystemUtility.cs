@@ -211,8 +211,8 @@ namespace Gardanix.Galileo.Library.FileSystem
         }
 
         /// <summary>
-        /// Paths that start with "http" are checked with a web request. A non-success status makes
-        /// GetResponse throw instead of returning false.
+        /// Paths that start with "http" are checked with a web request. A non-success status or an
+        /// unreachable server returns false.
         /// </summary>
         public bool TryGetDocumentPath(string path, IEnumerable<string> pathRoots, out string outpath)
         {
@@ -220,12 +220,19 @@ namespace Gardanix.Galileo.Library.FileSystem
             if (path.StartsWith("http"))
             {
                 var request = (HttpWebRequest)WebRequest.Create(path);
-                using (var response = (HttpWebResponse)request.GetResponse())
+                try
                 {
-                    if (response.StatusCode == HttpStatusCode.OK)
-                        return true;
-                    else
-                        return false;
+                    using (var response = (HttpWebResponse)request.GetResponse())
+                    {
+                        if (response.StatusCode == HttpStatusCode.OK)
+                            return true;
+                        else
+                            return false;
+                    }
+                }
+                catch (WebException)
+                {
+                    return false;
                 }
             }
             else
