@@ -91,10 +91,12 @@ namespace Gardanix.Galileo.Repository {
                 if(testResults.Count == 0) {
                     return false;
                 }
-                // Keeps only the results of each test's newest run (highest TestRunID); a later
-                // pass therefore overrides an earlier failure of the same test, whatever its log
-                // message.
-                return !testResults.GroupBy(r => r.TestName).ToList().SelectMany(g => g.Where(r => r.TestRunID == g.Max(l => l.TestRunID))).ToList().Any(r => r.Status == TestStatus.Fail);
+                // Keeps only the results of each test's newest run (highest TestRunID), so a later
+                // run overrides an earlier failure of the same test whatever its log message; in
+                // that run the newest result (highest TestResultID) per log message counts, so a
+                // later pass overrides an earlier failure of the same check.
+                var lastRunResults = testResults.GroupBy(r => r.TestName).SelectMany(g => g.Where(r => r.TestRunID == g.Max(l => l.TestRunID)));
+                return !lastRunResults.GroupBy(r => $"{r.TestName}---{r.LogMessage}").ToList().Select(g => g.OrderByDescending(r => r.TestResultID).First()).ToList().Any(r => r.Status == TestStatus.Fail);
             
         }
 
