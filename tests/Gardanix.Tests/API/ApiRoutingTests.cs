@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using Gardanix.Galileo.API;
 using Gardanix.Galileo.API.C3;
+using Gardanix.Galileo.API.Control;
 using Gardanix.Galileo.API.Events.Terminal;
 using Gardanix.Galileo.API.Firmware;
 using Gardanix.Galileo.API.Firmware.Events;
@@ -161,6 +163,20 @@ namespace Gardanix.Tests.API
             Assert.NotNull(read);
             Assert.DoesNotContain(wire.Sent, p => p.Payload[0] == 1);
             Assert.Equal(3, wire.Sent.Count(p => p.Payload[0] == 2 && p.Payload[1] == 0x71 && p.Payload[2] == 0x1F));
+        }
+
+        [Fact]
+        public void CommandWithNoAcknowledgementFailsInsteadOfBlocking()
+        {
+            var (router, wire, events) = Line();
+            var control = new ControlAPI(router, events) { IsEnabled = true };
+            router.AddProcessor(control);
+            // The device never acknowledges; the command gives up after its 5 second wait.
+            var sent = Task.Run(() => control.ExecuteCommand(0x0100, new Command { CommandID = 5 }, waitForAck: true));
+
+            Assert.True(sent.Wait(8000), "the command never returned");
+            Assert.False(sent.Result);
+            Assert.Equal(64, wire.Sent.Single().ProtocolNumber);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -15,6 +16,8 @@ using Gardanix.Galileo.Library.Firmware;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.MachineInteraction.Programming;
 using Gardanix.Galileo.USB;
+using Gardanix.Galileo.WPF;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Gardanix.Tests.MachineInteraction
@@ -216,6 +219,27 @@ namespace Gardanix.Tests.MachineInteraction
                 Assert.False(rig.Manager.IsConnected || rig.Manager.FirmwareAPI.IsEnabled);
                 Assert.False(status.Task.Wait(200));
                 Assert.Empty(rig.Board.Firmware);
+            }
+        }
+
+        [Fact]
+        public void HourUploadCompletesWithFalseWhenTheEndpointCannotBeRead()
+        {
+            // The DPS settings name a hub for every environment, so an unmatched endpoint reaches none that is missing.
+            var environments = new[] { "Primary", "Secondary", "Staging", "Dev", "DevSecondary" }
+                .ToDictionary(e => e, e => new { EndpointName = e, IotHubEndpoint = e + ".azure-devices.net" });
+            File.WriteAllText(ConfigurationManager.AppSettings["AzureProdPath"], JsonConvert.SerializeObject(environments));
+            using (var rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID))
+            {
+                // The board has no endpoint parameter 0x7F, so its read fails; the endpoint name is there.
+                rig.Board.ConfigValues[0x92] = Encoding.ASCII.GetBytes("Primary");
+                rig.Connect();
+                var completed = new TaskCompletionSource<bool>();
+
+                new UploadingHour(new ApplicationSession(rig.Events) { MachineSerialNumber = "SN0001" }, rig.Manager, rig.Events, rig.Dialogs, rig.Translator)
+                    .Upload("T100", "SN0001", false, ok => completed.TrySetResult(ok));
+
+                Assert.False(MachineRig.Within(completed));
             }
         }
 

@@ -120,6 +120,23 @@ namespace Gardanix.Tests.Repository
         }
 
         [Fact]
+        public void ALaterRunsPassOverridesAFailureWithAnotherMessage()
+        {
+            var sessions = new SessionRepository(Db, Provider);
+            var log = new TestLoggingRepository(Db, Provider);
+            var session = NewSession("RUN-2");
+            sessions.SaveEOLSession(session);
+            foreach (var (status, message) in new[] { (TestStatus.Fail, "No reply"), (TestStatus.Pass, "Provisioned") })
+            {
+                var run = new TestRun { SessionID = session.SessionID, SerialNumber = "RUN-2", StartTime = DateTime.UtcNow, Status = TestStatus.Running };
+                log.InsertTestRun(run);
+                log.InsertTestResult(new TestResult { TestRunID = run.TestRunID, TestName = "Cloud", LogMessage = message, Status = status }, "Provisioning");
+            }
+
+            Assert.True(log.MachinePassedAllTestsInLastRun("RUN-2", null));
+        }
+
+        [Fact]
         public void FirmwareUpdateLogReadsBackBySerial()
         {
             var repository = new FirmwareUpdateLogRepository(Db, Provider);

@@ -29,19 +29,21 @@ namespace Gardanix.Tests.Screens
         public HourUploadScreenTests()
         {
             // The DPS settings file the test App.config's AzureProdPath names (Mono reads a config
-            // file once, so the path is fixed and the test writes the file).
+            // file once, so the path is fixed and the test writes the file). The other stages name
+            // the same hub, as an endpoint that matches none is compared with each of them.
+            var stage = new
+            {
+                EndpointName = "prod-primary", IotHubEndpoint = _hub, IotHubConnectionString = $"HostName={_hub};SharedAccessKeyName=iothubowner;SharedAccessKey=a2V5",
+                IotHubEventEndpoint = "sb://ns.servicebus.windows.net/", EntityPath = _hub.Split('.')[0], SharedAccessKeyName = "service", SharedAccessKey = "a2V5"
+            };
             File.WriteAllText(ConfigurationManager.AppSettings["AzureProdPath"], JsonConvert.SerializeObject(new
             {
-                Primary = new
-                {
-                    EndpointName = "prod-primary", IotHubEndpoint = _hub, IotHubConnectionString = $"HostName={_hub};SharedAccessKeyName=iothubowner;SharedAccessKey=a2V5",
-                    IotHubEventEndpoint = "sb://ns.servicebus.windows.net/", EntityPath = _hub.Split('.')[0], SharedAccessKeyName = "service", SharedAccessKey = "a2V5"
-                }
+                Primary = stage, Secondary = stage, Staging = stage, Dev = stage, DevSecondary = stage
             }));
         }
 
-        /// <summary>Connects the machine and starts the upload on the screen; returns the screen, the machine's cloud side and the uid of the command it receives.</summary>
-        private async Task<(AzureUploadHourViewModel, DeviceClient, JToken)> StartUpload(MachineRig rig)
+        /// <summary>Connects the machine and starts the upload on the screen (unplugging the machine during its 15 s wait if asked); returns the screen, the machine's cloud side and the uid of the command it receives.</summary>
+        private async Task<(AzureUploadHourViewModel, DeviceClient, JToken)> StartUpload(MachineRig rig, bool unplugged = false)
         {
             rig.Board.ConfigValues[0x02] = Encoding.ASCII.GetBytes("SN0001");
             rig.Board.ConfigValues[0x7F] = Encoding.ASCII.GetBytes(_hub);
@@ -51,9 +53,16 @@ namespace Gardanix.Tests.Screens
             var machine = DeviceClient.CreateFromConnectionString($"HostName={_hub};DeviceId=SN0001;SharedAccessKey=a2V5");
             screen.StartUploadingHour();
             Assert.True(screen.WaitContentIsVisible);
+            if (unplugged)
+            {
+                // Once the screen has had its serial number read.
+                await Task.Delay(2000);
+                rig.Board.Unplug();
+            }
             Message command = null;
             for (var wait = DateTime.Now.AddSeconds(40); command == null && DateTime.Now < wait;)
                 command = await machine.ReceiveAsync();
+            Assert.NotNull(command);
             Assert.Equal("SN0001", command.Properties["devices"]);
             return (screen, machine, JObject.Parse(Encoding.ASCII.GetString(command.GetBytes()))["uid"]);
         }
@@ -75,6 +84,24 @@ namespace Gardanix.Tests.Screens
 
                 rig.Events.PublishOnCurrentThread(new UploadHourPopUpValidEvent());
                 Assert.True(screen.UploadingHourCompleteIsVisible);
+            }
+        }
+
+        [Fact]
+        public async Task WithTheMachineUnpluggedTheHoursAreStillRequestedOverTheCloud()
+        {
+            using (var rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID))
+            {
+                var (screen, machine, uid) = await StartUpload(rig, unplugged: true);
+                Assert.False(rig.Manager.IsConnected);
+                await machine.SendEventBatchAsync(new[]
+                {
+                    AzureTests.Event("commandack", "COMMAND_STATUS_RECEIVED", uid),
+                    AzureTests.Event("recorded", null, uid, new { hours = 1234 }),
+                    AzureTests.Event("commandack", "COMMAND_STATUS_SUCCESS", uid),
+                });
+                Assert.True(SpinWait.SpinUntil(() => screen.UploadHourPopUpViewIsVisible, 20000));
+                Assert.Equal(1234, (int)((JObject)screen.JsonPayload)["hours"]);
             }
         }
 

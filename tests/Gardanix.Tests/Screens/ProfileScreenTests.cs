@@ -57,6 +57,41 @@ namespace Gardanix.Tests.Screens
         }
 
         [Fact]
+        public void IDriveRunsAfterASuccessOnAMachineWithoutIDriveProgrammingShowTheFailurePanel()
+        {
+            using (var rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID))
+            {
+                rig.Board.DriveValues[0x522] = 7;
+                rig.Board.DriveValues[0x1a0] = 1000;
+                rig.Connect();
+                var profile = new IDriveConfig { ProfileID = 7, ProfileName = "Outdoor", AccessLevel = 1 };
+                profile.Parameters.Add(new IDriveParameter { HexTag = "1a0", HexValue = "3e8" });
+                rig.Config.IDriveConfigs.Add(profile);
+                var screen = new IDriveViewModel(rig.Manager, rig.Resources, rig.Dialogs, rig.Events, rig.Translator, new Options());
+                screen.OnDisplay();
+
+                screen.ValidateSelected();
+                Until(() => screen.ValidatingCompleteIsVisible || screen.ValidatingInCompleteIsVisible, 10);
+                Assert.True(screen.ValidatingCompleteIsVisible);
+                rig.Config.IDriveSoftwarePowerControl = false;
+                screen.ValidateSelected();
+                Assert.True(screen.ValidatingInCompleteIsVisible);
+
+                rig.Config.IDriveSoftwarePowerControl = true;
+                screen.ValidateSelected();
+                Until(() => screen.ValidatingCompleteIsVisible || screen.ValidatingInCompleteIsVisible, 10);
+                Assert.True(screen.ValidatingCompleteIsVisible);
+                rig.Config.IDriveSoftwarePowerControl = false;
+                screen.ProgramSelected();
+                Assert.True(screen.WritingInCompleteIsVisible);
+
+                // Leaving the screen twice without a new run.
+                screen.OnHide();
+                screen.OnHide();
+            }
+        }
+
+        [Fact]
         public void C3ProfileIsReadChangedWrittenAndValidated()
         {
             using (var rig = new MachineRig(SystemAPI.XR2_C3_DEVICE_ID).Connect())

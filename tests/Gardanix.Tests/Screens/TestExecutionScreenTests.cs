@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Caliburn.Micro;
 using Gardanix.Galileo.Library;
@@ -15,7 +16,8 @@ namespace Gardanix.Tests.Screens
 {
     /// <summary>
     /// A script run through the test execution screen, as the script editor opens it, on a machine
-    /// whose dashboard reports its battery voltage, with the run logged to the test database.
+    /// whose dashboard reports its battery voltage, with the run logged to the test database; and
+    /// the script editor's list of a model's scripts.
     /// </summary>
     [Collection("Machine")]
     public class TestExecutionScreenTests : IClassFixture<DashboardMachine>, IClassFixture<EndOfLineDatabase>
@@ -42,6 +44,26 @@ namespace Gardanix.Tests.Screens
 
             Assert.True(SpinWait.SpinUntil(() => screen.TestSequenceView != null && screen.TestSequenceView.DisplayModel.Values[0].Status > TestStatus.Running, 15000));
             Assert.Equal(TestStatus.Pass, screen.TestSequenceView.DisplayModel.Values[0].Status);
+        }
+
+        [Fact]
+        public void MovingAScriptInTheEditorKeepsTheUnsavedEdits()
+        {
+            var rig = _machine.Rig;
+            var config = rig.Resources.FindAllMachineConfigs().Single();
+            rig.Resources.CreateScriptFile(config, ProductionApplication.EOL, "01-Brush");
+            rig.Resources.CreateScriptFile(config, ProductionApplication.EOL, "02-Vacuum");
+            var screen = new TestViewModel(rig.Resources, rig.Dialogs, rig.Manager, rig.Events, null, rig.Translator);
+            var header = (TestingHeaderViewModel)screen.HeaderView;
+            header.SelectedMachineConfig = header.MachineConfigs.Single();
+            Func<ScriptViewModel> vacuum = () => screen.Scripts.Single(s => TestFile.GetDisplayName(s.Filename) == "Vacuum");
+            vacuum().Contents = "Host.Sleep(100)\n";
+
+            screen.SelectedScript = screen.Scripts[0];
+            screen.ScriptDown();
+
+            Assert.Equal("Host.Sleep(100)\n", vacuum().Contents);
+            Assert.True(vacuum().IsChanged);
         }
     }
 }

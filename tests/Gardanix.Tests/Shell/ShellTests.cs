@@ -104,6 +104,14 @@ namespace Gardanix.Tests.Shell
 
             Assert.Contains("Please make sure all parameters have been entered correctly.", _rig.Dialogs.Prompts);
             Assert.Same(before, _rig.Board.ConfigValues[10]);
+
+            // A negative number does not fit the parameter's unsigned type and is refused too.
+            var prompts = _rig.Dialogs.Prompts.Count;
+            pressure.BoundValue = "-5";
+            Assert.True(pressure.WarningImageIsVisible);
+            advanced.WriteSingleParameter(pressure);
+            Assert.Equal(prompts + 1, _rig.Dialogs.Prompts.Count);
+            Assert.Same(before, _rig.Board.ConfigValues[10]);
         }
 
         [Fact]

@@ -85,10 +85,10 @@ namespace Gardanix.Tests.Testing
         [Fact]
         public void ResultOutOfRangeFailsTheTestAndTheRun()
         {
-            var test = Run(Sequence(string.Format(ReadAndLog, 11, 13)));
+            var test = Run(Sequence(string.Format(ReadAndLog, 24, 25) + string.Format(ReadAndLog, 11, 13)));
 
             Assert.Equal(TestStatus.Fail, test.Status);
-            Assert.Equal(TestStatus.Fail, _log.Results.Single().Status);
+            Assert.Collection(_log.Results, r => Assert.Equal(TestStatus.Pass, r.Status), r => Assert.Equal(TestStatus.Fail, r.Status));
             Assert.Equal(TestStatus.Fail, _log.Runs.Single().Status);
         }
 
@@ -107,14 +107,18 @@ namespace Gardanix.Tests.Testing
         public void RetestRunsThroughTheRetestHostWithItsReason()
         {
             var controller = new MachineController(_rig.Manager, _rig.Config, _rig.Events);
-            var sequence = new EOLRetestSequenceViewModel(_rig.Events, _dialogs, controller, new[] { new TestFile("1-Check.py", string.Format(ReadAndLog, 24, 25)) },
+            var sequence = new EOLRetestSequenceViewModel(_rig.Events, _dialogs, controller, new[] { new TestFile("1-Check.py", string.Format(ReadAndLog, 24, 25)),
+                new TestFile("2-Check.py", string.Format(ReadAndLog, 24, 25) + string.Format(ReadAndLog, 11, 13)) },
                 new ReTestRunLogger(_log, new TestRun()), _log, null, new Untranslated(), null);
 
             Assert.True(sequence.ExecuteAllTestsAsync(7).Wait(10000));
 
+            // The second test has one failed step next to a passed one.
             Assert.Equal(TestStatus.Pass, sequence.DisplayModel.Values[0].Status);
-            Assert.Equal(7, _log.Results.Single().RetestReasonID);
-            Assert.Equal(TestStatus.Pass, _log.Runs.Single().Status);
+            Assert.Equal(TestStatus.Fail, sequence.DisplayModel.Values[1].Status);
+            Assert.All(_log.Results, r => Assert.Equal(7, r.RetestReasonID));
+            Assert.Equal(3, _log.Results.Count);
+            Assert.Equal(TestStatus.Fail, _log.Runs.Single().Status);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Gardanix.Galileo.Library.MachineConfiguration;
 using Gardanix.Galileo.WPF;
+using Gardanix.Tests.Cloud;
 using Xunit;
 
 namespace Gardanix.Tests.WPF
@@ -86,6 +87,21 @@ namespace Gardanix.Tests.WPF
             Assert.Equal("RD", raw["COLOR"]);
             Assert.Equal("230", raw["VOLT"]);
             Assert.False(resources.TryParseBarcode("08RD230", out raw));
+        }
+
+        [Fact]
+        public void AUserManualTheServerDoesNotHaveIsNotOffered()
+        {
+            using (var server = new JasperServer())
+            {
+                // The manual's address on a local server that answers 404.
+                File.WriteAllText(Path.Combine(Res, "AppResources.xml"),
+                    "<Resources><Locales><string>nl</string></Locales><Documents><Applications><Application Name=\"EOL\"><Files>" +
+                    $"<File Name=\"User Manual\" Path=\"{server.BaseUrl}manual.pdf\" Locale=\"nl\" />" +
+                    "</Files></Application></Applications></Documents></Resources>");
+
+                Assert.False(Manager(true).HasUserManual("EOL"));
+            }
         }
     }
 }
