@@ -26,10 +26,10 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 
         public void CheckCurrentEndpoint(Action<bool> complete)
         {
-            // Only "PrimaryIotHubEndpoint" or prod_primary count as primary; any other value,
-            // including null, is treated as secondary.
-            connectedEndpoint = device.config.IotHubEndpoint == m_PrimaryIotHubEndpoint ||
-                                device.config.IotHubEndpoint == prod_primary ? m_PrimaryIotHubEndpoint : m_SecondaryIotHubEndpoint;
+            // Only an endpoint name (last read from the machine) of "PrimaryIotHubEndpoint" or
+            // prod_primary counts as primary; any other value, including null, is treated as secondary.
+            connectedEndpoint = connectedEndpointName == m_PrimaryIotHubEndpoint ||
+                                connectedEndpointName == prod_primary ? m_PrimaryIotHubEndpoint : m_SecondaryIotHubEndpoint;
 
             uploadHourDescription = isRequiredToSwitchEndpoint ? string.Format(TitleDescription, connectedEndpoint) : string.Empty;
             uploadHourSubDescription = isRequiredToSwitchEndpoint ? SubtitleDescription : string.Empty;
@@ -48,8 +48,8 @@ namespace Gardanix.Galileo.ServiceApp.Common.ViewModels.Azure
 
             // Only a primary endpoint goes on to the upload command; any other endpoint ends with
             // false and sends nothing.
-            if (device.config.IotHubEndpoint == m_PrimaryIotHubEndpoint ||
-                device.config.IotHubEndpoint == prod_primary)
+            if (connectedEndpointName == m_PrimaryIotHubEndpoint ||
+                connectedEndpointName == prod_primary)
                     InitializeCloudModules(environmentType);
             else
             {
