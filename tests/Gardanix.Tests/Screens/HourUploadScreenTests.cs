@@ -120,5 +120,31 @@ namespace Gardanix.Tests.Screens
                 Assert.False(screen.UploadHourPopUpViewIsVisible);
             }
         }
+
+        [Fact]
+        public async Task AMachineOnASecondaryEndpointIsNotSentTheUploadOverThePrimary()
+        {
+            using (var rig = new MachineRig(SystemAPI.IDRIVE_DEVICE_ID))
+            {
+                rig.Board.ConfigValues[0x02] = Encoding.ASCII.GetBytes("SN0001");
+                rig.Board.ConfigValues[0x7F] = Encoding.ASCII.GetBytes(_hub);
+                rig.Board.ConfigValues[0x92] = Encoding.ASCII.GetBytes("prod-secondary");
+                rig.Connect();
+                var endpoint = new UploadingHourSelectedEndpoint(rig.Config, rig.Manager);
+                // Once its serial number has been read, as the screen waits before it reads more.
+                await Task.Delay(2000);
+                var read = new TaskCompletionSource<bool>();
+                await endpoint.GetConnectedEndpoint(read.SetResult);
+                Assert.True(MachineRig.Within(read));
+
+                var checkedEndpoint = new TaskCompletionSource<bool>();
+                endpoint.CheckCurrentEndpoint(checkedEndpoint.SetResult);
+                Assert.True(MachineRig.Within(checkedEndpoint));
+                var uploaded = new TaskCompletionSource<bool>();
+                await endpoint.SwitchConnectedEndpointAndWaitForResponse(uploaded.SetResult);
+                Assert.False(MachineRig.Within(uploaded));
+                Assert.True(endpoint.IsRequiredToSwitchEndpoint());
+            }
+        }
     }
 }
